@@ -1,0 +1,19 @@
+namespace System.Runtime.CompilerServices
+{
+    using System;
+
+    /// <summary>
+    /// Declared locally so caller-info attributes compile against .NET Framework 4.5.
+    /// </summary>
+    internal sealed class CallerMemberNameAttribute : Attribute
+    {
+    }
+
+    internal sealed class CallerFilePathAttribute : Attribute
+    {
+    }
+
+    internal sealed class CallerLineNumberAttribute : Attribute
+    {
+    }
+}
