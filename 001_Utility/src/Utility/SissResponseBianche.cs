@@ -326,6 +326,10 @@ namespace Utility
 
     public class BReq
     {
+        /// <summary>
+        /// Base URL of the local PDS service, which the host sets.
+        /// </summary>
+        public static string _LocalMapUrl = "http://localhost";
         public string UserAgent ;
         /// <summary>
         /// One container per instance. The GET helpers reuse it, so cookies set by one response are

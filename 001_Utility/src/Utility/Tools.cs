@@ -15,7 +15,6 @@ using System.IO.Compression;
 using System.Reflection;
 using System.Runtime.InteropServices;
 using System.Windows.Automation;
-using Eu.Teltaza.MilleCommons.Beans.Beans;
 using System.Net.Http;
 using Polly;
 using Eu.Teltaza.MilleCommons.Utility;
@@ -906,6 +905,39 @@ namespace Utility
 				throw ex;
 			}
 			return ret;
+		}
+
+		/// <summary>
+		/// True when the gateway debug flag (value "Debug" under HKLM\SOFTWARE\Millennium\MG) is set.
+		/// </summary>
+		public static bool IsGateDebugging()
+		{
+			return GenericUtils.string2logic(RegistryGet(HKLM(), RegistryMwGateKey(), "Debug"));
+		}
+
+		/// <summary>
+		/// Writes a request sent to a service into the log folder of that service
+		/// (log\service\name_request.ext under the Millewin folder); uniqueFilename keeps earlier files.
+		/// </summary>
+		public static void LogRequest(string logString, string service, string name, bool uniqueFilename, string extension)
+		{
+			WriteLogFile(logString, service, name + "_request", uniqueFilename, extension);
+		}
+
+		/// <summary>
+		/// Writes the reply of a service as LogRequest writes the request (name_response.ext).
+		/// </summary>
+		public static void LogResponse(string logString, string service, string name, bool uniqueFilename, string extension)
+		{
+			WriteLogFile(logString, service, name + "_response", uniqueFilename, extension);
+		}
+
+		private static void WriteLogFile(string logString, string service, string name, bool uniqueFilename, string extension)
+		{
+			string filename = Path.Combine(Path.Combine(Path.Combine(GetMillewinDir(), "log"), service), name + extension);
+			filename = uniqueFilename ? GetUniqueFilename(filename) : filename;
+			Directory.CreateDirectory(Path.GetDirectoryName(filename));
+			File.WriteAllText(filename, logString);
 		}
 
 		public static object GetParameter(Dictionary<string, object> parameters, string key)

@@ -1,12 +1,94 @@
 using Newtonsoft.Json;
 using System;
+using System.Collections.Generic;
 using System.Linq;
 using System.Net.Http;
+using System.Text;
+using System.Windows.Forms;
 
 namespace Utility
 {
     public static class ToolsExtensionMethods
     {
+        /// <summary>
+        /// The value under key, or null when the key is missing.
+        /// </summary>
+        public static string GetParameter(this Dictionary<string, string> parameters, string key)
+        {
+            return parameters.TryGetValue(key, out string value) ? value : null;
+        }
+
+        /// <summary>
+        /// The UTF-8 bytes of the text as upper-case hex, two digits a byte: "AB" gives "4142".
+        /// </summary>
+        public static string StringToHex(this string text)
+        {
+            StringBuilder sb = new StringBuilder();
+            foreach (byte b in Encoding.UTF8.GetBytes(text))
+            {
+                sb.Append(b.ToString("X2"));
+            }
+            return sb.ToString();
+        }
+
+        /// <summary>
+        /// Justifies the label's text to the label's width: words are wrapped into lines that fit, and
+        /// every wrapped line but the last of its paragraph is widened with spaces up to the width.
+        /// The label shows the result, which is also returned; text that fits on one line stays as it is.
+        /// </summary>
+        public static string Justify(this Label label)
+        {
+            int width = label.MaximumSize.Width > 0 ? label.MaximumSize.Width : label.Width;
+            width -= label.Padding.Horizontal;
+            Func<string, int> measure = s => TextRenderer.MeasureText(s, label.Font, new System.Drawing.Size(int.MaxValue, int.MaxValue), TextFormatFlags.NoPadding).Width;
+            List<string> paragraphs = new List<string>();
+            foreach (string paragraph in label.Text.Replace("\r\n", "\n").Split('\n'))
+            {
+                List<string> lines = new List<string>();
+                List<string> line = new List<string>();
+                foreach (string word in paragraph.Split(new[] { ' ' }, StringSplitOptions.RemoveEmptyEntries))
+                {
+                    if (line.Count > 0 && measure(string.Join(" ", line) + " " + word) > width)
+                    {
+                        lines.Add(FillLine(line, width, measure));
+                        line.Clear();
+                    }
+                    line.Add(word);
+                }
+                if (lines.Count == 0)
+                {
+                    paragraphs.Add(paragraph);
+                    continue;
+                }
+                lines.Add(string.Join(" ", line));
+                paragraphs.Add(string.Join(Environment.NewLine, lines));
+            }
+            label.Text = string.Join(Environment.NewLine, paragraphs);
+            return label.Text;
+        }
+
+        private static string FillLine(List<string> words, int width, Func<string, int> measure)
+        {
+            if (words.Count < 2) return words.Count == 1 ? words[0] : string.Empty;
+            string[] gaps = Enumerable.Repeat(" ", words.Count - 1).ToArray();
+            for (int i = 0; ; i = (i + 1) % gaps.Length)
+            {
+                gaps[i] += " ";
+                if (measure(Join(words, gaps)) > width)
+                {
+                    gaps[i] = gaps[i].Substring(1);
+                    return Join(words, gaps);
+                }
+            }
+        }
+
+        private static string Join(List<string> words, string[] gaps)
+        {
+            StringBuilder sb = new StringBuilder(words[0]);
+            for (int i = 0; i < gaps.Length; i++) sb.Append(gaps[i]).Append(words[i + 1]);
+            return sb.ToString();
+        }
+
         public static bool IsValid(this Tools.ContactAddressType contactAddressType, string contactAddress, out string errMsg, out string infoMsg) => Tools.IsValid(contactAddress, contactAddressType, out errMsg, out infoMsg);
 
         /// <summary>

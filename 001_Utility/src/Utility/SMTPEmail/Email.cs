@@ -12,7 +12,6 @@ using System.Net.Http;
 using RestSharp;
 using RestSharp.Authenticators;
 using System.Net.Http.Headers;
-using Eu.Teltaza.MilleCommons.Bean;
 
 namespace Utility.SMTPEmail
 {

@@ -7,7 +7,6 @@ using System.Security.Cryptography.X509Certificates;
 using System.Text;
 using System.Text.RegularExpressions;
 using System.Xml;
-using ProcessHost;
 using System.Web.Services.Protocols;
 using System;
 using System.Web;
@@ -734,7 +733,7 @@ namespace Utility.SoapClient
         /// binaryAttach holds the bytes from the last "%PDF-" to the end of the body, or null.
         /// SoapToSend returns the text actually sent, without the attachment bytes.
         /// </summary>
-        public string SendSoapMessage(string message, string action, string uri, SoapVersion Vers, int TOut, X1V1SecurityToken SecToken,
+        public string SendSoapMessage(string message, string action, string uri, SoapVersion Vers, int TOut, SoapSecurityToken SecToken,
             byte[] soapAttachment, X509Certificate2 certificate, out string SoapToSend, out byte[] binaryAttach)
         {
             string IncomingString = string.Empty;
@@ -953,7 +952,7 @@ namespace Utility.SoapClient
         /// <param name="SoapToSend"></param>
         /// <param name="RespContent">out il contenuto della response</param>
         /// <returns></returns>
-        public string SendSoapMessage(string message, string action, string uri, SoapVersion Vers, int TOut, X1V1SecurityToken SecToken,
+        public string SendSoapMessage(string message, string action, string uri, SoapVersion Vers, int TOut, SoapSecurityToken SecToken,
             byte[] soapAttachment, X509Certificate2 certificate, out string SoapToSend, out List<String> RespContent)
         {
             string IncomingString = string.Empty;
@@ -1126,7 +1125,7 @@ namespace Utility.SoapClient
            string uri,
            SoapVersion Vers,
            int TOut,
-           X1V1SecurityToken SecToken,
+           SoapSecurityToken SecToken,
            byte[] soapAttachment,
            X509Certificate2 certificate,
            out string SoapToSend)

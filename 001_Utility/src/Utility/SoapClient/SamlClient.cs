@@ -1,15 +1,12 @@
 using System;
 using System.Web.Services.Protocols;
-using Eu.Teltaza.MilleCommons.Beans;
 using System.Xml;
 using System.Security.Cryptography.X509Certificates;
 using System.Text;
 using System.Globalization;
 using System.Security.Cryptography;
-using Utility_2._0.SoapClient;
 
 using System.Runtime.InteropServices;
-using Utility.Exceptions;
 using Eu.Teltaza.MilleCommons.Utility;
 
 
@@ -87,14 +84,13 @@ namespace Utility.SoapClient
             tmp.SelectSingleNode("soapenv:Envelope/soapenv:Body/mdf:updatePassword/password", mgr).InnerText = newpassword;
 
             resxmlpAssert = tmp.InnerXml;
-            // The update call passes the configured proxy; the sign-in request passes null in the
-            // same position.
+
             resxmlpAssert = SendSoapMessage(resxmlpAssert,
                                                 "",
                                                 wsSecurityConf.SecurityUrl,
                                                 wsSecurityConf.SecurityVersion,
                                                 wsSecurityConf.SecurityTimeout,
-                                                wsSecurityConf.Proxy,
+                                                wsSecurityConf.SecurityToken,
                                                 null,
                                                 certificateToSendSoap, null, idServiceForLog, true, false);
 
@@ -312,7 +308,7 @@ namespace Utility.SoapClient
 				Responsebody.LoadXml(xmlAssertion);
 
                 /* verifica della presenza di eccezioni all'interno del corpo della risposta SOAP */
-                base.ThrowSoapFaultException(Responsebody, this.LogHelper?.DelegateLogFunction);
+                ThrowSoapFaultException(Responsebody, this.LogHelper?.DelegateLogFunction);
 
                 XmlNamespaceManager manager = new XmlNamespaceManager(Responsebody.NameTable);
 				manager.AddNamespace("s", "http://schemas.xmlsoap.org/soap/envelope/");
@@ -434,7 +430,7 @@ namespace Utility.SoapClient
 		/// </summary>
 		private void CatchExceptions(XmlDocument response)
 		{
-            base.ThrowSoapFaultException(response, this.LogHelper?.DelegateLogFunction);
+            ThrowSoapFaultException(response, this.LogHelper?.DelegateLogFunction);
 
             XmlNamespaceManager manager = new XmlNamespaceManager(response.NameTable);
 			manager.AddNamespace("s", "http://schemas.xmlsoap.org/soap/envelope/");

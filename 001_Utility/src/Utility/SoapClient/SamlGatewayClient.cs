@@ -41,7 +41,7 @@ namespace Utility.SoapClient
         /// <summary>
         /// Metodo che illustra il mecchanismo di autenticazione mediante utilizzo del servizio SAML del Veneto
         /// </summary>        
-        public X1V1SecurityToken AuthenticateAndGetAssertion(
+        public SoapSecurityToken AuthenticateAndGetAssertion(
             X509Certificate2 Certificate,
             string Username,
             string Password,
@@ -54,7 +54,7 @@ namespace Utility.SoapClient
         {
             // Stays null until ParseReturnToken succeeds; any failure throws instead of returning
             // null.
-            var ret = (X1V1SecurityToken)null;
+            var ret = (SoapSecurityToken)null;
             ResponseMessage = string.Empty;//if I used catch I has to use this
 
 
@@ -214,7 +214,7 @@ namespace Utility.SoapClient
             return ret;
         }
 
-        private X1V1SecurityToken ParseReturnToken(string xmlmessage)
+        private SoapSecurityToken ParseReturnToken(string xmlmessage)
         {
             var doc = new XmlDocument();
 
@@ -262,7 +262,7 @@ namespace Utility.SoapClient
             if ("urn:oasis:names:tc:SAML:2.0:status:Success".Equals(status))
             {
                 var assertion = doc.SelectSingleNode("//soap:Envelope/soap:Body/samlp:Response/samas:Assertion", manager);
-                var token = new X1V1SecurityToken();
+                var token = new SoapSecurityToken();
                 string cCreated = assertion.SelectSingleNode("samas:Conditions", manager).Attributes["NotBefore"].Value;
                 string cExpires = assertion.SelectSingleNode("samas:Conditions", manager).Attributes["NotOnOrAfter"].Value;
                 // ParseExact needs an exact match with the template. If the service sends
@@ -406,7 +406,7 @@ namespace Utility.SoapClient
 
             // Unlike authentication, this call passes the configured security token.
             ResponseMessage = this.SendSoapMessage(cMessage, "urn:rve:UpdatePassword",
-               config.SecurityUrl, config.SecurityVersion, config.SecurityTimeout, config.securityToken,
+               config.SecurityUrl, config.SecurityVersion, config.SecurityTimeout, config.SecurityToken,
                null, this.ClientCertificate, out RequestMessage);
 
             if (Tools.IsGateDebugging())

@@ -89,7 +89,7 @@ namespace Utility.SoapClient
             return x509Cert;
         }
         //  -------------------------------------------------------- GetSamlAssertion
-        public X1V1SecurityToken GetSamlAssertion(string requestContext, string url, string securityUrl, string username, string password, X509Certificate2 certificateFile, string nonce, string applicationId, string cfUtente, string userClientAuthentication, 
+        public SoapSecurityToken GetSamlAssertion(string requestContext, string url, string securityUrl, string username, string password, X509Certificate2 certificateFile, string nonce, string applicationId, string cfUtente, string userClientAuthentication, 
             string sPNameQualifier, string sPProvidedID, string cfResponsabile, string issuer, string patientId, string subject, string audienceRestriction, int validMinutes)
         {
             string samlRequestContext = requestContext;
@@ -122,7 +122,7 @@ namespace Utility.SoapClient
             authData.ValidMinutes = SamlRegValues.AUTHENTICATION_VALID_MINUTES;
             if (validMinutes != 0)
                 authData.ValidMinutes = validMinutes;
-            X1V1SecurityToken SamlAssertion = null;
+            SoapSecurityToken SamlAssertion = null;
             try
             {
                 // The smart-card certificate chosen here becomes the TLS client certificate, while
@@ -237,7 +237,7 @@ namespace Utility.SoapClient
             return soapXml;
         }
         //  ------------------------------------------------------------ SendSoapMessage
-        public string SendSoapMessage(string url, string action, string message, X1V1SecurityToken SecToken, int timeout, out byte[] binaryAttach)
+        public string SendSoapMessage(string url, string action, string message, SoapSecurityToken SecToken, int timeout, out byte[] binaryAttach)
         {
             BaseGatewayClient bgclient = new BaseGatewayClient();
             X509Certificate2 x509_cert = get_x509_certificate();
@@ -253,7 +253,7 @@ namespace Utility.SoapClient
             return soapBody;
         }
         //  ------------------------------------------------------------ SendSoapMessage
-        public string SendSoapMessage(string url, string action, string message, X1V1SecurityToken SecToken, int timeout, out string response)
+        public string SendSoapMessage(string url, string action, string message, SoapSecurityToken SecToken, int timeout, out string response)
         {
             BaseGatewayClient bgclient = new BaseGatewayClient();
             X509Certificate2 x509_cert = get_x509_certificate();
@@ -265,7 +265,7 @@ namespace Utility.SoapClient
             }
             string soapToSend = string.Empty;
             message = InsertAuthentication(message, SecToken.Assertion);
-            string soapBody = bgclient.SendSoapMessage(message, action, url, SoapVersion.SOAP12, timeout, (X1V1SecurityToken)null, null, x509_cert, out response);
+            string soapBody = bgclient.SendSoapMessage(message, action, url, SoapVersion.SOAP12, timeout, (SoapSecurityToken)null, null, x509_cert, out response);
             return soapBody;
         }
         //  ------------------------------------------------------------ SendSoapMessage
@@ -315,7 +315,7 @@ namespace Utility.SoapClient
             return soapBody;
         }
         //  ------------------------------------------------------------ SendSoapMessage
-        public String SendSoapMessage(string message, string action, string uri, SoapVersion Vers, Int32 TOut, X1V1SecurityToken SecToken, Byte[] soapAttachment, X509Certificate2 certificate, out String SoapToSend)
+        public String SendSoapMessage(string message, string action, string uri, SoapVersion Vers, Int32 TOut, SoapSecurityToken SecToken, Byte[] soapAttachment, X509Certificate2 certificate, out String SoapToSend)
         {
             BaseGatewayClient bgclient = new BaseGatewayClient();
             string soapBody = bgclient.SendSoapMessage(message, action, uri, Vers, TOut, SecToken, soapAttachment, certificate, out SoapToSend);

@@ -6,8 +6,6 @@ using System.Net;
 using System.Security.Cryptography.X509Certificates;
 
 using Eu.Teltaza.MilleCommons;
-using Eu.Teltaza.MilleCommons.Beans;
-using Eu.Teltaza.MilleCommons.Utility.Extension;
 using System.Net.Http.Headers;
 using static System.Net.WebRequestMethods;
 

@@ -1,0 +1,11 @@
+namespace Utility
+{
+    public enum sissPrescriptionType
+    {
+        Errore,
+        Rossa,
+        RossaDowngrade,
+        Promemoria,
+        PromemoriaConWarning
+    }
+}
