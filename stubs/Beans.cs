@@ -1,6 +1,7 @@
 // Stand-in for the maker's bean library (Beans), which cannot be had: the user bean and the
 // connection parameters, with only the members that this code base uses.
 using System.Collections.Generic;
+using Millennium.Millewin.Contract;
 
 namespace Beans
 {
@@ -11,7 +12,7 @@ namespace Beans
         public string IdEsa { get; set; }
     }
 
-    public class User
+    public class User : IUser
     {
         public string CodiceFiscale { get; set; }
         public string Username { get; set; }

@@ -1,7 +1,5 @@
 using Beans;
 using Eu.Teltaza.MilleCommons;
-using Eu.Teltaza.MilleCommons.Beans;
-using Eu.Teltaza.MilleCommons.Beans.Beans;
 using Eu.Teltaza.MilleCommons.Utility;
 using MilleBridge.Adapter;
 using Millennium.Millewin.Contract;
@@ -2028,7 +2026,7 @@ namespace MilleMessage
             {
                 foreach (TextBox textBox in this.GetControlsWithFieldRequirement<TextBox>(WizardFieldRequirement.VERIFY_PHONE_NUMBER)) // Telefono
                 {
-                    if (!string.IsNullOrWhiteSpace(textBox.Text) && !Utility.ToolsExtensionMethods.IsValid(Tools.ContactAddressType.TELEPHONE, textBox.Text, out string error2, out string _))
+                    if (!string.IsNullOrWhiteSpace(textBox.Text) && !Utility.ToolsExtensionMethods.IsValid(Tools.ContactAddressType.TELEFONO, textBox.Text, out string error2, out string _))
                     {
                         goNext = false;
                         errMsg += Environment.NewLine + $" - {error2.ToLower()}";
@@ -2037,7 +2035,7 @@ namespace MilleMessage
 
                 foreach (TextBox textBox in this.GetControlsWithFieldRequirement<TextBox>(WizardFieldRequirement.VERIFY_MOBILE_NUMBER)) // Cellulare
                 {
-                    if (!string.IsNullOrWhiteSpace(textBox.Text) && !Utility.ToolsExtensionMethods.IsValid(Tools.ContactAddressType.CELLPHONE, textBox.Text, out string error2, out string _))
+                    if (!string.IsNullOrWhiteSpace(textBox.Text) && !Utility.ToolsExtensionMethods.IsValid(Tools.ContactAddressType.TELEFONO_CELLULARE, textBox.Text, out string error2, out string _))
                     {
                         goNext = false;
                         errMsg += Environment.NewLine + $" - {error2.ToLower()}";
