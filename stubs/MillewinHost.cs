@@ -1,13 +1,15 @@
 // Plain stand-in for the host program (Millewin), which is not rebuilt: it keeps the users, the
 // options and the rows of table elenco_tabelle in a JSON data file that a run names, answers the
 // dialog's single-table selects from it, writes options back to it, and records the requests for
-// host windows.
+// host windows. The host's own registry settings (e.g. the database connection "ps_dsn", the cloud
+// service URLs) stand in the data file too and are written to the registry when it is read.
 using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Text.RegularExpressions;
 using Beans;
+using Microsoft.Win32;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 
@@ -29,12 +31,19 @@ namespace Millennium.Millewin.Contract
 
         /// <summary>
         /// Reads the data file: { "currentUser": username, "users": [User...], "options": { name: value },
-        /// "elenco_tabelle": [ { column: value } ] }.
+        /// "elenco_tabelle": [ { column: value } ], "registry": { HKLM subkey: { name: value } } }.
         /// </summary>
         public MillewinHost(string dataFile)
         {
             _dataFile = dataFile;
             _data = JObject.Parse(File.ReadAllText(dataFile));
+            foreach (JProperty key in (_data["registry"] as JObject)?.Properties() ?? Enumerable.Empty<JProperty>())
+            {
+                using (RegistryKey registryKey = Registry.LocalMachine.CreateSubKey(key.Name))
+                {
+                    foreach (JProperty value in ((JObject)key.Value).Properties()) registryKey.SetValue(value.Name, (string)value.Value);
+                }
+            }
         }
 
         public IUser User

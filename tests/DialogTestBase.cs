@@ -25,19 +25,19 @@ namespace Tests
         {
             WriteData(new JObject
             {
-                ["currentUser"] = "MROSSI",
+                ["currentUser"] = "mrossi",
                 ["users"] = new JArray(
-                    User("RSSMRA70A01F205X", "MROSSI", "Titolare", "030308", "MARIO", "ROSSI"),
-                    User("BNCLRA75B41F205Y", "LBIANCHI", "Titolare", "030308", "LAURA", "BIANCHI"),
-                    User("NREGNN72D01F205K", "GNERI", "Sostituto", "", "GIANNI", "NERI"),
-                    User("VRDGPP80C10F205Z", "GVERDI", "Collaboratore", "", "GIUSEPPE", "VERDI")),
+                    User("RSSMRA70A01F205X", "mrossi", "Titolare", "030308", "MARIO", "ROSSI", "1"),
+                    User("BNCLRA75B41F205Y", "lbianchi", "Titolare", "030308", "LAURA", "BIANCHI", "2"),
+                    User("NREGNN72D01F205K", "gneri", "Sostituto", "", "GIANNI", "NERI", "3"),
+                    User("VRDGPP80C10F205Z", "gverdi", "Collaboratore", "", "GIUSEPPE", "VERDI", "4")),
                 ["options"] = new JObject(),
                 ["elenco_tabelle"] = new JArray(),
             });
         }
 
-        protected static JObject User(string cf, string username, string tipo, string asl, string nome, string cognome) =>
-            new JObject { ["CodiceFiscale"] = cf, ["Username"] = username, ["Tipo"] = tipo, ["CodiceAsl"] = asl, ["Nome"] = nome, ["Cognome"] = cognome };
+        protected static JObject User(string cf, string username, string tipo, string asl, string nome, string cognome, string idEsa) =>
+            new JObject { ["CodiceFiscale"] = cf, ["Username"] = username, ["Tipo"] = tipo, ["CodiceAsl"] = asl, ["Nome"] = nome, ["Cognome"] = cognome, ["IdMw"] = new JObject { ["IdEsa"] = idEsa } };
 
         protected JObject ReadData() => JObject.Parse(File.ReadAllText(DataFile));
 
@@ -54,7 +54,20 @@ namespace Tests
 
         protected string RunExampleUntilDisposed(Action<MilleMessage.MilleMessage, MillewinHost> drive, string untilDisposed, params string[] args)
         {
-            Program.OnShowing = (form, host) => form.Shown += (s, e) => drive?.Invoke(form, host);
+            // A failure inside the dialog's event would end in a modal error window: keep it for the test.
+            Exception failure = null;
+            Program.OnShowing = (form, host) => form.Shown += (s, e) =>
+            {
+                try
+                {
+                    drive?.Invoke(form, host);
+                }
+                catch (Exception ex)
+                {
+                    failure = failure ?? ex;
+                    form.Close();
+                }
+            };
             StringWriter output = new StringWriter();
             List<string> all = new List<string>();
             if (untilDisposed != null) all.AddRange(new[] { "--until-disposed", untilDisposed });
@@ -68,6 +81,7 @@ namespace Tests
             {
                 Program.OnShowing = null;
             }
+            if (failure != null) throw new Exception("The dialog's driver failed", failure);
             return output.ToString();
         }
 
@@ -85,7 +99,7 @@ namespace Tests
                 .Invoke(label, new object[] { new LinkLabelLinkClickedEventArgs(link) });
         }
 
-        public void Dispose()
+        public virtual void Dispose()
         {
             File.Delete(DataFile);
         }

@@ -524,7 +524,7 @@ namespace MilleMessage
                 default:
                     // Multi-page types are routed by enum name prefix, so a new page type needs
                     // the matching prefix to reach its page builder.
-                    if (milleMessageType.ToString().StartsWith("WIZARD_DEMO_INFO_MULTIPLE___"))
+                    if (milleMessageType.ToString().StartsWith("MULTI_INFO_DEMO___"))
                     {
                         SetPageForMultiInfoDemo(milleMessageType);
                     }
@@ -3062,7 +3062,7 @@ namespace MilleMessage
                             }
                             if (selectedItem.Equals("Collaboratore"))
                             {
-                                RemoveWizardAction(WizardAction.SET_ATTRIBUTO_UTENTE, "contratto");
+                                RemoveWizardAction(WizardAction.SET_OPZIONE_DI_UTENTE, "contratto");
                             }
                         },
                         width: 320);
@@ -3204,14 +3204,14 @@ namespace MilleMessage
                     regionFromDb = DB_GetCurrentRegion();
                     if (!string.IsNullOrWhiteSpace(regionFromDb))
                     {
-                        // The region name is shown read-only, while the combo branch stores the
-                        // region code. First() throws if the database code is not in
+                        // The region name is shown read-only, and the combo branch stores the
+                        // region name too. First() throws if the database code is not in
                         // WIZARD_NEW_USER_REGIONS.
                         AddTextBox(WizardAction.REMEMBER_CHOICE, "regione", "Regione (non modificabile)", WIZARD_NEW_USER_REGIONS.First(i => i.Value.Equals(regionFromDb)).Key, isRequired: true, readOnly: true, execActionIfFieldEmpty: false);
                     }
                     else
                     {
-                        AddComboBox(WizardAction.REMEMBER_CHOICE, "regione", "Regione (obbligatorio)", WIZARD_NEW_USER_REGIONS, execActionIfFieldEmpty: false, isRequired: true);
+                        AddComboBox(WizardAction.REMEMBER_CHOICE, "regione", "Regione (obbligatorio)", WIZARD_NEW_USER_REGIONS.ToDictionary(r => r.Key, r => r.Key), execActionIfFieldEmpty: false, isRequired: true);
                     }
 
                     // Suggests the ASL suffix most common among existing titolari. It must pass

@@ -1677,9 +1677,9 @@ namespace Utility
 					// Remote field names are mapped to the local keys that callers read. The
 					// values come from GetParameter, so a field missing from the response becomes
 					// a null value under its key.
-					result.Add("firstName", map2.GetParameter("minors_ref_name"));
-					result.Add("lastName", map2.GetParameter("minors_ref_namelast"));
-					result.Add("fiscalCode", map2.GetParameter("minors_ref_fiscalCode"));
+					result.Add("nomeuser", map2.GetParameter("minors_ref_name"));
+					result.Add("cognomeuser", map2.GetParameter("minors_ref_namelast"));
+					result.Add("ut_cf", map2.GetParameter("minors_ref_fiscalCode"));
 					result.Add("email", map2.GetParameter("minors_ref_email"));
 					result.Add("phoneNumber", map2.GetParameter("minors_ref_phone"));
 					result.Add("address", map2.GetParameter("minors_ref_address"));
