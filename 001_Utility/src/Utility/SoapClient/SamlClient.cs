@@ -377,12 +377,11 @@ namespace Utility.SoapClient
                     tmp.RequestContext = UpdatePassword.SelectSingleNode("ns6:RequestContext", manager).InnerText;
 
                     // The assertion is cut out of the raw response text, not the parsed DOM: from
-                    // the first "<Assertion" up to "</soapenv:Envelope>", then a closing
-                    // "</Assertion>" is appended. This relies on the response using that exact
-                    // unprefixed element name and that envelope prefix; if either substring is
-                    // absent, IndexOf returns -1 and Substring throws.
+                    // the first "<Assertion" up to its end tag, which is then appended again.
+                    // This relies on the response using that exact unprefixed element name; if
+                    // it is absent, IndexOf returns -1 and Substring throws.
                     string res = xmlAssertion.Substring(xmlAssertion.IndexOf("<Assertion")); 
-                    res = res.Substring(0, res.IndexOf("</soapenv:Envelope>"));
+                    res = res.Substring(0, res.IndexOf("</Assertion>"));
                     res += "</Assertion>";
 
                     tmp.Assertion = res;

@@ -144,7 +144,7 @@ namespace Utility.SoapClient
             XmlNode sec = bodyNode.SelectSingleNode("wsse:Security", nsmgr);
             if (sec == null)
             {
-                sec = doc.CreateElement("Security", NS);
+                sec = doc.CreateElement("wsse:Security", "http://docs.oasis-open.org/wss/2004/01/oasis-200401-wss-wssecurity-secext-1.0.xsd");
                 XmlNode toHeader = bodyNode.SelectSingleNode("*[@mustUnderstand]", nsmgr);
                 if (toHeader == null)
                     bodyNode.AppendChild(sec);
@@ -165,7 +165,7 @@ namespace Utility.SoapClient
                 create = doc.CreateElement("Created", "http://docs.oasis-open.org/wss/2004/01/oasis-200401-wss-wssecurity-utility-1.0.xsd");
                 sec.AppendChild(create);
             }
-            create.InnerText = "yyyy-MM-ddTHH:mm:ss.fffZ";
+            create.InnerText = DateTime.UtcNow.ToString("yyyy-MM-ddTHH:mm:ss.fffZ");
             return doc.InnerXml.Replace("SECURITY_TOKEN_HMAC", string.IsNullOrEmpty(authentication) ? string.Empty : authentication);
         }
 
@@ -617,7 +617,8 @@ namespace Utility.SoapClient
                 if (bnppos > 0)
                 {
                     bnppos += "boundary=".Length;
-                    string strBences = "--" + webresponse.ContentType.Substring(bnppos, webresponse.ContentType.IndexOf("\r\n", bnppos) - bnppos);
+                    int endPos = webresponse.ContentType.IndexOf(";", bnppos) > -1 ? webresponse.ContentType.IndexOf(";", bnppos) : webresponse.ContentType.Length;
+                    string strBences = "--" + webresponse.ContentType.Substring(bnppos, endPos - bnppos);
                     strBences = strBences.Replace("\"", string.Empty);
 
                     List<string> lisToPars = new List<string>();
@@ -652,7 +653,7 @@ namespace Utility.SoapClient
                     int cidPos = TextSoapReq.IndexOf("cid:");
                     if (cidPos >= 0)
                     {
-                        cidPos += 23;
+                        cidPos += "cid:".Length;
                         string guidPart = TextSoapReq.Substring(cidPos, TextSoapReq.IndexOf(">", cidPos) - cidPos);
                         guidPart = "<" + HttpUtility.UrlDecode(guidPart) + ">";
 
@@ -1067,7 +1068,7 @@ namespace Utility.SoapClient
 
                 string svcredentials = Convert.ToBase64String(System.Text.Encoding.GetEncoding("ISO-8859-1").GetBytes(username +
                         ":" + password));
-                webrequest.Headers.Add("Authentication", "Basic " + svcredentials);
+                webrequest.Headers.Add("Authorization", "Basic " + svcredentials);
                 if (Vers == SoapVersion.SOAP12)
                 {
                     string contentType = "application/soap+xml";
@@ -1274,7 +1275,7 @@ namespace Utility.SoapClient
             string sRq = string.Empty;
             try
             {
-                HttpWebRequest webrequest = GetSoapHttpRequest(message, action, uri, vers, timeout, mtomMode, new List<byte[]>() { soapAttachment }, secToken, clientCertificate, out sRq);
+                HttpWebRequest webrequest = GetSoapHttpRequest(message, action, uri, vers, timeout, mtomMode, soapAttachment == null ? null : new List<byte[]>() { soapAttachment }, secToken, clientCertificate, out sRq);
                 if (LogHelper != null) LogHelper.LogRequest(MaskSecurityToken(sRq, secToken), idServiceForLog, soapAttachment != null && mtomMode ? "(with MTOM base64)" : "");
                 retVal = GetResponseSoapEnvelopeAndReferencedBinaryAttachment(webrequest, out referencedBinaryAttach);
             }
@@ -1295,9 +1296,8 @@ namespace Utility.SoapClient
             string sRq = string.Empty;
             try
             {
-                HttpWebRequest webrequest = GetSoapHttpRequest(message, action, uri, vers, timeout, mtomMode, new List<byte[]>() { soapAttachment }, null, null, out sRq);
                 string svcredentials = Convert.ToBase64String(System.Text.Encoding.GetEncoding("ISO-8859-1").GetBytes(username + ":" + password));
-                webrequest.Headers.Add("Authentication", "Basic " + svcredentials);
+                HttpWebRequest webrequest = GetSoapHttpRequest(message, action, uri, vers, timeout, mtomMode, soapAttachment == null ? null : new List<byte[]>() { soapAttachment }, null, null, out sRq, "Basic " + svcredentials);
                 if (LogHelper != null) LogHelper.LogRequest(sRq, idServiceForLog, soapAttachment != null && mtomMode ? "(with MTOM base64)" : "");
                 retVal = GetResponseSoapEnvelopeAndReferencedBinaryAttachment(webrequest, out referencedBinaryAttach);
             }
@@ -1312,7 +1312,7 @@ namespace Utility.SoapClient
             string message, string action, string uri, SoapVersion vers, int timeout, bool mtomMode, List<byte[]> attachmentBinaryList,
           SoapSecurityToken secToken,
           X509Certificate2 clientCertificate,
-          out string sRq)
+          out string sRq, string authorization = null)
         {
             HttpWebRequest webrequest;
             try
@@ -1330,6 +1330,8 @@ namespace Utility.SoapClient
                 webrequest = (HttpWebRequest)WebRequest.CreateDefault(new Uri(uri));
                 if (clientCertificate != null)
                     webrequest.ClientCertificates.Add(clientCertificate);
+                if (authorization != null)
+                    webrequest.Headers.Add("Authorization", authorization);
 
                 webrequest.Timeout = timeout;
                 webrequest.ReadWriteTimeout = timeout;
@@ -1529,7 +1531,7 @@ namespace Utility.SoapClient
                     System.Buffer.BlockCopy(lineAndRespHeaders, 0, binaryAttach, 0, lineAndRespHeaders.Length);
                     System.Buffer.BlockCopy(packageBytesTemporarly, 0, binaryAttach, lineAndRespHeaders.Length, packageBytesTemporarly.Length);
                 }
-                retVal = new string(binaryAttach.Select(Convert.ToChar).ToArray());
+                retVal = new string(packageBytes.Select(Convert.ToChar).ToArray());
                 if (LogHelper != null) LogHelper.LogResponse(retVal, idServiceForLog, retVal.StartsWith("HTTP/1.1") ? "(Error, without MTOM base64)" : "(raw response)");
             }
             catch (WebException eweb)
@@ -1696,13 +1698,13 @@ namespace Utility.SoapClient
             List<byte[]> sepChunks = new List<byte[]>();
             if (packageBytes != null)
             {
-                int position = Tools.IndexOfSequence(packageBytes, Encoding.UTF8.GetBytes("<soapenv:Body"));
+                int position = Tools.IndexOfSequence(packageBytes, Encoding.UTF8.GetBytes("boundary="));
 
                 int end = 0;
                 if (position > -1)
                 {
-                    position += Encoding.UTF8.GetBytes("<soapenv:Body").Length;
-                    end = Tools.IndexOfSequence(packageBytes, Encoding.UTF8.GetBytes("</soapenv:Body"), position);
+                    position += Encoding.UTF8.GetBytes("boundary=").Length;
+                    end = Tools.IndexOfSequence(packageBytes, Encoding.UTF8.GetBytes(";"), position);
                     end = (end > 0 ? end : packageBytes.Length);
 
                     if (end > 0)
