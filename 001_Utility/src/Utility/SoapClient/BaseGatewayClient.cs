@@ -616,19 +616,19 @@ namespace Utility.SoapClient
 
                     // ricerca le occorrenze della stringa boundary nel contenuto
                     int InxStart = -1;
-                    int InxEnd = 0;
+                    int InxEnd = -1;
                     while (true)
                     {
                         InxStart = strResponse.IndexOf(Boundary, InxStart + 1);
                         if (InxStart < 0)
                             break;
 
-                        if (InxEnd > 0) // se individuato un primo boundary, estrai la sottostringa MIME
+                        if (InxEnd >= 0) // se individuato un primo boundary, estrai la sottostringa MIME
                             xmlMessageMIMEArray.Add(strResponse.Substring(InxEnd, InxStart - InxEnd - 2));
 
                         // Here the next part starts at the delimiter itself, not after it, so
-                        // every part after the first keeps its delimiter line. Callers of the
-                        // returned list get those raw parts.
+                        // every part keeps its delimiter line. Callers of the returned list get
+                        // those raw parts.
                         InxEnd = InxStart;
                     }
 
