@@ -410,7 +410,7 @@ namespace Utility
 				if(indexOfLastSlash == -1)
 				{
 					localName = elementName;
-					xpathParent = string.Empty;
+					xpathParent = "/";
 				}
 				else
 				{
@@ -897,7 +897,7 @@ namespace Utility
 				while (File.Exists(ret))
 				{
 					count++;
-					ret = finfo.DirectoryName + "\\" + Path.GetFileNameWithoutExtension(filename) + "_" + count.ToString() + Path.GetExtension(filename);
+					ret = Path.Combine(finfo.DirectoryName, Path.GetFileNameWithoutExtension(filename) + "_" + count.ToString() + Path.GetExtension(filename));
 				}
 			}
 			catch (Exception ex)
@@ -1040,7 +1040,7 @@ namespace Utility
 				return null;
 			}
 			Type arrayComponentType = varArray.GetType();
-			int length = (int)arrayComponentType.InvokeMember("GetUpperBound", BindingFlags.GetProperty, null, varArray, null);
+			int length = (int)arrayComponentType.InvokeMember("Length", BindingFlags.GetProperty, null, varArray, null);
 			// creo una lista di Ts ...
 			var lst = new List<T>();
 			for (int i = 0; i < length; i++)
