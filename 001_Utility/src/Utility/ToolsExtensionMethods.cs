@@ -40,9 +40,21 @@ namespace Utility
         {
             int width = label.MaximumSize.Width > 0 ? label.MaximumSize.Width : label.Width;
             width -= label.Padding.Horizontal;
-            Func<string, int> measure = s => TextRenderer.MeasureText(s, label.Font, new System.Drawing.Size(int.MaxValue, int.MaxValue), TextFormatFlags.NoPadding).Width;
+            // Measured as the label draws: GDI+ with compatible text rendering, GDI otherwise.
+            using (System.Drawing.Graphics graphics = label.CreateGraphics())
+            {
+                Func<string, int> measure = label.UseCompatibleTextRendering
+                    ? s => (int)Math.Ceiling(graphics.MeasureString(s, label.Font).Width)
+                    : (Func<string, int>)(s => TextRenderer.MeasureText(graphics, s, label.Font, new System.Drawing.Size(int.MaxValue, int.MaxValue), TextFormatFlags.NoPadding).Width);
+                label.Text = JustifyText(label.Text, width, measure);
+            }
+            return label.Text;
+        }
+
+        private static string JustifyText(string text, int width, Func<string, int> measure)
+        {
             List<string> paragraphs = new List<string>();
-            foreach (string paragraph in label.Text.Replace("\r\n", "\n").Split('\n'))
+            foreach (string paragraph in text.Replace("\r\n", "\n").Split('\n'))
             {
                 List<string> lines = new List<string>();
                 List<string> line = new List<string>();
@@ -63,8 +75,7 @@ namespace Utility
                 lines.Add(string.Join(" ", line));
                 paragraphs.Add(string.Join(Environment.NewLine, lines));
             }
-            label.Text = string.Join(Environment.NewLine, paragraphs);
-            return label.Text;
+            return string.Join(Environment.NewLine, paragraphs);
         }
 
         private static string FillLine(List<string> words, int width, Func<string, int> measure)
