@@ -15,7 +15,7 @@ using static Tests.LocalEndpoint;
 
 namespace Tests
 {
-    public class SoapClientJobsTests : RegistryTestBase, IDisposable
+    public partial class SoapClientJobsTests : RegistryTestBase, IDisposable
     {
         private const string Soap11 = "http://schemas.xmlsoap.org/soap/envelope/";
         private const string Soap12 = "http://www.w3.org/2003/05/soap-envelope";

@@ -77,15 +77,16 @@ namespace Tests
         }
     }
 
-    /// <summary>An SNTP server on 127.0.0.1 that answers every query with the given time.</summary>
+    /// <summary>An SNTP server on 127.0.0.1 (on the given UDP port, else a free one) that answers every query with the given time.</summary>
     public sealed class SntpResponder : IDisposable
     {
-        private readonly UdpClient _udp = new UdpClient(new IPEndPoint(IPAddress.Loopback, 0));
+        private readonly UdpClient _udp;
 
         public string Server => "127.0.0.1:" + ((IPEndPoint)_udp.Client.LocalEndPoint).Port;
 
-        public SntpResponder(DateTime utc)
+        public SntpResponder(DateTime utc, int port = 0)
         {
+            _udp = new UdpClient(new IPEndPoint(IPAddress.Loopback, port));
             ulong seconds = (ulong)(utc - new DateTime(1900, 1, 1, 0, 0, 0, DateTimeKind.Utc)).TotalSeconds;
             Task.Run(() =>
             {
