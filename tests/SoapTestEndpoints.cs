@@ -33,11 +33,7 @@ namespace Tests
 
         public LocalEndpoint(Handler handler, X509Certificate2 tlsCertificate = null)
         {
-            var probe = new TcpListener(IPAddress.Loopback, 0);
-            probe.Start();
-            int port = ((IPEndPoint)probe.LocalEndpoint).Port;
-            probe.Stop();
-            Url = (tlsCertificate == null ? "http" : "https") + "://127.0.0.1:" + port + "/";
+            Url = (tlsCertificate == null ? "http" : "https") + "://127.0.0.1:" + LocalHttpServer.FreePort() + "/";
             // Mono's HttpListener reads its TLS certificate from this field (else from files under ~/.config/.mono).
             if (tlsCertificate != null)
                 typeof(HttpListener).GetField("certificate", BindingFlags.NonPublic | BindingFlags.Instance).SetValue(_listener, tlsCertificate);

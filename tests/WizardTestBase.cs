@@ -1,8 +1,6 @@
 using System;
 using System.IO;
 using System.Linq;
-using System.Net;
-using System.Net.Sockets;
 using System.Reflection;
 using System.Text.RegularExpressions;
 using System.Windows.Forms;
@@ -41,11 +39,7 @@ namespace Tests
                         Addon("003", "2027-12-31T00:00:00")),
                 },
             }.ToString());
-            TcpListener probe = new TcpListener(IPAddress.Loopback, 0);
-            probe.Start();
-            int port = ((IPEndPoint)probe.LocalEndpoint).Port;
-            probe.Stop();
-            _cloud = new CloudUserService(_cloudFile, port);
+            _cloud = new CloudUserService(_cloudFile, LocalHttpServer.FreePort());
             SetHost(region: "030", cloudAuthentication: false);
         }
 
