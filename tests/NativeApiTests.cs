@@ -81,13 +81,47 @@ namespace Tests
     public class SingleApplicationTests
     {
         /// <summary>
-        /// Mono's named mutexes are process-local, so the second start is made in this process.
+        /// A test runner has no entry assembly and Mono's named mutexes are process-local, so each start
+        /// is made in an AppDomain of this process that has run a program: the example host (without
+        /// arguments it prints its usage), and a copy of it under another file name.
         /// </summary>
         [Fact]
-        public void RunIsFalseWhileTheMutexIsAlreadyHeld()
+        public void RunRefusesOnlyASecondStartOfTheSameProgram()
         {
-            Assert.True(SingleApplication.Run());
-            Assert.False(SingleApplication.Run());
+            string example = typeof(MilleMessageExample.Program).Assembly.Location;
+            string renamed = Path.Combine(Path.GetDirectoryName(example), "OtherProgram.exe");
+            File.Copy(example, renamed, true);
+            AppDomain first = Started(example), second = Started(renamed);
+            try
+            {
+                Assert.True(Run(first));
+                Assert.False(Run(first));
+                Assert.True(Run(second));
+            }
+            finally
+            {
+                AppDomain.Unload(first);
+                AppDomain.Unload(second);
+                File.Delete(renamed);
+            }
+        }
+
+        private static AppDomain Started(string program)
+        {
+            AppDomain domain = AppDomain.CreateDomain(program, null, AppDomain.CurrentDomain.SetupInformation);
+            domain.ExecuteAssembly(program);
+            return domain;
+        }
+
+        private static bool Run(AppDomain domain)
+        {
+            domain.DoCallBack(RunInThisDomain);
+            return (bool)domain.GetData("run");
+        }
+
+        private static void RunInThisDomain()
+        {
+            AppDomain.CurrentDomain.SetData("run", SingleApplication.Run());
         }
     }
 }

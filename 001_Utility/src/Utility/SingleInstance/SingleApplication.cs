@@ -95,7 +95,7 @@ namespace Utility.SingleInstance
             string mutexKey = "Global\\";
             // Only the file name is used, e.g. Global\App.exe, so renaming the executable changes
             // the key.
-            FileInfo fileInfo = new FileInfo(Assembly.GetExecutingAssembly().Location);
+            FileInfo fileInfo = new FileInfo(Assembly.GetEntryAssembly().Location);
             mutexKey += fileInfo.Name;
 
             bool notExists;
