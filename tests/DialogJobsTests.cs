@@ -78,9 +78,14 @@ namespace Tests
         [InlineData("btn1", "doUpdate")]
         public void TheForcedUpdateWithChoiceHandsBackTheChosenPostAction(string button, string postAction)
         {
-            string output = RunExample((form, host) => Find<Button>(form, button).PerformClick(),
-                "MILLEUPDATER_FORCED_UPD_WITH_CHOICE", "Note di rilascio", "5", "S");
+            string boxes = null;
+            string output = RunExample((form, host) =>
+            {
+                boxes = string.Join("\n", All<RichTextBox>(form).Select(r => r.Text));
+                Find<Button>(form, button).PerformClick();
+            }, "MILLEUPDATER_FORCED_UPD_WITH_CHOICE", "Note di rilascio", "5", "S");
 
+            Assert.Contains("GIORNI RIMANENTI: 5", boxes);
             Assert.Contains($"post action: {postAction}", output);
         }
 

@@ -90,12 +90,13 @@ namespace Tests
         public void TheNewUserWizardRunsToTheEnd(string type, string hostRegion, string region)
         {
             SetHost(hostRegion, cloudAuthentication: false);
-            string addonPage = null;
+            string addonPage = null, summary = null;
 
             string output = RunFlow((page, form) =>
             {
                 FillValid(page, form, type);
                 if (page == 7) addonPage = string.Join("\n", All<Label>(form).Select(l => l.Text));
+                if (page == 9) summary = string.Join("\n", All<RichTextBox>(form).Select(b => b.Text));
                 Next(form);
             }, "WIZARD_NEW_USER");
 
@@ -109,6 +110,7 @@ namespace Tests
             Assert.Contains($"action: ASSOCIA_UTENTE_TITOLARE -> {NewCf}#1#{TitolareCf} = True", output);
             Assert.Contains("action: CREA_UTENTE_MILLEWIN -> Millewin = anuova", output);
             Assert.Contains("report: Codice fiscale = " + NewCf, output);
+            Assert.Contains(NewCf, summary);
             Assert.Contains("Addon 076", addonPage);
             Assert.DoesNotContain("Addon 003", addonPage);
             if (type == "Sostituto")

@@ -460,7 +460,7 @@ namespace MilleMessage
                         string remainingDays = parameters?[1];
                         bool isServer = Utility.GenericUtils.string2logic(parameters?[2]);
                         int rtfHeight = 0;
-                        string rtf = "{\\rtf1\\ansi{\\colortbl; \\red0\\green0\\blue255;} \\line \\qj \\b GIORNI RIMANENTI: " + remainingDays + " \\b0 \\line \\line ";
+                        string rtf = "{\\rtf1\\ansi{\\colortbl;\\red0\\green0\\blue255;} \\line \\qj \\b GIORNI RIMANENTI: " + remainingDays + " \\b0 \\line \\line ";
                         if (isServer)
                         {
                             rtf += "Si ricorda che è necessario procedere con l'aggiornamento di tutte le postazioni entro il tempo indicato, al termine del quale la procedura verrà avviata automaticamente al primo accesso in Millewin e potrebbe richiedere il riavvio del sistema. \\line \\line Invitiamo ad aggiornare anche il SERVER della medicina di gruppo da Mille Live Update => Aggiornamenti. \\line In caso di mancato aggiornamento della postazione server, questo sarà eseguito automaticamente.";
@@ -492,7 +492,7 @@ namespace MilleMessage
                 case MilleMessageType.MILLEUPDATER_FORCED_UPD_WITHOUT_CHOICE:
                     {
                         string releaseNotes = parameters?[0];
-                        string rtf = "{\\rtf1\\ansi{\\colortbl; \\red0\\green0\\blue255;} \\line \\qj \\b GIORNI RIMANENTI: 0 \\b0 \\line \\line ATTENZIONE: l'aggiornamento è indispensabile per il corretto utilizzo del programma. \\line \\line Millewin verrà chiuso automaticamente al termine del conto alla rovescia per eseguire l'installazione dell'aggiornamento. \\line ";
+                        string rtf = "{\\rtf1\\ansi{\\colortbl;\\red0\\green0\\blue255;} \\line \\qj \\b GIORNI RIMANENTI: 0 \\b0 \\line \\line ATTENZIONE: l'aggiornamento è indispensabile per il corretto utilizzo del programma. \\line \\line Millewin verrà chiuso automaticamente al termine del conto alla rovescia per eseguire l'installazione dell'aggiornamento. \\line ";
 
                         Width = 670;
                         AddTitle("AGGIORNAMENTO IMPORTANTE", IconType.INFO);
@@ -1580,7 +1580,7 @@ namespace MilleMessage
 
         private void AddWizardReport(bool showEmptyFields, bool showUncheckedFields, bool showDontExecFields, string textForDontExecFields = "")
         {
-            StringBuilder sb = new StringBuilder("{\\rtf1\\ansi{\\colortbl; \\red0\\green0\\blue255;}");
+            StringBuilder sb = new StringBuilder("{\\rtf1\\ansi{\\colortbl;\\red0\\green0\\blue255;}");
             // The filter relies on && binding tighter than |, so an entry is listed when any of
             // these holds: its value is non-blank; showEmptyFields is set and the value is not
             // "false"; showUncheckedFields is set and the value does not start with WZD_DONTEXEC;
@@ -3566,7 +3566,7 @@ namespace MilleMessage
                     }, fieldRequirements: new WizardFieldRequirement[] { WizardFieldRequirement.VERIFY_LENGHT_8 });
                     // Reads the password box added just above, so the RTF shows the current
                     // provisional password.
-                    AddRichTextBox(@"{\rtf1\ansi{\colortbl; \red255\green0\blue0;} \cf1\b\line \tab\tab\tab\tab \cf1 IMPORTANTE! \cf0 \line \line La password provvisoria da comunicare a " + nominativo + @" è: \line \line \tab\tab\tab\tab    \cf1 " + GetControl(WizardAction.REMEMBER_CHOICE, "password_mw").Text + @" \cf0 \line \line Al primo accesso a Millewin verrà chiesto di sostituirla con la password definitiva. \b0\line\line", AUTO_SCROLL_MARGIN_WIDTH, RichTextBoxScrollBars.None);
+                    AddRichTextBox(@"{\rtf1\ansi{\colortbl;\red255\green0\blue0;} \cf1\b\line \tab\tab\tab\tab \cf1 IMPORTANTE! \cf0 \line \line La password provvisoria da comunicare a " + nominativo + @" è: \line \line \tab\tab\tab\tab    \cf1 " + GetControl(WizardAction.REMEMBER_CHOICE, "password_mw").Text + @" \cf0 \line \line Al primo accesso a Millewin verrà chiesto di sostituirla con la password definitiva. \b0\line\line", AUTO_SCROLL_MARGIN_WIDTH, RichTextBoxScrollBars.None);
 
                     AddWizardButtons();
                     break;
