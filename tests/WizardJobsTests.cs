@@ -129,9 +129,9 @@ namespace Tests
         }
 
         [Theory]
-        [InlineData(false, "NNTRVT80A01F205D", "", "BNCNNA80A41H501B", "", "ANNA", "BIANCO")]
-        [InlineData(true, "VLNPLA81B02H501C", "1234567", "GLLMRC82C03H501D", "1111111", "MARCO", "GALLI")]
-        public void ATitolareIsCheckedOnTheCloudAndStopsAtTheActivationCode(bool cloudAuthentication, string badCf, string badGroup, string cf, string group, string name, string lastName)
+        [InlineData(false, "NNTRVT80A01F205D", "", "Codice fiscale non registrato", "BNCNNA80A41H501B", "", "ANNA", "BIANCO")]
+        [InlineData(true, "GLLMRC82C03H501D", "1234567", "Codice di Medicina di Gruppo errato", "GLLMRC82C03H501D", "1111111", "MARCO", "GALLI")]
+        public void ATitolareIsCheckedOnTheCloudAndStopsAtTheActivationCode(bool cloudAuthentication, string badCf, string badGroup, string error, string cf, string group, string name, string lastName)
         {
             SetHost("030", cloudAuthentication);
             string prefilled = null;
@@ -162,6 +162,7 @@ namespace Tests
 
             Assert.Equal(2, _warnings.Count);
             Assert.StartsWith("Utente titolare non trovato sul server Asso", _warnings[0]);
+            Assert.Contains(" - " + error, _warnings[0]);
             Assert.Equal($"{name} {lastName}", prefilled);
             Assert.StartsWith("Codice attivazione Millewin non valido.", _warnings[1]);
         }

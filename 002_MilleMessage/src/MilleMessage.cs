@@ -2557,7 +2557,7 @@ namespace MilleMessage
                 // Recupera l'anagrafica dal server Asso
                 string url = Tools.RegistryGet(Tools.HKLM(), Tools.RegistryMwGateKey(), "ASSO_url_anagrafica");
                 ret = Tools.GetUserDataFromCloud(cf, cmg, url);
-                if (ret?.Count > 0) _userDataDictionary.Add(cfPressed, ret);
+                if (!string.IsNullOrWhiteSpace(ret?.GetParameter("ut_cf"))) _userDataDictionary.Add(cfPressed, ret);
             }
 
             return ret;

@@ -1685,6 +1685,7 @@ namespace Utility
 					result.Add("address", map2.GetParameter("minors_ref_address"));
 					result.Add("publicAdministrationIdentifier", map2.GetParameter("minors_ref_publicAdministrationIdentifier"));
 					result.Add("contactPoint", map2.GetParameter("minors_ref_contactPoint"));
+					result.Add("errore", map2.GetParameter("errore"));
 				}
 			}
 			return result;
