@@ -125,6 +125,17 @@ namespace Tests
         }
 
         [Fact]
+        public void DecipherUndoesEncipherOverTheWheelOfDigitsAndLetters()
+        {
+            const string wheel = "0123456789ABCDEFGHIJKLMNOPQRSTUVWXYZ";
+            Assert.Equal("TORINO", Tools.Encipher("TORINO", "0"));
+
+            string enciphered = Tools.Encipher(wheel, "K3Y9Z");
+            Assert.Matches("^[0-9A-Z]{36}$", enciphered);
+            Assert.Equal(wheel, Tools.Decipher(enciphered, "K3Y9Z"));
+        }
+
+        [Fact]
         public void SerializeWritesRequestAndResponseWithTheirBodies()
         {
             var request = new HttpRequestMessage(HttpMethod.Post, "http://127.0.0.1/api?x=1") { Content = new StringContent("{\"q\":1}") };

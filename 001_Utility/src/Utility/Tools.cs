@@ -1489,25 +1489,21 @@ namespace Utility
 					shiftAmount = (crypt == true) ? shiftAmount : -1 * shiftAmount;
 
 					Char newCharacter;
+					// The wheel is '0'..'9' at positions 0..9 and 'A'..'Z' at 10..35. The shifted
+					// position is written 7 past '0' + position, so that letters land on 'A'..'Z'
+					// (skipping the seven punctuation code points between '9' and 'A').
 					if (Char.IsDigit(input[i]))
 					{
-						// The extra 7 moves digits past the seven punctuation code points between
-						// '9' and 'A'. This makes '0'..'9' map to wheel positions 7..16, next to
-						// the letters at 17 onwards. With key "1", '5' gives 53 + 7 + 1 - 48 = 13,
-						// then 13 + 48 = 61, which is below 'A', so 7 is subtracted, giving 54,
-						// which is '6'.
-						newCharacter = (Char)(positiveModulo(input[i] + 7 + shiftAmount - origin, 36) + origin);
+						newCharacter = (Char)(positiveModulo(input[i] + shiftAmount - origin, 36) + origin + 7);
 					}
 					else
 					{
-						// Letters start at wheel position 17. With key "1", 'A' gives 65 + 1 - 48
-						// = 18, and 18 + 48 = 66, which is 'B'. Deciphering 'B' with key "1" gives
-						// 17 and returns 'A'.
-						newCharacter = (Char)(positiveModulo(input[i] + shiftAmount - origin, 36) + origin);
+						// Letters start at wheel position 10: 'A' - '0' - 7. With key "1", 'Z'
+						// (position 35) wraps to position 0, which is '0'.
+						newCharacter = (Char)(positiveModulo(input[i] - 7 + shiftAmount - origin, 36) + origin + 7);
 					}
 
-					// Any result below 'A' came from the digit band and is moved back down by 7,
-					// undoing the offset added for digits.
+					// Any result below 'A' is a digit position and is moved back down by 7.
 					if (newCharacter < 'A')
 					{
 						newCharacter = (Char)(newCharacter - 7);
