@@ -131,10 +131,16 @@ namespace Tests
         public void SoapClientSendsWithTheAssertionInsertedAndReturnsThePdfOfTheReply()
         {
             var token = new SoapSecurityToken { Assertion = "<saml:Assertion xmlns:saml=\"urn:oasis:names:tc:SAML:2.0:assertion\"><saml:NameID>" + User + "</saml:NameID></saml:Assertion>" };
-            using (var service = new LocalEndpoint(ReportService))
+            string firstChild = null;
+            using (var service = new LocalEndpoint((request, body) =>
+            {
+                firstChild = Load(body).DocumentElement.FirstChild.LocalName;
+                return ReportService(request, body);
+            }))
             {
                 string reply = new SoapClient().SendSoapMessage(service.Url, "urn:test:Referto", ReportRequest, token, 5000, out byte[] pdf);
 
+                Assert.Equal("Header", firstChild);
                 Assert.NotNull(Load(reply).SelectSingleNode("//*[local-name()='Referto']"));
                 Assert.StartsWith("%PDF-1.4\nreferto 42 per " + User + "\n%%EOF", Encoding.UTF8.GetString(pdf));
             }

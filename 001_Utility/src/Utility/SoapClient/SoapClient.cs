@@ -215,10 +215,9 @@ namespace Utility.SoapClient
             XmlNode header = envelope.SelectSingleNode("soap:Header", xmlns);
             if (header == null)
             {
-                // A missing Header is appended after the existing children, which places it after
-                // Body.
+                // A missing Header is put first in the envelope, before Body.
                 header = document.CreateElement("soap:Header", ns);
-                envelope.AppendChild(header);
+                envelope.PrependChild(header);
             }
             XmlNode secNode = header.SelectSingleNode("wsse:Security", xmlns);
             if (secNode == null)
