@@ -1,4 +1,4 @@
-// Plain stand-in for the host program (Millewin), which is not rebuilt: it keeps the users, the
+// Plain stand-in for the host program, which is not rebuilt: it keeps the users, the
 // options and the rows of table elenco_tabelle in a JSON data file that a run names, answers the
 // dialog's single-table selects from it, writes options back to it, and records the requests for
 // host windows. The host's own registry settings (e.g. the database connection "ps_dsn", the cloud
