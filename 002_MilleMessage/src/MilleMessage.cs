@@ -503,8 +503,10 @@ namespace MilleMessage
                         int countDown = 600;
                         try
                         {
-                            RegistryKey key = Registry.LocalMachine.OpenSubKey("SOFTWARE\\Millennium-Teltaza");
-                            countDown = int.Parse(key.GetValue("lu_cd_timer")?.ToString()?.Trim());
+                            using (RegistryKey key = Registry.LocalMachine.OpenSubKey("SOFTWARE\\Millennium-Teltaza"))
+                            {
+                                countDown = int.Parse(key.GetValue("lu_cd_timer")?.ToString()?.Trim());
+                            }
                         }
                         catch
                         {
@@ -1320,6 +1322,7 @@ namespace MilleMessage
                     e.Graphics.DrawString(thisControl.Items[index].ToString(), e.Font, brush, e.Bounds, StringFormat.GenericDefault);
                 }
                 e.DrawFocusRectangle();
+                if (brush != SystemBrushes.HighlightText) brush.Dispose();
             };
 
             // Gestisce il padding per l'o.g. successivo
