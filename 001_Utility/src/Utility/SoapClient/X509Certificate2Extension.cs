@@ -31,8 +31,9 @@ namespace Utility.SoapClient
                 RSACryptoServiceProvider csp = (RSACryptoServiceProvider)certificate.PrivateKey;
 
                 IntPtr h_csp = IntPtr.Zero;
-                // The PIN is sent as ASCII bytes, so any non-ASCII character becomes '?'.
-                byte[] secureString_pin = System.Text.Encoding.ASCII.GetBytes(pin);
+                // The PIN is sent as ASCII bytes, so any non-ASCII character becomes '?', with the
+                // terminating zero that PP_KEYEXCHANGE_PIN expects.
+                byte[] secureString_pin = System.Text.Encoding.ASCII.GetBytes(pin.PadRight(pin.Length + 1, '\0'));
                 // CRYPT_SILENT makes the provider fail instead of showing a prompt. A missing or
                 // inaccessible container surfaces as Win32Exception.
                 if (!NativeCryptoMethods.CryptAcquireContext(
@@ -76,7 +77,7 @@ namespace Utility.SoapClient
                 RSACryptoServiceProvider csp = (RSACryptoServiceProvider)certificate.PrivateKey;
 
                 IntPtr h_csp = IntPtr.Zero;
-                byte[] secureString_pin = System.Text.Encoding.ASCII.GetBytes(pin);
+                byte[] secureString_pin = System.Text.Encoding.ASCII.GetBytes(pin.PadRight(pin.Length + 1, '\0'));
                 if (!NativeCryptoMethods.CryptAcquireContext(
                   ref h_csp,
                   csp.CspKeyContainerInfo.KeyContainerName,
