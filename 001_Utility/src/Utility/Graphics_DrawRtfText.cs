@@ -166,6 +166,7 @@ namespace Utility
                 // Clears the target area in white at the zoomed position before the text is drawn
                 // over it.
                 graphicsMain.DrawRectangle(p, layoutArea.X * xFactor, layoutArea.Y * xFactor, layoutArea.Width * xFactor, layoutArea.Height * xFactor);
+                p.Dispose();
                 var oldLeft = layoutArea.Left;
                 var oldTop = layoutArea.Top;
 
@@ -180,6 +181,7 @@ namespace Utility
                 // drawing on graphicsMain.
                 graphicsMain.ScaleTransform(from_my_convertedWCHQ * xFactor, from_my_convertedHCHQ * xFactor);
                 graphicsMain.DrawImage(mf, layoutArea);
+                mf.Dispose();
                 graphicsMain.Restore(transformGraph);
             }
             private static class NativeMethods
