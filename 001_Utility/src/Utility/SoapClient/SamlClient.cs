@@ -80,6 +80,7 @@ namespace Utility.SoapClient
 
             //created form
             tmp.SelectSingleNode("soapenv:Envelope/soapenv:Header/wsse:Security/wsu:Timestamp/wsu:Created", mgr).InnerText = sCreated;
+            tmp.SelectSingleNode("soapenv:Envelope/soapenv:Header/wsse:Security/wsu:Timestamp/wsu:Expires", mgr).InnerText = exp.ToString("yyyy-MM-ddTHH:mm:ss.fffffffZ");
 
             tmp.SelectSingleNode("soapenv:Envelope/soapenv:Body/mdf:updatePassword/password", mgr).InnerText = newpassword;
 
@@ -217,6 +218,7 @@ namespace Utility.SoapClient
 				tmp.SelectSingleNode("soapenv:Envelope/soapenv:Header/wsse:Security/wsu:Timestamp/wsu:Created", mgr).InnerText = sCreated;
 				tmp.SelectSingleNode("soapenv:Envelope/soapenv:Header/wsse:Security/wsu:Timestamp/wsu:Created", mgr).Attributes["wsu:Id"].Value = "Created-" + IDRandom;
 				tmp.SelectSingleNode("soapenv:Envelope/soapenv:Header/wsse:Security/wsu:Timestamp/wsu:Created", mgr).Attributes["wsu:Created"].Value = sCreated;
+				tmp.SelectSingleNode("soapenv:Envelope/soapenv:Header/wsse:Security/wsu:Timestamp/wsu:Expires", mgr).InnerText = sExpire;
 				
 				//nome SSO
 				tmp.SelectSingleNode("soapenv:Envelope/soapenv:Header/wsse:Security/wst:RequestSecurityToken/wst:RequestType", mgr).InnerText = authData.Issuer; 
@@ -461,9 +463,9 @@ namespace Utility.SoapClient
 
 		/// <summary>
 		/// The template's IDs, dates, user and nonce are placeholders that the sign-in code
-		/// overwrites, except the Expires value and the second Assertion's NameID text, which are
-		/// sent as written. Element order and AttributeValue positions are part of the contract
-		/// with the XPath selectors in importDispositionEndorsing.
+		/// overwrites, except the second Assertion's NameID text, which is sent as written. Element
+		/// order and AttributeValue positions are part of the contract with the XPath selectors in
+		/// importDispositionEndorsing.
 		/// </summary>
 		private string get_importDispositionEndorsing_XML()
 		{
@@ -515,9 +517,8 @@ namespace Utility.SoapClient
         
 
 		/// <summary>
-		/// Placeholder values here are overwritten by UpdatePassword, except Expires, which is sent
-		/// as written. The password element stays unqualified, which is what the
-		/// "mdf:updatePassword/password" path expects.
+		/// Placeholder values here are overwritten by UpdatePassword. The password element stays
+		/// unqualified, which is what the "mdf:updatePassword/password" path expects.
 		/// </summary>
 		private string get_UpdatePassword_XML()
 		{
