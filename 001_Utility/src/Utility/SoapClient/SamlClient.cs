@@ -358,13 +358,13 @@ namespace Utility.SoapClient
                     string rescreated = UpdatePassword.SelectSingleNode("ns6:Lifetime", manager).Attributes["wsu:Created"].Value;
                     string resexpired = UpdatePassword.SelectSingleNode("ns6:Lifetime", manager).Attributes["wsu:Expires"].Value;
                     IFormatProvider culture = new CultureInfo("it-IT", true);
-                    // A Created or Expires value that does not match the seven-digit fractional
-                    // format is swallowed here, leaving that property at its default instead of
-                    // failing the whole parse.
+                    // Up to seven fractional digits, or none, are read; a Created or Expires value
+                    // in another format is swallowed here, leaving that property at its default
+                    // instead of failing the whole parse.
                     try
                     {
-                        tmp.Created = DateTime.ParseExact(rescreated, "yyyy-MM-ddTHH:mm:ss.fffffffZ", culture);
-                        tmp.Expires = DateTime.ParseExact(resexpired, "yyyy-MM-ddTHH:mm:ss.fffffffZ", culture);
+                        tmp.Created = DateTime.ParseExact(rescreated, "yyyy-MM-ddTHH:mm:ss.FFFFFFFZ", culture);
+                        tmp.Expires = DateTime.ParseExact(resexpired, "yyyy-MM-ddTHH:mm:ss.FFFFFFFZ", culture);
                     }
                     catch (Exception)
                     {
