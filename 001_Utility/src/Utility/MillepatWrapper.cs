@@ -108,6 +108,8 @@ namespace Utility
                     ole_millepat = null;
                     isConnected = false;
                 }
+                else
+                    ReleaseComObject(ref ole_millepat);
             }
             catch (Exception ex)
             {
