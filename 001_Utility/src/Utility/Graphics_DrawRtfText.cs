@@ -163,7 +163,7 @@ namespace Utility
                 float from_my_convertedHCHQ = vertres / from_my_convertedHHQ / logpixelsy;
 
                 Pen p = new Pen(Color.White);
-                // Clears the target area in white at the zoomed position before the text is drawn
+                // Outlines the target area in white at the zoomed position before the text is drawn
                 // over it.
                 graphicsMain.DrawRectangle(p, layoutArea.X * xFactor, layoutArea.Y * xFactor, layoutArea.Width * xFactor, layoutArea.Height * xFactor);
                 p.Dispose();

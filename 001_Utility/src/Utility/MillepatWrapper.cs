@@ -109,7 +109,9 @@ namespace Utility
                     isConnected = false;
                 }
                 else
+                {
                     ReleaseComObject(ref ole_millepat);
+                }
             }
             catch (Exception ex)
             {
