@@ -45,6 +45,23 @@ namespace Tests
         }
 
         [Fact]
+        public void SaveCertificateToFileWritesTheCertificateOrThrows()
+        {
+            var certificate = TestCertificates.Create("salva");
+            string file = Path.Combine(Path.GetTempPath(), "cert-" + Guid.NewGuid().ToString("N") + ".cer");
+            try
+            {
+                Tools.SaveCertificateToFile(certificate, file);
+                Assert.Equal(certificate.RawData, File.ReadAllBytes(file));
+                Assert.Throws<DirectoryNotFoundException>(() => Tools.SaveCertificateToFile(certificate, Path.Combine(file + ".missing", "c.cer")));
+            }
+            finally
+            {
+                File.Delete(file);
+            }
+        }
+
+        [Fact]
         public void SaveXmlWithUniqueNamesKeepsEarlierFilesInTheFolder()
         {
             string dir = Path.Combine(Path.GetTempPath(), "savexml-" + Guid.NewGuid().ToString("N"));

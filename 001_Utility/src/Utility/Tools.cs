@@ -79,6 +79,7 @@ namespace Utility
 			}
 			catch (Exception ex)
 			{
+				throw;
 			}
 		}
 
