@@ -42,6 +42,7 @@ namespace Tests
             Assert.EndsWith(Environment.NewLine + "<a>" + Environment.NewLine + "  <b>1</b>" + Environment.NewLine + "</a>", Tools.GetIndentedXml(xd));
             Assert.Equal("<a><b>1</b></a>", Tools.RemoveXmlDeclaration("<?xml version=\"1.0\" encoding=\"utf-8\"?><a><b>1</b></a>"));
             Assert.Equal("<r xmlns=\"urn:x\"><v>2</v></r>", Tools.GetSoapBody(soap));
+            Assert.Equal("", Tools.GetSoapBody("<soap:Envelope xmlns:soap=\"http://schemas.xmlsoap.org/soap/envelope/\"><soap:Body/></soap:Envelope>"));
         }
 
         [Fact]

@@ -1024,7 +1024,10 @@ namespace Utility
 				xdSoap.LoadXml(xmlSoap);
 				XmlDocument xdSoapBody = GetSoapBody(xdSoap);
 				// restituisce OuterXml tranne se questo viene ad essere vuoto ...
-				sResult = (!xdSoapBody.OuterXml.Equals(string.Empty)) ? xdSoapBody.OuterXml : xdSoapBody.InnerXml;
+				if (xdSoapBody != null)
+				{
+					sResult = (!xdSoapBody.OuterXml.Equals(string.Empty)) ? xdSoapBody.OuterXml : xdSoapBody.InnerXml;
+				}
 			}
 			catch (Exception ex)
 			{
