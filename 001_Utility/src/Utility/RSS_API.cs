@@ -39,9 +39,9 @@ namespace Utility {
         // Modalita portatile
         public static bool ModalitaPortatileAttiva() {
             Microsoft.Win32.RegistryKey key = Microsoft.Win32.Registry.LocalMachine;
-            // Opened with write access; if the key is missing or cannot be opened, subKey is null,
-            // the next call throws, and the flag stays "no".
-            Microsoft.Win32.RegistryKey subKey = key.OpenSubKey(@"SOFTWARE\Millennium-Teltaza", true);
+            // Opened read-only; if the key is missing, subKey is null, the next call throws, and
+            // the flag stays "no".
+            Microsoft.Win32.RegistryKey subKey = key.OpenSubKey(@"SOFTWARE\Millennium-Teltaza");
             string flag = "no";
             try {
                 flag = subKey.GetValue("PRC_modalità_portatile").ToString().ToLower();
@@ -56,7 +56,7 @@ namespace Utility {
         // Localrrs
         public static bool LocalRssAttiva() {
             Microsoft.Win32.RegistryKey key = Microsoft.Win32.Registry.LocalMachine;
-            Microsoft.Win32.RegistryKey subKey = key.OpenSubKey(@"SOFTWARE\Millennium-Teltaza", true);
+            Microsoft.Win32.RegistryKey subKey = key.OpenSubKey(@"SOFTWARE\Millennium-Teltaza");
             string flag = "0";
             try {
                 flag = subKey.GetValue("localrrs").ToString().ToLower();

@@ -18,9 +18,8 @@ namespace Utility
             String appPath = null;
             try
             {
-                // The key is opened writable, so on machines where the process cannot write under
-                // HKLM this throws rather than returning null.
-                RegistryKey rk = Registry.LocalMachine.OpenSubKey("Software\\Teltaza\\MilleCU\\2.0", true);
+                // The value is only read, so the key is opened read-only.
+                RegistryKey rk = Registry.LocalMachine.OpenSubKey("Software\\Teltaza\\MilleCU\\2.0");
                 if (rk != null)
                 {
                     Object rkValue = rk.GetValue("APPPATH");

@@ -191,7 +191,7 @@ namespace Utility
 		[Obsolete("NON USARE! (l'accesso diretto al registro è deprecato -> usare metodi della classe ''ManagerProxy.getInstance().PropertiesManager'')")]
 		public static string RegistryGet(RegistryKey root, string key, string stringValueName)
 		{
-			RegistryKey rkSubKey = root.OpenSubKey(key, true);
+			RegistryKey rkSubKey = root.OpenSubKey(key);
 			if(rkSubKey != null)
 			{
 				return rkSubKey.GetValue(stringValueName, string.Empty).ToString();
