@@ -48,6 +48,7 @@ namespace Utility {
             }
             catch (Exception) {
             }
+            subKey?.Close();
 
             // Any value other than "no" (case-insensitive) counts as active.
             return flag != "no";
@@ -63,6 +64,7 @@ namespace Utility {
             }
             catch (Exception) {
             }
+            subKey?.Close();
 
             // Active only when the value is exactly "1"; a missing key or value gives false.
             return flag == "1";

@@ -23,6 +23,7 @@ namespace Utility
                 if (rk != null)
                 {
                     Object rkValue = rk.GetValue("APPPATH");
+                    rk.Close();
                     if (rkValue != null)
                     {
                         String strValue = rkValue.ToString();
@@ -78,11 +79,12 @@ namespace Utility
                 {
                     // If the parent key is missing, rkxMille2sf is null and this line throws a
                     // NullReferenceException.
-                    rkxMille2sf.CreateSubKey("OPZIONI");
+                    rkxMille2sf.CreateSubKey("OPZIONI").Close();
                     // Reopened because the created key is not kept; the writable handle is what
                     // callers receive.
                     rkx_OPZIONI = hlmSF.OpenSubKey("Software\\Teltaza\\OPZIONI", true);
                 }
+                rkxMille2sf.Close();
                 return rkx_OPZIONI;
             }
             catch (Exception ex)
@@ -100,7 +102,9 @@ namespace Utility
             String strPath = "";
             try
             {
-                Object value = RegistryUtility.GetRegKeyOpzioni().GetValue("FotogrammiRaggiUNO");
+                RegistryKey opzioni = RegistryUtility.GetRegKeyOpzioni();
+                Object value = opzioni.GetValue("FotogrammiRaggiUNO");
+                opzioni.Close();
 
                 if (value != null)
                 {
