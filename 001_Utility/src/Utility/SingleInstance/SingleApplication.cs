@@ -36,17 +36,24 @@ namespace Utility.SingleInstance
             foreach (Process process in Process.GetProcessesByName(current.ProcessName))
             {
                 // Only a process running the same executable path is activated. A same-named
-                // process from another folder is skipped.
-                if ((process.Id != current.Id) && (process.MainModule.FileName == current.MainModule.FileName))
+                // process from another folder is skipped, and so is one whose main module cannot
+                // be read (another user's or session's).
+                try
                 {
-                    // Processes whose main window does not exist yet are skipped. If none has one,
-                    // Zero is returned and nothing is activated.
-                    if (process.MainWindowHandle != System.IntPtr.Zero)
+                    if ((process.Id != current.Id) && (process.MainModule.FileName == current.MainModule.FileName))
                     {
-                        hw = process.MainWindowHandle;
-                        break;
-                    }
+                        // Processes whose main window does not exist yet are skipped. If none has one,
+                        // Zero is returned and nothing is activated.
+                        if (process.MainWindowHandle != System.IntPtr.Zero)
+                        {
+                            hw = process.MainWindowHandle;
+                            break;
+                        }
 
+                    }
+                }
+                catch (System.ComponentModel.Win32Exception)
+                {
                 }
             }
             return hw;
