@@ -495,14 +495,14 @@ namespace Utility
 			try
 			{
 				xd.LoadXml(xml);
-				// After a removal, the following node moves into the freed index. Because the loop
-				// then advances i, a processing instruction directly after a removed one is not
-				// visited in the same pass.
+				// After a removal, the following node moves into the freed index, so the index is
+				// stepped back to visit it too.
 				for (int children = 0; children < xd.ChildNodes.Count; children++)
 				{
 					if (xd.ChildNodes.Item(children).NodeType == XmlNodeType.ProcessingInstruction)
 					{
 						xd.RemoveChild(xd.ChildNodes.Item(children));
+						children--;
 					}
 				}
 				result = xd.InnerXml;
@@ -603,10 +603,9 @@ namespace Utility
 		public static Boolean IsBase64String(string s)
 		{
 			s = s.Trim();
-			// The length must be a multiple of 4, and at most three trailing '=' are allowed. The
-			// character class also accepts '-'. The string is trimmed first, so surrounding
-			// whitespace does not matter.
-			return (s.Length % 4 == 0) && Regex.IsMatch(s, @"^[-A-Za-z0-9+/]*={0,3}$", RegexOptions.None);
+			// The length must be a multiple of 4, and at most two trailing '=' are allowed. The
+			// string is trimmed first, so surrounding whitespace does not matter.
+			return (s.Length % 4 == 0) && Regex.IsMatch(s, @"^[A-Za-z0-9+/]*={0,2}$", RegexOptions.None);
 		}
 
 
