@@ -18,12 +18,12 @@ namespace Utility
             String appPath = null;
             try
             {
-                // The key is opened writable, so on machines where the process cannot write under
-                // HKLM this throws rather than returning null.
-                RegistryKey rk = Registry.LocalMachine.OpenSubKey("Software\\Teltaza\\MilleCU\\2.0", true);
+                // The value is only read, so the key is opened read-only.
+                RegistryKey rk = Registry.LocalMachine.OpenSubKey("Software\\Teltaza\\MilleCU\\2.0");
                 if (rk != null)
                 {
                     Object rkValue = rk.GetValue("APPPATH");
+                    rk.Close();
                     if (rkValue != null)
                     {
                         String strValue = rkValue.ToString();
@@ -79,11 +79,12 @@ namespace Utility
                 {
                     // If the parent key is missing, rkxMille2sf is null and this line throws a
                     // NullReferenceException.
-                    rkxMille2sf.CreateSubKey("OPZIONI");
+                    rkxMille2sf.CreateSubKey("OPZIONI").Close();
                     // Reopened because the created key is not kept; the writable handle is what
                     // callers receive.
                     rkx_OPZIONI = hlmSF.OpenSubKey("Software\\Teltaza\\OPZIONI", true);
                 }
+                rkxMille2sf.Close();
                 return rkx_OPZIONI;
             }
             catch (Exception ex)
@@ -101,7 +102,9 @@ namespace Utility
             String strPath = "";
             try
             {
-                Object value = RegistryUtility.GetRegKeyOpzioni().GetValue("FotogrammiRaggiUNO");
+                RegistryKey opzioni = RegistryUtility.GetRegKeyOpzioni();
+                Object value = opzioni.GetValue("FotogrammiRaggiUNO");
+                opzioni.Close();
 
                 if (value != null)
                 {
