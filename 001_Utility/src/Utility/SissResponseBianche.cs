@@ -251,7 +251,7 @@ namespace Utility
 
         public override string ToString()
         {
-            return string.Format("{0}{2}{1}{3}", descWarning,
+            return string.Format("{0}{1}{2}{3}", descWarning,
                                   nomeCampo.Length>0 ? " del campo ":"",
                                    nomeCampo,
                                    nomeCampo.Length > 0 ? ":" : "");
@@ -293,7 +293,7 @@ namespace Utility
             }
             else
             {
-                return string.Format("{0}{2}{1}{3}",
+                return string.Format("{0}{1}{2}{3}",
                                  descEccezioneCampo,
                                   nomeCampo.Length > 0 ? " del campo " : "",
                                    nomeCampo,
