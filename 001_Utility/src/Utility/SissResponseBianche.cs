@@ -138,7 +138,8 @@ namespace Utility
             {
                 XmlNode nodeErrorsList = nodeErrorsData.SelectSingleNode("siss:errorList");
 
-                string nl = string.Empty;
+                // A newline also parts the first error from the warnings before it.
+                string nl = string.IsNullOrEmpty(GetMessage) ? string.Empty : "\n";
                 // Each child of errorList becomes one sissError, in document order.
                 foreach (XmlNode nodeAttore in nodeErrorsList.ChildNodes)
                 {
