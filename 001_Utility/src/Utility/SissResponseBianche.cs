@@ -73,6 +73,10 @@ namespace Utility
             // exactly. If it does not match, no mes: node is found and every result field stays
             // empty.
             namespaces.AddNamespace("mes","http://siss.regione.lombardia.it/"+ servizio + "/messages");
+            // siss: and msg: are the reply's own prefixes: each takes the namespace that the reply
+            // declares for it, or no namespace where the reply declares none.
+            namespaces.AddNamespace("siss", xmlDoc.CreateNavigator().Evaluate("string(//namespace::siss)").ToString());
+            namespaces.AddNamespace("msg", xmlDoc.CreateNavigator().Evaluate("string(//namespace::msg)").ToString());
 
             // Each response type below writes esitoServizio, so the block found last wins:
             // DeleteNRBEResponse over StoreNRBEResponse over BiancheResponse.
@@ -114,13 +118,13 @@ namespace Utility
                 foreach (XmlNode nodeAttore in nodeWarningData.ChildNodes)
                 {
                     sissWarning item = new sissWarning();
-                    item.codiceWarning = getNodeText(nodeAttore, "//siss:codiceWarining ", namespaces);
-                    item.descWarning = getNodeText(nodeAttore, "//siss:descWarning ", namespaces);
-                    item.nomeCampo = getNodeText(nodeAttore, "//siss:nomeCampo ", namespaces);
-                    item.valoreCampo = getNodeText(nodeAttore, "//siss:valoreCampo ", namespaces);
-                    item.descWarningCampo = getNodeText(nodeAttore, "//siss:descWarningCampo ", namespaces);
-                    item.codiceWarningCampo = getNodeText(nodeAttore, "//siss:codiceWarningCampo ", namespaces);
-                    item.ROI = getNodeText(nodeAttore, "//siss:ROI ", namespaces);
+                    item.codiceWarning = getNodeText(nodeAttore, ".//siss:codiceWarining ", namespaces);
+                    item.descWarning = getNodeText(nodeAttore, ".//siss:descWarning ", namespaces);
+                    item.nomeCampo = getNodeText(nodeAttore, ".//siss:nomeCampo ", namespaces);
+                    item.valoreCampo = getNodeText(nodeAttore, ".//siss:valoreCampo ", namespaces);
+                    item.descWarningCampo = getNodeText(nodeAttore, ".//siss:descWarningCampo ", namespaces);
+                    item.codiceWarningCampo = getNodeText(nodeAttore, ".//siss:codiceWarningCampo ", namespaces);
+                    item.ROI = getNodeText(nodeAttore, ".//siss:ROI ", namespaces);
                     warnings.Add(item);
                     // nl is empty for the first item, so there is no leading newline. Two warnings
                     // "A" and "B" give "A\nB".
@@ -136,25 +140,29 @@ namespace Utility
             XmlNode nodeErrorsData = xmlDoc.SelectSingleNode("//siss:errors ", namespaces);
             if (nodeErrorsData != null)
             {
-                XmlNode nodeErrorsList = nodeErrorsData.SelectSingleNode("siss:errorList");
+                XmlNode nodeErrorsList = nodeErrorsData.SelectSingleNode("siss:errorList", namespaces);
 
                 // A newline also parts the first error from the warnings before it.
                 string nl = string.IsNullOrEmpty(GetMessage) ? string.Empty : "\n";
-                // Each child of errorList becomes one sissError, in document order.
-                foreach (XmlNode nodeAttore in nodeErrorsList.ChildNodes)
+                // Each child of errorList becomes one sissError, in document order; an errors node
+                // without errorList adds none.
+                if (nodeErrorsList != null)
                 {
-                    sissError item = new sissError();
+                    foreach (XmlNode nodeAttore in nodeErrorsList.ChildNodes)
+                    {
+                        sissError item = new sissError();
 
-                    item.codiceEccezione = getNodeText(nodeAttore, "//siss:codiceEccezione ", namespaces);
-                    item.descEccezione = getNodeText(nodeAttore, "//siss:descEccezione ", namespaces);
-                    item.nomeCampo = getNodeText(nodeAttore, "//siss:nomeCampo ", namespaces);
-                    item.valoreCampo = getNodeText(nodeAttore, "//siss:valoreCampo ", namespaces);
-                    item.descEccezioneCampo = getNodeText(nodeAttore, "//siss:descEccezioneCampo ", namespaces);
-                    item.codiceEccezioneCampo = getNodeText(nodeAttore, "//siss:codiceEccezioneCampo ", namespaces);
-                    item.ROI = getNodeText(nodeAttore, "//siss:ROI ", namespaces);
-                    errors.Add(item);
-                    GetMessage = GetMessage + nl + item.ToString();
-                    nl = "\n";
+                        item.codiceEccezione = getNodeText(nodeAttore, ".//siss:codiceEccezione ", namespaces);
+                        item.descEccezione = getNodeText(nodeAttore, ".//siss:descEccezione ", namespaces);
+                        item.nomeCampo = getNodeText(nodeAttore, ".//siss:nomeCampo ", namespaces);
+                        item.valoreCampo = getNodeText(nodeAttore, ".//siss:valoreCampo ", namespaces);
+                        item.descEccezioneCampo = getNodeText(nodeAttore, ".//siss:descEccezioneCampo ", namespaces);
+                        item.codiceEccezioneCampo = getNodeText(nodeAttore, ".//siss:codiceEccezioneCampo ", namespaces);
+                        item.ROI = getNodeText(nodeAttore, ".//siss:ROI ", namespaces);
+                        errors.Add(item);
+                        GetMessage = GetMessage + nl + item.ToString();
+                        nl = "\n";
+                    }
                 }
 
 
