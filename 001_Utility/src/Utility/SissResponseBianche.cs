@@ -373,9 +373,11 @@ namespace Utility
             req.UserAgent = UserAgent;
             req.KeepAlive = false;
             req.Method = "GET";
-            System.Net.HttpWebResponse resp = (System.Net.HttpWebResponse)req.GetResponse();
-            System.IO.StreamReader sr = new System.IO.StreamReader(resp.GetResponseStream());
-            return sr.ReadToEnd();
+            using (System.Net.HttpWebResponse resp = (System.Net.HttpWebResponse)req.GetResponse())
+            using (System.IO.StreamReader sr = new System.IO.StreamReader(resp.GetResponseStream()))
+            {
+                return sr.ReadToEnd();
+            }
         }
 
         /// <summary>
@@ -394,9 +396,11 @@ namespace Utility
             req.UserAgent = UserAgent;
             req.KeepAlive = false;
             req.Method = "GET";
-            System.Net.HttpWebResponse resp = (System.Net.HttpWebResponse)req.GetResponse();
-            System.IO.StreamReader sr = new System.IO.StreamReader(resp.GetResponseStream());
-            return sr.ReadToEnd();
+            using (System.Net.HttpWebResponse resp = (System.Net.HttpWebResponse)req.GetResponse())
+            using (System.IO.StreamReader sr = new System.IO.StreamReader(resp.GetResponseStream()))
+            {
+                return sr.ReadToEnd();
+            }
         }
 
         public string HttpPost(string url, string post, string refer = "", string auth = "", System.Net.Cookie cookie = null, int timeout = 60000, System.Net.WebProxy proxy = null)
