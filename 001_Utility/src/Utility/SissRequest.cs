@@ -55,10 +55,13 @@ namespace Utility
             // default.
             try
             {
-                RegistryKey pKey = Microsoft.Win32.Registry.LocalMachine.OpenSubKey(StringDecoder.EncodedStringTable.Decode(1938617387 ^ 1938609943));
-
-                int.TryParse((pKey.GetValue(StringDecoder.EncodedStringTable.Decode(-1259712411 >> 4 ^ -78739810))).ToString().Trim(), out iGuiTimeout);
-                int.TryParse((pKey.GetValue(StringDecoder.EncodedStringTable.Decode(unchecked(1935926842 + -682003180) ^ 1253931252))).ToString().Trim(), out iPrescriptionTimeout);
+                using (RegistryKey pKey = Microsoft.Win32.Registry.LocalMachine.OpenSubKey(StringDecoder.EncodedStringTable.Decode(1938617387 ^ 1938609943)))
+                {
+                    // A value that is empty or not a number leaves its default.
+                    int value;
+                    if (int.TryParse((pKey.GetValue(StringDecoder.EncodedStringTable.Decode(-1259712411 >> 4 ^ -78739810))).ToString().Trim(), out value)) iGuiTimeout = value;
+                    if (int.TryParse((pKey.GetValue(StringDecoder.EncodedStringTable.Decode(unchecked(1935926842 + -682003180) ^ 1253931252))).ToString().Trim(), out value)) iPrescriptionTimeout = value;
+                }
             }
             catch
             {
