@@ -85,11 +85,11 @@ namespace Utility
                 sd.AddParamByRef(param.ToString());
                 string serializedBack = JsonConvert.SerializeObject(sd);
 
-                content = PostToService(serializedBack, 5000);
+                string reply = PostToService(serializedBack, 5000);
 
 
                 //context SessionParams 
-                content = System.Convert.ToString(JsonConvert.DeserializeObject<ServiceData>(content).RetValue);
+                content = System.Convert.ToString(JsonConvert.DeserializeObject<ServiceData>(reply).RetValue);
             }
             catch
             {
@@ -117,11 +117,11 @@ namespace Utility
 
                 // This allows 120000 ms (two minutes), against 5000 ms for the session parameter
                 // calls.
-                content = PostToService(serializedBack, 120000);
+                string reply = PostToService(serializedBack, 120000);
 
 
                 //context SessionParams
-                content = System.Convert.ToString(JsonConvert.DeserializeObject<ServiceData>(content).RetValue);
+                content = System.Convert.ToString(JsonConvert.DeserializeObject<ServiceData>(reply).RetValue);
             }
             catch
             {
