@@ -73,6 +73,10 @@ namespace Utility
             // exactly. If it does not match, no mes: node is found and every result field stays
             // empty.
             namespaces.AddNamespace("mes","http://siss.regione.lombardia.it/"+ servizio + "/messages");
+            // siss: and msg: are the reply's own prefixes: each takes the namespace that the reply
+            // declares for it, or no namespace where the reply declares none.
+            namespaces.AddNamespace("siss", xmlDoc.CreateNavigator().Evaluate("string(//namespace::siss)").ToString());
+            namespaces.AddNamespace("msg", xmlDoc.CreateNavigator().Evaluate("string(//namespace::msg)").ToString());
 
             // Each response type below writes esitoServizio, so the block found last wins:
             // DeleteNRBEResponse over StoreNRBEResponse over BiancheResponse.
@@ -114,13 +118,13 @@ namespace Utility
                 foreach (XmlNode nodeAttore in nodeWarningData.ChildNodes)
                 {
                     sissWarning item = new sissWarning();
-                    item.codiceWarning = getNodeText(nodeAttore, "//siss:codiceWarining ", namespaces);
-                    item.descWarning = getNodeText(nodeAttore, "//siss:descWarning ", namespaces);
-                    item.nomeCampo = getNodeText(nodeAttore, "//siss:nomeCampo ", namespaces);
-                    item.valoreCampo = getNodeText(nodeAttore, "//siss:valoreCampo ", namespaces);
-                    item.descWarningCampo = getNodeText(nodeAttore, "//siss:descWarningCampo ", namespaces);
-                    item.codiceWarningCampo = getNodeText(nodeAttore, "//siss:codiceWarningCampo ", namespaces);
-                    item.ROI = getNodeText(nodeAttore, "//siss:ROI ", namespaces);
+                    item.codiceWarning = getNodeText(nodeAttore, ".//siss:codiceWarining ", namespaces);
+                    item.descWarning = getNodeText(nodeAttore, ".//siss:descWarning ", namespaces);
+                    item.nomeCampo = getNodeText(nodeAttore, ".//siss:nomeCampo ", namespaces);
+                    item.valoreCampo = getNodeText(nodeAttore, ".//siss:valoreCampo ", namespaces);
+                    item.descWarningCampo = getNodeText(nodeAttore, ".//siss:descWarningCampo ", namespaces);
+                    item.codiceWarningCampo = getNodeText(nodeAttore, ".//siss:codiceWarningCampo ", namespaces);
+                    item.ROI = getNodeText(nodeAttore, ".//siss:ROI ", namespaces);
                     warnings.Add(item);
                     // nl is empty for the first item, so there is no leading newline. Two warnings
                     // "A" and "B" give "A\nB".
@@ -136,24 +140,29 @@ namespace Utility
             XmlNode nodeErrorsData = xmlDoc.SelectSingleNode("//siss:errors ", namespaces);
             if (nodeErrorsData != null)
             {
-                XmlNode nodeErrorsList = nodeErrorsData.SelectSingleNode("siss:errorList");
+                XmlNode nodeErrorsList = nodeErrorsData.SelectSingleNode("siss:errorList", namespaces);
 
-                string nl = string.Empty;
-                // Each child of errorList becomes one sissError, in document order.
-                foreach (XmlNode nodeAttore in nodeErrorsList.ChildNodes)
+                // A newline also parts the first error from the warnings before it.
+                string nl = string.IsNullOrEmpty(GetMessage) ? string.Empty : "\n";
+                // Each child of errorList becomes one sissError, in document order; an errors node
+                // without errorList adds none.
+                if (nodeErrorsList != null)
                 {
-                    sissError item = new sissError();
+                    foreach (XmlNode nodeAttore in nodeErrorsList.ChildNodes)
+                    {
+                        sissError item = new sissError();
 
-                    item.codiceEccezione = getNodeText(nodeAttore, "//siss:codiceEccezione ", namespaces);
-                    item.descEccezione = getNodeText(nodeAttore, "//siss:descEccezione ", namespaces);
-                    item.nomeCampo = getNodeText(nodeAttore, "//siss:nomeCampo ", namespaces);
-                    item.valoreCampo = getNodeText(nodeAttore, "//siss:valoreCampo ", namespaces);
-                    item.descEccezioneCampo = getNodeText(nodeAttore, "//siss:descEccezioneCampo ", namespaces);
-                    item.codiceEccezioneCampo = getNodeText(nodeAttore, "//siss:codiceEccezioneCampo ", namespaces);
-                    item.ROI = getNodeText(nodeAttore, "//siss:ROI ", namespaces);
-                    errors.Add(item);
-                    GetMessage = GetMessage + nl + item.ToString();
-                    nl = "\n";
+                        item.codiceEccezione = getNodeText(nodeAttore, ".//siss:codiceEccezione ", namespaces);
+                        item.descEccezione = getNodeText(nodeAttore, ".//siss:descEccezione ", namespaces);
+                        item.nomeCampo = getNodeText(nodeAttore, ".//siss:nomeCampo ", namespaces);
+                        item.valoreCampo = getNodeText(nodeAttore, ".//siss:valoreCampo ", namespaces);
+                        item.descEccezioneCampo = getNodeText(nodeAttore, ".//siss:descEccezioneCampo ", namespaces);
+                        item.codiceEccezioneCampo = getNodeText(nodeAttore, ".//siss:codiceEccezioneCampo ", namespaces);
+                        item.ROI = getNodeText(nodeAttore, ".//siss:ROI ", namespaces);
+                        errors.Add(item);
+                        GetMessage = GetMessage + nl + item.ToString();
+                        nl = "\n";
+                    }
                 }
 
 
@@ -251,7 +260,7 @@ namespace Utility
 
         public override string ToString()
         {
-            return string.Format("{0}{2}{1}{3}", descWarning,
+            return string.Format("{0}{1}{2}{3}", descWarning,
                                   nomeCampo.Length>0 ? " del campo ":"",
                                    nomeCampo,
                                    nomeCampo.Length > 0 ? ":" : "");
@@ -293,7 +302,7 @@ namespace Utility
             }
             else
             {
-                return string.Format("{0}{2}{1}{3}",
+                return string.Format("{0}{1}{2}{3}",
                                  descEccezioneCampo,
                                   nomeCampo.Length > 0 ? " del campo " : "",
                                    nomeCampo,
@@ -364,9 +373,11 @@ namespace Utility
             req.UserAgent = UserAgent;
             req.KeepAlive = false;
             req.Method = "GET";
-            System.Net.HttpWebResponse resp = (System.Net.HttpWebResponse)req.GetResponse();
-            System.IO.StreamReader sr = new System.IO.StreamReader(resp.GetResponseStream());
-            return sr.ReadToEnd();
+            using (System.Net.HttpWebResponse resp = (System.Net.HttpWebResponse)req.GetResponse())
+            using (System.IO.StreamReader sr = new System.IO.StreamReader(resp.GetResponseStream()))
+            {
+                return sr.ReadToEnd();
+            }
         }
 
         /// <summary>
@@ -385,9 +396,11 @@ namespace Utility
             req.UserAgent = UserAgent;
             req.KeepAlive = false;
             req.Method = "GET";
-            System.Net.HttpWebResponse resp = (System.Net.HttpWebResponse)req.GetResponse();
-            System.IO.StreamReader sr = new System.IO.StreamReader(resp.GetResponseStream());
-            return sr.ReadToEnd();
+            using (System.Net.HttpWebResponse resp = (System.Net.HttpWebResponse)req.GetResponse())
+            using (System.IO.StreamReader sr = new System.IO.StreamReader(resp.GetResponseStream()))
+            {
+                return sr.ReadToEnd();
+            }
         }
 
         public string HttpPost(string url, string post, string refer = "", string auth = "", System.Net.Cookie cookie = null, int timeout = 60000, System.Net.WebProxy proxy = null)
