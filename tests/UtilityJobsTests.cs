@@ -62,5 +62,21 @@ namespace Tests
             Assert.Equal(2, calls);
             Assert.Null(last);
         }
+
+        [Fact]
+        public void SyncroExecuteGivesDefaultAndTheLastRetriedExceptionWhenAnotherKindIsThrown()
+        {
+            int calls = 0;
+
+            string result = PollyHelper.SyncroExecute<string, IOException>(() =>
+            {
+                if (++calls == 1) throw new IOException("first try fails");
+                throw new UnauthorizedAccessException("no rights");
+            }, 3, 10, out IOException last);
+
+            Assert.Null(result);
+            Assert.Equal(2, calls);
+            Assert.Equal("first try fails", last.Message);
+        }
     }
 }

@@ -25,7 +25,7 @@ namespace Utility
             if (result.Result != null)
                 return result.Result;
 
-            if (result.FinalException != null)
+            if (result.FinalException is T2)
                 lastException = (T2)result.FinalException;
             else
                 lastException = ex;
