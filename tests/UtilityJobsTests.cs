@@ -78,5 +78,14 @@ namespace Tests
             Assert.Equal(2, calls);
             Assert.Equal("first try fails", last.Message);
         }
+
+        [Fact]
+        public void SyncroExecuteOfABoolGivesTheExceptionWhenEveryTryFails()
+        {
+            bool result = PollyHelper.SyncroExecute<bool, IOException>(() => throw new IOException("disk not ready"), 2, 10, out IOException last);
+
+            Assert.False(result);
+            Assert.Equal("disk not ready", last.Message);
+        }
     }
 }

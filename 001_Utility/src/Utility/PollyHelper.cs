@@ -22,7 +22,7 @@ namespace Utility
                                            }
                                       ).ExecuteAndCapture(myMethod);
 
-            if (result.Result != null)
+            if (result.Outcome == OutcomeType.Successful)
                 return result.Result;
 
             if (result.FinalException is T2)
