@@ -110,6 +110,20 @@ namespace Tests
         }
 
         [Fact]
+        public void TheSmtpRouteLogsInWithTheAccountInTheRegistryElseWithTheBuiltInOne()
+        {
+            SetReg(Costanti.MAIL_SENDER_TAG_REG, "smtp");
+            Send("stream", "studio@example.it", To);
+            SetReg("MAIL_SMTP_USERNAME", Convert.ToBase64String(Encoding.UTF8.GetBytes("studio@example.it" + Costanti.USER_KEYS_CRYPTED_SUFFIX)));
+            SetReg("MAIL_SMTP_PASSWORD", Convert.ToBase64String(Encoding.UTF8.GetBytes("riservata" + Costanti.PWD_KEYS_CRYPTED_SUFFIX)));
+
+            Send("stream", "studio@example.it", To);
+
+            Assert.StartsWith("noreply@mailer.example:", _smtp.Messages[0].Auth);
+            Assert.Equal("studio@example.it:riservata", _smtp.Messages[1].Auth);
+        }
+
+        [Fact]
         public void AnErrorStatusOfTheMailServiceIsAMailExceptionAndMissingCredentialsFallBackToDefaults()
         {
             SetReg(Costanti.MAIL_SENDER_TAG_REG, "none");

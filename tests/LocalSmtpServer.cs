@@ -11,13 +11,14 @@ namespace Tests
     /// <summary>
     /// An SMTP server of the tests on 127.0.0.1 and a free port: it takes every message and keeps its
     /// envelope and data. (netDumbster, the served fake server for net48, drops the connection on any
-    /// message with an attachment under Mono, whose AttachmentBase.ContentId is null.)
+    /// message with an attachment under Mono, whose AttachmentBase.ContentId is null.) It offers AUTH LOGIN
+    /// and keeps the account that the client gives.
     /// </summary>
     public sealed class LocalSmtpServer : IDisposable
     {
         public class Received
         {
-            public string From, Data;
+            public string From, Data, Auth;
             public List<string> To = new List<string>();
         }
 
@@ -50,6 +51,8 @@ namespace Tests
                         string verb = line.Split(' ')[0].ToUpperInvariant();
                         if (verb == "MAIL") msg.From = Address(line);
                         if (verb == "RCPT") msg.To.Add(Address(line));
+                        if (verb == "EHLO") { writer.WriteLine("250-localhost"); writer.WriteLine("250 AUTH LOGIN"); continue; }
+                        if (verb == "AUTH") { writer.WriteLine("334 VXNlcm5hbWU6"); string user = reader.ReadLine(); writer.WriteLine("334 UGFzc3dvcmQ6"); msg.Auth = Decode(user) + ":" + Decode(reader.ReadLine()); writer.WriteLine("235 OK"); continue; }
                         if (verb == "QUIT") { writer.WriteLine("221 bye"); break; }
                         if (verb != "DATA") { writer.WriteLine("250 OK"); continue; }
                         writer.WriteLine("354 go on");
@@ -64,6 +67,8 @@ namespace Tests
                 }
             }
         }
+
+        private static string Decode(string base64) => Encoding.UTF8.GetString(Convert.FromBase64String(base64));
 
         private static string Address(string line) => line.Substring(line.IndexOf('<') + 1).TrimEnd('>');
 

@@ -90,7 +90,8 @@ namespace Utility.SMTPEmail
     public class Email
     {
         /// <summary>
-        /// Sends through a fixed SMTP host with fixed credentials; the port comes from the caller.
+        /// Sends through a fixed SMTP host with the account set in the registry (else the built-in
+        /// one); the port comes from the caller.
         /// </summary>
         private void SendMail(MailMessage mailMsg, string smtpServerPort, string displayname = "")
         {
@@ -118,7 +119,13 @@ namespace Utility.SMTPEmail
                 smtpServerPort = "25";
 
             SmtpClient smtpClient = new SmtpClient("smtp-gestori.telecomitalia.it", Convert.ToInt32(smtpServerPort));
-            AccountInfo = new NetworkCredential("noreply@mailer.example", "<SMTP_PASSWORD>");
+            // The account is read like the remote service's: encrypted registry values carrying the
+            // same suffixes, or the built-in account where a value is absent or empty.
+            string smtpUser = Tools.RegistryGet(Tools.HKLM(), Tools.RegistryMillenniumKey(), "MAIL_SMTP_USERNAME");
+            string smtpPwd = Tools.RegistryGet(Tools.HKLM(), Tools.RegistryMillenniumKey(), "MAIL_SMTP_PASSWORD");
+            AccountInfo = new NetworkCredential(
+                string.IsNullOrEmpty(smtpUser) ? "noreply@mailer.example" : Crypto.DecryptText(smtpUser, true).Replace(Costanti.USER_KEYS_CRYPTED_SUFFIX, string.Empty),
+                string.IsNullOrEmpty(smtpPwd) ? "<SMTP_PASSWORD>" : Crypto.DecryptText(smtpPwd, true).Replace(Costanti.PWD_KEYS_CRYPTED_SUFFIX, string.Empty));
 
             smtpClient.Credentials = AccountInfo;
             smtpClient.Send(mailMsg);
