@@ -110,6 +110,18 @@ namespace Tests
         }
 
         [Fact]
+        public void TheCcBccOverloadSendsToTheCcAndBccAddresses()
+        {
+            SetReg(Costanti.MAIL_SENDER_TAG_REG, "none");
+
+            new Email().sendEmail("studio@example.it", To, "Referto", "segreteria@example.it", "archivio@example.it", null, "corpo", "", null, null);
+
+            var sent = JObject.Parse(_rest.Requests.Single().Body);
+            Assert.Equal("segreteria@example.it", (string)sent["cc"].Single());
+            Assert.Equal("archivio@example.it", (string)sent["bcc"].Single());
+        }
+
+        [Fact]
         public void TheSmtpRouteLogsInWithTheAccountInTheRegistryElseWithTheBuiltInOne()
         {
             SetReg(Costanti.MAIL_SENDER_TAG_REG, "smtp");

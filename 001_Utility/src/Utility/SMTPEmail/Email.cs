@@ -557,8 +557,7 @@ namespace Utility.SMTPEmail
 
 
         /// <summary>
-        /// The Cc and Bcc arguments are accepted in this overload but are never added to the
-        /// message.
+        /// Like the overload above, with the Cc and Bcc addresses added to the message.
         /// </summary>
         public void sendEmail(
             string strFrom,
@@ -588,6 +587,11 @@ namespace Utility.SMTPEmail
 
                     mailMsg.From = new MailAddress(strFrom);
                     mailMsg.To.Add(new MailAddress(strTo));
+                    // Empty Cc or Bcc adds no one; either may list several addresses.
+                    if (!string.IsNullOrEmpty(strCC))
+                        mailMsg.CC.Add(strCC);
+                    if (!string.IsNullOrEmpty(strBCC))
+                        mailMsg.Bcc.Add(strBCC);
 
                     mailMsg.Subject = strSubject;
                     mailMsg.Body = strBody;
