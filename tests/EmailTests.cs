@@ -79,6 +79,8 @@ namespace Tests
                 Assert.True(Dns.GetHostAddresses(SmtpHost).Contains(IPAddress.Loopback), "/etc/hosts must map " + SmtpHost + " to 127.0.0.1 (.ci/run adds it)");
 
             Send(overload, from, To);
+            if (overload == "file")
+                File.WriteAllBytes(Path.Combine(_dir, "referto.pdf"), Pdf); // the attachment's file is closed once sent
 
             if (rest)
             {

@@ -651,7 +651,10 @@ namespace Utility.SMTPEmail
         {
             try
             {
-                MailMessage messageToSend = new MailMessage();
+                // The message and its attachments are disposed at the end of this block, sent or
+                // not, so the attached file is closed (Mono's MailMessage.Dispose leaves them open).
+                using MailMessage messageToSend = new MailMessage();
+                using AttachmentCollection attachments = messageToSend.Attachments;
                 // An empty sender falls back to the fixed no-reply address.
                 if (string.IsNullOrEmpty(from))
                     from = "noreply@mailer.example";
