@@ -118,7 +118,7 @@ namespace Utility.SMTPEmail
             if (string.IsNullOrEmpty(smtpServerPort) || !GenericUtils.IsNumeric(smtpServerPort))
                 smtpServerPort = "25";
 
-            SmtpClient smtpClient = new SmtpClient("smtp-gestori.telecomitalia.it", Convert.ToInt32(smtpServerPort));
+            using SmtpClient smtpClient = new SmtpClient("smtp-gestori.telecomitalia.it", Convert.ToInt32(smtpServerPort));
             // The account is read like the remote service's: encrypted registry values carrying the
             // same suffixes, or the built-in account where a value is absent or empty.
             string smtpUser = Tools.RegistryGet(Tools.HKLM(), Tools.RegistryMillenniumKey(), "MAIL_SMTP_USERNAME");
@@ -380,7 +380,7 @@ namespace Utility.SMTPEmail
                 request.RequestFormat = DataFormat.Json;
 
 
-                RestSharp.RestClient client = new RestSharp.RestClient(AzureUrl);
+                using RestSharp.RestClient client = new RestSharp.RestClient(AzureUrl);
                 client.Authenticator = new HttpBasicAuthenticator(azureUser, azurePwd);
                 // The timeout is in milliseconds: 60000 is one minute for the whole request.
                 client.Options.MaxTimeout = 60000;
