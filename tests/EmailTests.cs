@@ -79,6 +79,8 @@ namespace Tests
                 Assert.True(Dns.GetHostAddresses(SmtpHost).Contains(IPAddress.Loopback), "/etc/hosts must map " + SmtpHost + " to 127.0.0.1 (.ci/run adds it)");
 
             Send(overload, from, To);
+            if (overload == "file")
+                File.WriteAllBytes(Path.Combine(_dir, "referto.pdf"), Pdf); // the attachment's file is closed once sent
 
             if (rest)
             {
@@ -107,6 +109,32 @@ namespace Tests
                 Assert.Equal("referto.pdf", attachment.FileName);
                 Assert.Equal(Pdf, content.ToArray());
             }
+        }
+
+        [Fact]
+        public void TheCcBccOverloadSendsToTheCcAndBccAddresses()
+        {
+            SetReg(Costanti.MAIL_SENDER_TAG_REG, "none");
+
+            new Email().sendEmail("studio@example.it", To, "Referto", "segreteria@example.it", "archivio@example.it", null, "corpo", "", null, null);
+
+            var sent = JObject.Parse(_rest.Requests.Single().Body);
+            Assert.Equal("segreteria@example.it", (string)sent["cc"].Single());
+            Assert.Equal("archivio@example.it", (string)sent["bcc"].Single());
+        }
+
+        [Fact]
+        public void TheSmtpRouteLogsInWithTheAccountInTheRegistryElseWithTheBuiltInOne()
+        {
+            SetReg(Costanti.MAIL_SENDER_TAG_REG, "smtp");
+            Send("stream", "studio@example.it", To);
+            SetReg("MAIL_SMTP_USERNAME", Convert.ToBase64String(Encoding.UTF8.GetBytes("studio@example.it" + Costanti.USER_KEYS_CRYPTED_SUFFIX)));
+            SetReg("MAIL_SMTP_PASSWORD", Convert.ToBase64String(Encoding.UTF8.GetBytes("riservata" + Costanti.PWD_KEYS_CRYPTED_SUFFIX)));
+
+            Send("stream", "studio@example.it", To);
+
+            Assert.StartsWith("noreply@mailer.example:", _smtp.Messages[0].Auth);
+            Assert.Equal("studio@example.it:riservata", _smtp.Messages[1].Auth);
         }
 
         [Fact]

@@ -62,5 +62,30 @@ namespace Tests
             Assert.Equal(2, calls);
             Assert.Null(last);
         }
+
+        [Fact]
+        public void SyncroExecuteGivesDefaultAndTheLastRetriedExceptionWhenAnotherKindIsThrown()
+        {
+            int calls = 0;
+
+            string result = PollyHelper.SyncroExecute<string, IOException>(() =>
+            {
+                if (++calls == 1) throw new IOException("first try fails");
+                throw new UnauthorizedAccessException("no rights");
+            }, 3, 10, out IOException last);
+
+            Assert.Null(result);
+            Assert.Equal(2, calls);
+            Assert.Equal("first try fails", last.Message);
+        }
+
+        [Fact]
+        public void SyncroExecuteOfABoolGivesTheExceptionWhenEveryTryFails()
+        {
+            bool result = PollyHelper.SyncroExecute<bool, IOException>(() => throw new IOException("disk not ready"), 2, 10, out IOException last);
+
+            Assert.False(result);
+            Assert.Equal("disk not ready", last.Message);
+        }
     }
 }

@@ -22,10 +22,10 @@ namespace Utility
                                            }
                                       ).ExecuteAndCapture(myMethod);
 
-            if (result.Result != null)
+            if (result.Outcome == OutcomeType.Successful)
                 return result.Result;
 
-            if (result.FinalException != null)
+            if (result.FinalException is T2)
                 lastException = (T2)result.FinalException;
             else
                 lastException = ex;

@@ -90,7 +90,8 @@ namespace Utility.SMTPEmail
     public class Email
     {
         /// <summary>
-        /// Sends through a fixed SMTP host with fixed credentials; the port comes from the caller.
+        /// Sends through a fixed SMTP host with the account set in the registry (else the built-in
+        /// one); the port comes from the caller.
         /// </summary>
         private void SendMail(MailMessage mailMsg, string smtpServerPort, string displayname = "")
         {
@@ -117,8 +118,14 @@ namespace Utility.SMTPEmail
             if (string.IsNullOrEmpty(smtpServerPort) || !GenericUtils.IsNumeric(smtpServerPort))
                 smtpServerPort = "25";
 
-            SmtpClient smtpClient = new SmtpClient("smtp-gestori.telecomitalia.it", Convert.ToInt32(smtpServerPort));
-            AccountInfo = new NetworkCredential("noreply@mailer.example", "<SMTP_PASSWORD>");
+            using SmtpClient smtpClient = new SmtpClient("smtp-gestori.telecomitalia.it", Convert.ToInt32(smtpServerPort));
+            // The account is read like the remote service's: encrypted registry values carrying the
+            // same suffixes, or the built-in account where a value is absent or empty.
+            string smtpUser = Tools.RegistryGet(Tools.HKLM(), Tools.RegistryMillenniumKey(), "MAIL_SMTP_USERNAME");
+            string smtpPwd = Tools.RegistryGet(Tools.HKLM(), Tools.RegistryMillenniumKey(), "MAIL_SMTP_PASSWORD");
+            AccountInfo = new NetworkCredential(
+                string.IsNullOrEmpty(smtpUser) ? "noreply@mailer.example" : Crypto.DecryptText(smtpUser, true).Replace(Costanti.USER_KEYS_CRYPTED_SUFFIX, string.Empty),
+                string.IsNullOrEmpty(smtpPwd) ? "<SMTP_PASSWORD>" : Crypto.DecryptText(smtpPwd, true).Replace(Costanti.PWD_KEYS_CRYPTED_SUFFIX, string.Empty));
 
             smtpClient.Credentials = AccountInfo;
             smtpClient.Send(mailMsg);
@@ -373,7 +380,7 @@ namespace Utility.SMTPEmail
                 request.RequestFormat = DataFormat.Json;
 
 
-                RestSharp.RestClient client = new RestSharp.RestClient(AzureUrl);
+                using RestSharp.RestClient client = new RestSharp.RestClient(AzureUrl);
                 client.Authenticator = new HttpBasicAuthenticator(azureUser, azurePwd);
                 // The timeout is in milliseconds: 60000 is one minute for the whole request.
                 client.Options.MaxTimeout = 60000;
@@ -550,8 +557,7 @@ namespace Utility.SMTPEmail
 
 
         /// <summary>
-        /// The Cc and Bcc arguments are accepted in this overload but are never added to the
-        /// message.
+        /// Like the overload above, with the Cc and Bcc addresses added to the message.
         /// </summary>
         public void sendEmail(
             string strFrom,
@@ -581,6 +587,11 @@ namespace Utility.SMTPEmail
 
                     mailMsg.From = new MailAddress(strFrom);
                     mailMsg.To.Add(new MailAddress(strTo));
+                    // Empty Cc or Bcc adds no one; either may list several addresses.
+                    if (!string.IsNullOrEmpty(strCC))
+                        mailMsg.CC.Add(strCC);
+                    if (!string.IsNullOrEmpty(strBCC))
+                        mailMsg.Bcc.Add(strBCC);
 
                     mailMsg.Subject = strSubject;
                     mailMsg.Body = strBody;
@@ -640,7 +651,10 @@ namespace Utility.SMTPEmail
         {
             try
             {
-                MailMessage messageToSend = new MailMessage();
+                // The message and its attachments are disposed at the end of this block, sent or
+                // not, so the attached file is closed (Mono's MailMessage.Dispose leaves them open).
+                using MailMessage messageToSend = new MailMessage();
+                using AttachmentCollection attachments = messageToSend.Attachments;
                 // An empty sender falls back to the fixed no-reply address.
                 if (string.IsNullOrEmpty(from))
                     from = "noreply@mailer.example";
