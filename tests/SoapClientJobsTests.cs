@@ -99,6 +99,19 @@ namespace Tests
         }
 
         [Fact]
+        public void BaseGatewayClientInlinesTheXopAttachmentOfAReplyWithAnUnquotedBoundary()
+        {
+            using (var service = new LocalEndpoint((request, body) => (200, "multipart/related; boundary=MIMEBoundary_r5; type=\"application/xop+xml\"", Utf8(
+                "--MIMEBoundary_r5\r\nContent-Type: application/xop+xml\r\n\r\n<?xml version=\"1.0\"?>" + Envelope(Soap12, "<r:Ricevuta xmlns:r=\"urn:test\" xmlns:xop=\"http://www.w3.org/2004/08/xop/include\">" +
+                "<xop:Include href=\"cid:ricevuta%401\"/></r:Ricevuta>") + "\r\n--MIMEBoundary_r5\r\nContent-ID: <ricevuta@1>\r\n\r\ncmljZXZ1dG8=\r\n--MIMEBoundary_r5--\r\n"))))
+            {
+                string reply = new BaseGatewayClient().SendSoapMessage(ReportRequest, "urn:test:Referto", service.Url, SoapVersion.SOAP12, 5000, null, null, null, out _);
+
+                Assert.Equal("cmljZXZ1dG8=", Text(Load(reply), "Ricevuta"));
+            }
+        }
+
+        [Fact]
         public void SoapBaseClientInsertAuthenticationAddsOneTimedWsSecurityHeaderAndTheToken()
         {
             string message = "<soap:Envelope xmlns:soap=\"" + Soap12 + "\"><soap:Header><t:Hmac xmlns:t=\"urn:test\">SECURITY_TOKEN_HMAC</t:Hmac></soap:Header><soap:Body/></soap:Envelope>";

@@ -131,16 +131,16 @@ namespace Utility.SoapClient
 
                 // Parsing dell'envelope di risposta in caso di MTOM
                 // -------------------------------------------------
-                int inx = resp.ContentType.ToLower().IndexOf("boundary");
+                int inx = resp.ContentType.ToLower().IndexOf("boundary=");
                 if (inx > 0)
                 {
                     // trova la stringa boundary della risposta
-                    inx += 10;
-                    // The boundary value starts ten characters after the index of "boundary",
-                    // which skips the eight letters, the equals sign and an opening quote. The
-                    // value is read up to the next double quote, so this parser expects a quoted
-                    // boundary parameter.
-                    string Boundary = "--" + resp.ContentType.Substring(inx, resp.ContentType.IndexOf("\"", inx) - inx);
+                    inx += "boundary=".Length;
+                    // The boundary value ends at the next semicolon, or at the end of the header
+                    // when it is the last parameter. Quotes are removed, so both quoted and
+                    // unquoted forms are accepted.
+                    int index_semicolon = resp.ContentType.IndexOf(";", inx) > -1 ? resp.ContentType.IndexOf(";", inx) : resp.ContentType.Length;
+                    string Boundary = "--" + resp.ContentType.Substring(inx, index_semicolon - inx).Replace("\"", string.Empty);
 
                     // ricerca le occorrenze della stringa boundary nel contenuto
 
@@ -206,6 +206,7 @@ namespace Utility.SoapClient
                     int inxInclude = SOAPEnvelope.IndexOf("<xop:Include");
                     if (inxInclude >= 0)
                     {
+                        int inxIncludeNode = inxInclude;
                         // The offset of 23 assumes the attribute follows the element name in a
                         // fixed layout. The identifier is read from that point up to the next
                         // double quote, so another attribute order or spacing would give a wrong
@@ -216,9 +217,10 @@ namespace Utility.SoapClient
                         // Content-ID header is not, so it is decoded before matching.
                         UUID = "Content-ID: <" + System.Web.HttpUtility.UrlDecode(UUID) + ">";
 
+                        // Only the part that carries the referenced Content-ID is inlined.
                         for (int i = 0; i < MessageMIMEArray.Count; i++)
                         {
-                            if (i == EnvelopeMIME)
+                            if (i == EnvelopeMIME || MessageMIMEArray[i].IndexOf(UUID) < 0)
                                 continue;
 
                             string tempMIME = MessageMIMEArray[i];
@@ -235,12 +237,13 @@ namespace Utility.SoapClient
                                 {
                                     break;
                                 }
-                                inx += 2;
+                                inx += 4;
 
                                 string EncodedAttachment = CondidateMIME.Substring(inx);
 
-                                MessageMIMEArray[i] = tempMIME.Remove(inxInclude, tempMIME.IndexOf(">", inxInclude) - inxInclude);
-                                MessageMIMEArray[i] = tempMIME.Insert(inxInclude, EncodedAttachment);
+                                // The whole Include node of the envelope gives way to the part's body.
+                                SOAPEnvelope = SOAPEnvelope.Remove(inxIncludeNode, SOAPEnvelope.IndexOf(">", inxInclude) + 1 - inxIncludeNode);
+                                SOAPEnvelope = SOAPEnvelope.Insert(inxIncludeNode, EncodedAttachment);
                             }
                             inx = MessageMIMEArray[i].IndexOf("\r\n\r\n");
                             inx += 4;
