@@ -112,6 +112,18 @@ namespace Tests
         }
 
         [Fact]
+        public void SoapClientGivesNoPdfForAReplyWithoutOne()
+        {
+            using (var service = new LocalEndpoint((request, body) => (200, "application/soap+xml", Utf8(Envelope(Soap12, "<r:Esito xmlns:r=\"urn:test\">nessun referto</r:Esito>")))))
+            {
+                string reply = new SoapClient().SendSoapMessage(service.Url, "urn:test:Referto", ReportRequest, 5000, out byte[] pdf);
+
+                Assert.Equal("nessun referto", Text(Load(reply), "Esito"));
+                Assert.Null(pdf);
+            }
+        }
+
+        [Fact]
         public void SoapBaseClientInsertAuthenticationAddsOneTimedWsSecurityHeaderAndTheToken()
         {
             string message = "<soap:Envelope xmlns:soap=\"" + Soap12 + "\"><soap:Header><t:Hmac xmlns:t=\"urn:test\">SECURITY_TOKEN_HMAC</t:Hmac></soap:Header><soap:Body/></soap:Envelope>";

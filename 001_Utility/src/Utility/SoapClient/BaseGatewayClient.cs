@@ -400,7 +400,8 @@ namespace Utility.SoapClient
             if (boundary1.LongLength > data.LongLength)
                 return null;
 
-            int startIndex = 0;
+            // When there is no match, startIndex stays -1 and the slice below is out of range.
+            int startIndex = -1;
             for (long i = 0; i < data.LongLength; i++)
             {
                 long tempCounter = i;
@@ -435,7 +436,8 @@ namespace Utility.SoapClient
             byte[] arrData;
             try
             {
-                // An out-of-range slice throws here and gives null rather than an exception.
+                // An out-of-range slice, as when the pattern is absent, throws here and gives
+                // null rather than an exception.
                 arrData = new byte[Length];
                 Array.Copy(data, startPosition, arrData, 0, Length);
                 return arrData;
