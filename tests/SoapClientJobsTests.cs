@@ -283,6 +283,19 @@ namespace Tests
         }
 
         [Fact]
+        public void SamlGatewayClientThrowsTheSoap11FaultWithoutActorAndDetail()
+        {
+            using (var endpoint = new LocalEndpoint((request, body) => (500, "text/xml", Utf8(Envelope(Soap11,
+                "<soapenv:Fault><soapenv:faultcode>soapenv:Server</soapenv:faultcode><soapenv:faultstring>Servizio sospeso</soapenv:faultstring></soapenv:Fault>")))))
+            {
+                var client = new SamlGatewayClient(new WebServiceConfig { SecurityUrl = endpoint.Url, SecurityVersion = SoapVersion.SOAP11 });
+
+                Assert.Equal("Servizio sospeso", Assert.ThrowsAny<Exception>(() =>
+                    client.AuthenticateAndGetAssertion(IdpCertificate, User, "vecchia", AuthData(), SAMLVersion.SAML20, DateTime.UtcNow, out _, out _)).Message);
+            }
+        }
+
+        [Fact]
         public void SamlClientGetsAnAssertionTimedByTheSntpServer()
         {
             var serverTime = new DateTime(2031, 5, 6, 7, 8, 9, DateTimeKind.Utc);

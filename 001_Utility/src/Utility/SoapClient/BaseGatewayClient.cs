@@ -1320,12 +1320,12 @@ namespace Utility.SoapClient
             // Parsing Fault da webservice .net 
             try
             {
-                // If any of faultcode, faultstring, faultactor or detail is missing, the null
-                // dereference throws, and control falls to the second layout below.
+                // If faultcode or faultstring is missing, the null dereference throws, and control
+                // falls to the second layout below. faultactor and detail are optional.
                 string faultcode = fNode.SelectSingleNode("soap:faultcode", nsmgr).InnerText;
                 string faultstring = fNode.SelectSingleNode("soap:faultstring", nsmgr).InnerText;
-                string faultactor = fNode.SelectSingleNode("soap:faultactor", nsmgr).InnerText;
-                XmlNode faultdetail = fNode.SelectSingleNode("soap:detail", nsmgr).ChildNodes[0];
+                string faultactor = fNode.SelectSingleNode("soap:faultactor", nsmgr)?.InnerText;
+                XmlNode faultdetail = fNode.SelectSingleNode("soap:detail", nsmgr)?.ChildNodes[0];
 
                 // faultcode is taken as an unqualified name, so a prefixed value such as
                 // "soap:Server" is kept whole as the local name.
