@@ -565,10 +565,9 @@ namespace Utility.SoapClient
             }
             catch (System.Exception ex)
             {
-                // Unlike GetResponse, any other failure here, including a reply with no envelope
-                // part, is returned as the message text instead of being thrown. Callers cannot
-                // tell an error text from a reply by type.
-                IncomingString = ex.Message;
+                // As in GetResponse, any other failure here, including a reply with no envelope
+                // part, is thrown rather than returned as the reply.
+                throw;
             }
             finally
             {
@@ -686,7 +685,7 @@ namespace Utility.SoapClient
             }
             catch (System.Exception ex)
             {
-                IncomingString = ex.Message;
+                throw;
             }
             finally
             {
@@ -697,7 +696,7 @@ namespace Utility.SoapClient
                     resp.Close();
             }
 
-            // The list is returned even after an error and can be empty. It holds every part
+            // The list is returned even after a network error and can be empty. It holds every part
             // found, including the envelope part.
             oRespContent = xmlMessageMIMEArray;
 
