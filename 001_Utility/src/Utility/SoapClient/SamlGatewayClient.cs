@@ -265,14 +265,13 @@ namespace Utility.SoapClient
                 var token = new SoapSecurityToken();
                 string cCreated = assertion.SelectSingleNode("samas:Conditions", manager).Attributes["NotBefore"].Value;
                 string cExpires = assertion.SelectSingleNode("samas:Conditions", manager).Attributes["NotOnOrAfter"].Value;
-                // ParseExact needs an exact match with the template. If the service sends
-                // fractional seconds or an offset, parsing fails and the empty catch leaves
+                // Any xs:dateTime form is read, with or without fractional seconds or an offset,
+                // and given as local time. If parsing fails, the empty catch leaves
                 // Created/Expires at their defaults.
-                IFormatProvider culture = new CultureInfo("it-IT", true);
                 try
                 {
-                    token.Created = DateTime.ParseExact(cCreated, UTCDATETIMEFORMATTEMPLATE, culture);
-                    token.Expires = DateTime.ParseExact(cExpires, UTCDATETIMEFORMATTEMPLATE, culture);
+                    token.Created = XmlConvert.ToDateTime(cCreated, XmlDateTimeSerializationMode.Local);
+                    token.Expires = XmlConvert.ToDateTime(cExpires, XmlDateTimeSerializationMode.Local);
                 }
                 catch (Exception)
                 {
