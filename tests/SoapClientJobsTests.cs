@@ -99,6 +99,31 @@ namespace Tests
         }
 
         [Fact]
+        public void BaseGatewayClientInlinesTheXopAttachmentOfAReplyWithAnUnquotedBoundary()
+        {
+            using (var service = new LocalEndpoint((request, body) => (200, "multipart/related; boundary=MIMEBoundary_r5; type=\"application/xop+xml\"", Utf8(
+                "--MIMEBoundary_r5\r\nContent-Type: application/xop+xml\r\n\r\n<?xml version=\"1.0\"?>" + Envelope(Soap12, "<r:Ricevuta xmlns:r=\"urn:test\" xmlns:xop=\"http://www.w3.org/2004/08/xop/include\">" +
+                "<xop:Include href=\"cid:ricevuta%401\"/></r:Ricevuta>") + "\r\n--MIMEBoundary_r5\r\nContent-ID: <ricevuta@1>\r\n\r\ncmljZXZ1dG8=\r\n--MIMEBoundary_r5--\r\n"))))
+            {
+                string reply = new BaseGatewayClient().SendSoapMessage(ReportRequest, "urn:test:Referto", service.Url, SoapVersion.SOAP12, 5000, null, null, null, out _);
+
+                Assert.Equal("cmljZXZ1dG8=", Text(Load(reply), "Ricevuta"));
+            }
+        }
+
+        [Fact]
+        public void SoapClientGivesNoPdfForAReplyWithoutOne()
+        {
+            using (var service = new LocalEndpoint((request, body) => (200, "application/soap+xml", Utf8(Envelope(Soap12, "<r:Esito xmlns:r=\"urn:test\">nessun referto</r:Esito>")))))
+            {
+                string reply = new SoapClient().SendSoapMessage(service.Url, "urn:test:Referto", ReportRequest, 5000, out byte[] pdf);
+
+                Assert.Equal("nessun referto", Text(Load(reply), "Esito"));
+                Assert.Null(pdf);
+            }
+        }
+
+        [Fact]
         public void SoapBaseClientInsertAuthenticationAddsOneTimedWsSecurityHeaderAndTheToken()
         {
             string message = "<soap:Envelope xmlns:soap=\"" + Soap12 + "\"><soap:Header><t:Hmac xmlns:t=\"urn:test\">SECURITY_TOKEN_HMAC</t:Hmac></soap:Header><soap:Body/></soap:Envelope>";
@@ -255,6 +280,19 @@ namespace Tests
                 Assert.Equal(User, Text(Load(token.Assertion), "NameID"));
             }
             File.Delete(certificateFile);
+        }
+
+        [Fact]
+        public void SamlGatewayClientThrowsTheSoap11FaultWithoutActorAndDetail()
+        {
+            using (var endpoint = new LocalEndpoint((request, body) => (500, "text/xml", Utf8(Envelope(Soap11,
+                "<soapenv:Fault><soapenv:faultcode>soapenv:Server</soapenv:faultcode><soapenv:faultstring>Servizio sospeso</soapenv:faultstring></soapenv:Fault>")))))
+            {
+                var client = new SamlGatewayClient(new WebServiceConfig { SecurityUrl = endpoint.Url, SecurityVersion = SoapVersion.SOAP11 });
+
+                Assert.Equal("Servizio sospeso", Assert.ThrowsAny<Exception>(() =>
+                    client.AuthenticateAndGetAssertion(IdpCertificate, User, "vecchia", AuthData(), SAMLVersion.SAML20, DateTime.UtcNow, out _, out _)).Message);
+            }
         }
 
         [Fact]

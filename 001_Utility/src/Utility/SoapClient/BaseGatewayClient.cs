@@ -131,16 +131,16 @@ namespace Utility.SoapClient
 
                 // Parsing dell'envelope di risposta in caso di MTOM
                 // -------------------------------------------------
-                int inx = resp.ContentType.ToLower().IndexOf("boundary");
+                int inx = resp.ContentType.ToLower().IndexOf("boundary=");
                 if (inx > 0)
                 {
                     // trova la stringa boundary della risposta
-                    inx += 10;
-                    // The boundary value starts ten characters after the index of "boundary",
-                    // which skips the eight letters, the equals sign and an opening quote. The
-                    // value is read up to the next double quote, so this parser expects a quoted
-                    // boundary parameter.
-                    string Boundary = "--" + resp.ContentType.Substring(inx, resp.ContentType.IndexOf("\"", inx) - inx);
+                    inx += "boundary=".Length;
+                    // The boundary value ends at the next semicolon, or at the end of the header
+                    // when it is the last parameter. Quotes are removed, so both quoted and
+                    // unquoted forms are accepted.
+                    int index_semicolon = resp.ContentType.IndexOf(";", inx) > -1 ? resp.ContentType.IndexOf(";", inx) : resp.ContentType.Length;
+                    string Boundary = "--" + resp.ContentType.Substring(inx, index_semicolon - inx).Replace("\"", string.Empty);
 
                     // ricerca le occorrenze della stringa boundary nel contenuto
 
@@ -206,6 +206,7 @@ namespace Utility.SoapClient
                     int inxInclude = SOAPEnvelope.IndexOf("<xop:Include");
                     if (inxInclude >= 0)
                     {
+                        int inxIncludeNode = inxInclude;
                         // The offset of 23 assumes the attribute follows the element name in a
                         // fixed layout. The identifier is read from that point up to the next
                         // double quote, so another attribute order or spacing would give a wrong
@@ -216,9 +217,10 @@ namespace Utility.SoapClient
                         // Content-ID header is not, so it is decoded before matching.
                         UUID = "Content-ID: <" + System.Web.HttpUtility.UrlDecode(UUID) + ">";
 
+                        // Only the part that carries the referenced Content-ID is inlined.
                         for (int i = 0; i < MessageMIMEArray.Count; i++)
                         {
-                            if (i == EnvelopeMIME)
+                            if (i == EnvelopeMIME || MessageMIMEArray[i].IndexOf(UUID) < 0)
                                 continue;
 
                             string tempMIME = MessageMIMEArray[i];
@@ -235,12 +237,13 @@ namespace Utility.SoapClient
                                 {
                                     break;
                                 }
-                                inx += 2;
+                                inx += 4;
 
                                 string EncodedAttachment = CondidateMIME.Substring(inx);
 
-                                MessageMIMEArray[i] = tempMIME.Remove(inxInclude, tempMIME.IndexOf(">", inxInclude) - inxInclude);
-                                MessageMIMEArray[i] = tempMIME.Insert(inxInclude, EncodedAttachment);
+                                // The whole Include node of the envelope gives way to the part's body.
+                                SOAPEnvelope = SOAPEnvelope.Remove(inxIncludeNode, SOAPEnvelope.IndexOf(">", inxInclude) + 1 - inxIncludeNode);
+                                SOAPEnvelope = SOAPEnvelope.Insert(inxIncludeNode, EncodedAttachment);
                             }
                             inx = MessageMIMEArray[i].IndexOf("\r\n\r\n");
                             inx += 4;
@@ -397,7 +400,8 @@ namespace Utility.SoapClient
             if (boundary1.LongLength > data.LongLength)
                 return null;
 
-            int startIndex = 0;
+            // When there is no match, startIndex stays -1 and the slice below is out of range.
+            int startIndex = -1;
             for (long i = 0; i < data.LongLength; i++)
             {
                 long tempCounter = i;
@@ -432,7 +436,8 @@ namespace Utility.SoapClient
             byte[] arrData;
             try
             {
-                // An out-of-range slice throws here and gives null rather than an exception.
+                // An out-of-range slice, as when the pattern is absent, throws here and gives
+                // null rather than an exception.
                 arrData = new byte[Length];
                 Array.Copy(data, startPosition, arrData, 0, Length);
                 return arrData;
@@ -560,10 +565,9 @@ namespace Utility.SoapClient
             }
             catch (System.Exception ex)
             {
-                // Unlike GetResponse, any other failure here, including a reply with no envelope
-                // part, is returned as the message text instead of being thrown. Callers cannot
-                // tell an error text from a reply by type.
-                IncomingString = ex.Message;
+                // As in GetResponse, any other failure here, including a reply with no envelope
+                // part, is thrown rather than returned as the reply.
+                throw;
             }
             finally
             {
@@ -681,7 +685,7 @@ namespace Utility.SoapClient
             }
             catch (System.Exception ex)
             {
-                IncomingString = ex.Message;
+                throw;
             }
             finally
             {
@@ -692,7 +696,7 @@ namespace Utility.SoapClient
                     resp.Close();
             }
 
-            // The list is returned even after an error and can be empty. It holds every part
+            // The list is returned even after a network error and can be empty. It holds every part
             // found, including the envelope part.
             oRespContent = xmlMessageMIMEArray;
 
@@ -1315,12 +1319,12 @@ namespace Utility.SoapClient
             // Parsing Fault da webservice .net 
             try
             {
-                // If any of faultcode, faultstring, faultactor or detail is missing, the null
-                // dereference throws, and control falls to the second layout below.
+                // If faultcode or faultstring is missing, the null dereference throws, and control
+                // falls to the second layout below. faultactor and detail are optional.
                 string faultcode = fNode.SelectSingleNode("soap:faultcode", nsmgr).InnerText;
                 string faultstring = fNode.SelectSingleNode("soap:faultstring", nsmgr).InnerText;
-                string faultactor = fNode.SelectSingleNode("soap:faultactor", nsmgr).InnerText;
-                XmlNode faultdetail = fNode.SelectSingleNode("soap:detail", nsmgr).ChildNodes[0];
+                string faultactor = fNode.SelectSingleNode("soap:faultactor", nsmgr)?.InnerText;
+                XmlNode faultdetail = fNode.SelectSingleNode("soap:detail", nsmgr)?.ChildNodes[0];
 
                 // faultcode is taken as an unqualified name, so a prefixed value such as
                 // "soap:Server" is kept whole as the local name.
