@@ -301,6 +301,15 @@ namespace Tests
             File.Delete(certificateFile);
         }
 
+        [Fact]
+        public void SoapBaseClientThrowsOnlyForTheFaultOrErrorOfASoap12Reply()
+        {
+            SoapBaseClient.ThrowSoapFaultException(Envelope(Soap12, "<r:Esito xmlns:r=\"urn:test\">ok</r:Esito>"), null);
+            Assert.Equal("SoapException", Assert.ThrowsAny<Exception>(() => SoapBaseClient.ThrowSoapFaultException(Envelope(Soap12, "<soapenv:Fault><soapenv:Code>" +
+                "<soapenv:Value>soapenv:Sender</soapenv:Value></soapenv:Code><soapenv:Reason><soapenv:Text>Richiesta errata</soapenv:Text></soapenv:Reason></soapenv:Fault>"), null)).GetType().Name);
+            Assert.Throws<SoapClientException>(() => SoapBaseClient.ThrowSoapFaultException(Envelope(Soap12, "<ERROR>Server.SecurityViolation</ERROR>"), null));
+        }
+
         /// <summary>
         /// Stands in for the identity provider: checks the RSA-encrypted digest nonce + created + password
         /// of the user, and answers with an assertion built from the request (user name, context,

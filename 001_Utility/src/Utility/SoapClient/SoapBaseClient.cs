@@ -1205,7 +1205,7 @@ namespace Utility.SoapClient
 
 
                 #region fault SOAP 1.1
-                XmlNode _faultNode = bodyNode.SelectSingleNode("soap:Fault");
+                XmlNode _faultNode = bodyNode.SelectSingleNode("SO:Fault", nsmgr);
                 string fcode = _faultNode != null ? _faultNode.InnerText : string.Empty;
                 XmlNode _faultNode2 = bodyNode.SelectSingleNode("faultstring");
                 string fstring = _faultNode2 != null ? _faultNode2.InnerText : string.Empty;
@@ -1229,7 +1229,8 @@ namespace Utility.SoapClient
                 }
                 #endregion
 
-                throw new SoapException(fstring, new XmlQualifiedName(fcode), factor, fdetail);
+                if (_faultNode != null || !string.IsNullOrEmpty(error))
+                    throw new SoapException(fstring, new XmlQualifiedName(fcode), factor, fdetail);
             }
             catch (SoapException err)
             {
@@ -1238,7 +1239,9 @@ namespace Utility.SoapClient
             catch (Exception)
             {
                 string strNamespace = "";
-                XmlNode faultNode7 = bodyNode.SelectSingleNode("*[local-name()='Fault']", nsmgr).ChildNodes[0];
+                XmlNode faultNode7 = bodyNode.SelectSingleNode("*[local-name()='Fault']", nsmgr)?.ChildNodes[0];
+                if (faultNode7 == null)
+                    throw;
                 strNamespace = faultNode7.SelectSingleNode("*[local-name()='Text']", nsmgr).InnerText;
 
                 throw new SoapClientException(faultNode7.SelectSingleNode("*[local-name()='Value']", nsmgr).InnerText, strNamespace);
