@@ -189,6 +189,20 @@ namespace Tests
         }
 
         [Fact]
+        public void SoapBaseClientReadsAMultipartReplyWhoseBodyReferencesNoPart()
+        {
+            using (var service = new LocalEndpoint((request, body) => (200, "multipart/related; type=\"application/xop+xml\"; boundary=\"uuid:r4\"", Utf8(
+                "--uuid:r4\r\nContent-Type: application/xop+xml; type=\"application/soap+xml\"\r\n\r\n" + Envelope(Soap12, "<r:Esito xmlns:r=\"urn:test\">accolto</r:Esito>") + "\r\n--uuid:r4--\r\n"))))
+            {
+                string reply = new SoapBaseClient().SendSoapMessageAndGetReferencedBinaryAttachment(Envelope(Soap12, "<m:Stato xmlns:m=\"urn:test\"/>", "soap"), "urn:test:Stato",
+                    service.Url, SoapVersion.SOAP12, 5000, true, null, "test", null, null, out byte[] referenced);
+
+                Assert.Equal("accolto", Text(Load(reply), "Esito"));
+                Assert.Null(referenced);
+            }
+        }
+
+        [Fact]
         public void SoapBaseClientSendsHttpBasicCredentials()
         {
             using (var service = new LocalEndpoint((request, body) =>

@@ -1524,7 +1524,7 @@ namespace Utility.SoapClient
                 byte[] packageBytes = ReadStreamHttpResponseToByteArray(webresponse.GetResponseStream());
                 binaryAttach = packageBytes;
 
-                if (webresponse.ContentType.Contains("Multipart/Related;"))
+                if (webresponse.ContentType.IndexOf("Multipart/Related;", StringComparison.OrdinalIgnoreCase) >= 0)
                 {
                     byte[] lineAndRespHeaders = Encoding.UTF8.GetBytes("SOAPAction: " + webresponse.Headers.Get("SOAPAction") + "\r\nContent-Type: " +
                                                                                 webresponse.ContentType + "\r\n\r\n");
@@ -1708,6 +1708,8 @@ namespace Utility.SoapClient
                 {
                     position += Encoding.UTF8.GetBytes("boundary=").Length;
                     end = Tools.IndexOfSequence(packageBytes, Encoding.UTF8.GetBytes(";"), position);
+                    int lineEnd = Tools.IndexOfSequence(packageBytes, Encoding.UTF8.GetBytes("\r\n"), position);
+                    if (lineEnd > 0 && (end < 0 || lineEnd < end)) end = lineEnd;
                     end = (end > 0 ? end : packageBytes.Length);
 
                     if (end > 0)
@@ -1832,7 +1834,7 @@ namespace Utility.SoapClient
 
             if (resTag != null)
             {
-                cid = resTag.Attributes["href"].Value;
+                cid = resTag.Attributes["href"]?.Value;
                 if (!string.IsNullOrEmpty(cid))
                 {
                     if (cid.IndexOf("cid:") > -1)
