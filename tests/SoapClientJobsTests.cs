@@ -189,6 +189,34 @@ namespace Tests
         }
 
         [Fact]
+        public void SoapBaseClientSendsEachInvoiceAttachmentWhereItsReferencePoints()
+        {
+            using (var service = new LocalEndpoint((request, body) =>
+            {
+                bool mtom = request.ContentType.StartsWith("Multipart/Related");
+                List<string> parts = mtom ? MimeParts(request.ContentType, body) : null;
+                var received = new List<string>();
+                foreach (XmlNode document in Load(mtom ? parts[0].Substring(parts[0].IndexOf("\r\n\r\n") + 4) : Encoding.UTF8.GetString(body)).SelectNodes("//*[local-name()='DocumentoAllegato']"))
+                {
+                    string id = mtom ? "Content-ID: <" + document.FirstChild.Attributes["href"].Value.Substring(4) + ">\r\n\r\n" : null;
+                    string part = mtom ? parts.Find(p => p.Contains(id)) : null;
+                    received.Add(!mtom ? Encoding.UTF8.GetString(Convert.FromBase64String(document.InnerText)) : part == null ? "?" : part.Substring(part.IndexOf(id) + id.Length).TrimEnd('\r', '\n'));
+                }
+                return (200, "text/xml", Utf8(Envelope(Soap12, "<r:Ricevuti xmlns:r=\"urn:test\">" + string.Join(",", received) + "</r:Ricevuti>")));
+            }))
+            {
+                string allegato = "<v1:DocumentoAllegato><xop:Include href=\"cid:my_soap_base64_content_to_binary_attachment\"/></v1:DocumentoAllegato>";
+                string message = "<soap:Envelope xmlns:soap=\"" + Soap12 + "\" xmlns:v1=\"urn:test:fatture\" xmlns:xop=\"http://www.w3.org/2004/08/xop/include\"><soap:Body>" +
+                    "<v1:Fatture>" + allegato + allegato + "</v1:Fatture></soap:Body></soap:Envelope>";
+                var attachments = new List<byte[]> { Utf8("fattura 1"), Utf8("fattura 2") };
+
+                foreach (bool mtom in new[] { true, false })
+                    Assert.Equal("fattura 1,fattura 2", Text(Load(new SoapBaseClient().SendSoapMessageAndEmbedReferencedResponseAttachment(message, "urn:test:CaricaFattura", service.Url,
+                        SoapVersion.SOAP12, 5000, mtom, attachments, "test", null, null)), "Ricevuti"));
+            }
+        }
+
+        [Fact]
         public void SoapBaseClientReadsAMultipartReplyWhoseBodyReferencesNoPart()
         {
             using (var service = new LocalEndpoint((request, body) => (200, "multipart/related; type=\"application/xop+xml\"; boundary=\"uuid:r4\"", Utf8(

@@ -1404,12 +1404,13 @@ namespace Utility.SoapClient
                         {
                             if (mtomMode)
                             {
-                                sRq = Regex.Replace(sRq, "<xop:Include(.*?)href=\"cid:my_soap_base64_content_to_binary_attachment(.*?)\"/>", string.Format("<xop:Include href=\"cid:my_soap_base64_content_to_binary_attachment_{0}\"/>", i, i), RegexOptions.IgnoreCase);
+                                sRq = new Regex("<xop:Include([^>]*?)href=\"cid:my_soap_base64_content_to_binary_attachment(.*?)\"/>", RegexOptions.IgnoreCase).Replace(sRq, string.Format("<xop:Include href=\"cid:my_soap_base64_content_to_binary_attachment_{0}\"/>", i, i), 1);
                                 sRq = sRq.Replace(string.Format("my_soap_base64_content_to_binary_attachment_{0}", i), getMessageUuid[i]);
                             }
                             else
                             {
-                                sRq = Regex.Replace(sRq, "<v1:DocumentoAllegato>(.*?)</v1:DocumentoAllegato>", string.Format("<v1:DocumentoAllegato>my_soap_base64_content_to_binary_attachment_{0}</v1:DocumentoAllegato>", i, i), RegexOptions.IgnoreCase);
+                                int n = 0;
+                                sRq = Regex.Replace(sRq, "<v1:DocumentoAllegato>(.*?)</v1:DocumentoAllegato>", m => n++ == i ? string.Format("<v1:DocumentoAllegato>my_soap_base64_content_to_binary_attachment_{0}</v1:DocumentoAllegato>", i, i) : m.Value, RegexOptions.IgnoreCase);
                                 sRq = sRq.Replace(string.Format("my_soap_base64_content_to_binary_attachment_{0}", i), System.Convert.ToBase64String(attachmentBinaryList[i]));
                             }
 
@@ -1421,6 +1422,7 @@ namespace Utility.SoapClient
                             xmlnsmgr.AddNamespace("wsa", "http://www.w3.org/2005/08/addressing");
                             xmlnsmgr.AddNamespace("xmldsig", "http://www.w3.org/2000/09/xmldsig#");
                             xmlnsmgr.AddNamespace("wsse", "http://docs.oasis-open.org/wss/2004/01/oasis-200401-wss-wssecurity-secext-1.0.xsd");
+                            xmlnsmgr.AddNamespace("v1", sRqDoc.DocumentElement.GetNamespaceOfPrefix("v1"));
                             string XmlNamespace = MilleUtils.GetValue(sRqDoc, xmlnsmgr, string.Format("soapenv:Body/v1:Trasmissione{0}/Trasmissione/Segnalazione/v1:AllegatoSegnalazione/v1:DocumentoAllegato", i + 1));
                             sRq = sRq.Replace(string.Format("#ReplaceBLOCKEDRULE_{0}", i), XmlNamespace);
                         }
@@ -1454,7 +1456,7 @@ namespace Utility.SoapClient
                             string whole;
                             for (int i = 0; i <= attachmentBinaryList.Count - 1; i++)
                             {
-                                string stringTemp = CRLF + CRLF + "--" + mimeBoundary + CRLF + "Content-Type: application/vnd.gov.mef.fa.trasmissione-" + getMessageUuid[i] + CRLF + CRLF;
+                                string stringTemp = CRLF + CRLF + "--" + mimeBoundary + CRLF + "Content-Type: application/vnd.gov.mef.fa.trasmissione" + CRLF + "Content-ID: <" + getMessageUuid[i] + ">" + CRLF + CRLF;
                                 buffer3List.Add(System.Text.Encoding.UTF8.GetBytes(stringTemp));
                                 longTot_Header += buffer3List[i].Length;
                                 longTot_Header += attachmentBinaryList[i].Length;
