@@ -267,6 +267,7 @@ namespace Tests
                 string reply = client.SendSoapMessage(message, "urn:test:Stato", service.Url, SoapVersion.SOAP11, 5000, null, null, null, serverCertificate, "test");
 
                 Assert.Equal("7", Text(Load(reply), "Esito"));
+                Assert.ThrowsAny<WebException>(() => new WebClient().UploadString(service.Url, message));
                 Assert.ThrowsAny<WebException>(() => client.SendSoapMessage(message, "urn:test:Stato", service.Url, SoapVersion.SOAP11, 5000, null, null, null, UserCertificate, "test"));
             }
         }

@@ -319,7 +319,7 @@ namespace Utility.SoapClient
                     }
                     else
                     {
-                        System.Net.ServicePointManager.ServerCertificateValidationCallback = delegate (object sender, X509Certificate remoteServerCertificate, X509Chain chain, SslPolicyErrors sslPolicyErrors)
+                        webrequest.ServerCertificateValidationCallback = delegate (object sender, X509Certificate remoteServerCertificate, X509Chain chain, SslPolicyErrors sslPolicyErrors)
                         {
                             bool flagOk = remoteServerCertificate.Equals(serverCertificate);
                             if (LogHelper != null) LogHelper.LogInfo("accettazione " + serverCertificate.GetNameInfo(X509NameType.SimpleName, true) + "." + (flagOk ? "ACCETTATO" : "RIFIUTATO") + Environment.NewLine + (flagOk ? "" : "ECCEZIONE:" + remoteServerCertificate.Subject + "."));
