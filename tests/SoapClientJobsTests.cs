@@ -254,6 +254,17 @@ namespace Tests
         }
 
         [Fact]
+        public void SoapBaseClientBasicAuthFailsOnAMultipartReplyWithoutSoap12Part()
+        {
+            using (var service = new LocalEndpoint((request, body) => (200, "multipart/related; boundary=\"uuid:r5\"; type=\"text/xml\"", Utf8(
+                "--uuid:r5\r\nContent-Type: text/xml\r\n\r\n" + Envelope(Soap11, "<r:Benvenuto xmlns:r=\"urn:test\">medico</r:Benvenuto>") + "\r\n--uuid:r5--\r\n"))))
+            {
+                Assert.Equal("Contenuto non trovato", Assert.ThrowsAny<Exception>(() => new SoapBaseClient().SendSoapMessageWithBasicAuth("medico", "segreta",
+                    Envelope(Soap11, "<m:Accesso xmlns:m=\"urn:test\"/>", "soap"), "urn:test:Accesso", service.Url, SoapVersion.SOAP11, 5000, null, out _, out _)).Message);
+            }
+        }
+
+        [Fact]
         public void SoapBaseClientTrustsOnlyThePinnedServerCertificateAndReadsItsMultipartReply()
         {
             var serverCertificate = TestCertificates.Create("127.0.0.1");

@@ -928,7 +928,7 @@ namespace Utility.SoapClient
             }
             catch (Exception e)
             {
-                ret = e.Message;
+                throw e;
             }
             finally
             {
@@ -1019,7 +1019,7 @@ namespace Utility.SoapClient
             }
             catch (Exception e)
             {
-                ret = e.Message;
+                throw e;
             }
             finally
             {
