@@ -248,8 +248,9 @@ namespace Tests
                 string reply = client.SendSoapMessageWithBasicAuthAndGetReferencedBinaryAttachment(message, "urn:test:Accesso", service.Url, SoapVersion.SOAP11, 5000, true, null, "test", "medico", "segreta", out _);
                 Assert.Equal("medico", Text(Load(reply), "Benvenuto"));
 
-                reply = client.SendSoapMessageWithBasicAuth("medico", "segreta", message, "urn:test:Accesso", service.Url, SoapVersion.SOAP11, 5000, null, out _, out _);
+                reply = client.SendSoapMessageWithBasicAuth("medico", "segreta", message, "urn:test:Accesso", service.Url, SoapVersion.SOAP11, 5000, null, out _, out byte[] pdf);
                 Assert.Equal("medico", Text(Load(reply), "Benvenuto"));
+                Assert.Null(pdf);
             }
         }
 

@@ -814,7 +814,8 @@ namespace Utility.SoapClient
 
             long position;
             bool isEqual;
-            int positionStart = 0;
+            // When there is no match, positionStart stays -1 and the copy below is out of range.
+            int positionStart = -1;
 
             for (position = 0; position < packageBytes.Length; position++)
             {
