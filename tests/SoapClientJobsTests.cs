@@ -214,6 +214,48 @@ namespace Tests
         }
 
         [Fact]
+        public void SoapBaseClientSendsEachInvoiceAttachmentWhereItsReferencePoints()
+        {
+            using (var service = new LocalEndpoint((request, body) =>
+            {
+                bool mtom = request.ContentType.StartsWith("Multipart/Related");
+                List<string> parts = mtom ? MimeParts(request.ContentType, body) : null;
+                var received = new List<string>();
+                foreach (XmlNode document in Load(mtom ? parts[0].Substring(parts[0].IndexOf("\r\n\r\n") + 4) : Encoding.UTF8.GetString(body)).SelectNodes("//*[local-name()='DocumentoAllegato']"))
+                {
+                    string id = mtom ? "Content-ID: <" + document.FirstChild.Attributes["href"].Value.Substring(4) + ">\r\n\r\n" : null;
+                    string part = mtom ? parts.Find(p => p.Contains(id)) : null;
+                    received.Add(!mtom ? Encoding.UTF8.GetString(Convert.FromBase64String(document.InnerText)) : part == null ? "?" : part.Substring(part.IndexOf(id) + id.Length).TrimEnd('\r', '\n'));
+                }
+                return (200, "text/xml", Utf8(Envelope(Soap12, "<r:Ricevuti xmlns:r=\"urn:test\">" + string.Join(",", received) + "</r:Ricevuti>")));
+            }))
+            {
+                string allegato = "<v1:DocumentoAllegato><xop:Include href=\"cid:my_soap_base64_content_to_binary_attachment\"/></v1:DocumentoAllegato>";
+                string message = "<soap:Envelope xmlns:soap=\"" + Soap12 + "\" xmlns:v1=\"urn:test:fatture\" xmlns:xop=\"http://www.w3.org/2004/08/xop/include\"><soap:Body>" +
+                    "<v1:Fatture>" + allegato + allegato + "</v1:Fatture></soap:Body></soap:Envelope>";
+                var attachments = new List<byte[]> { Utf8("fattura 1"), Utf8("fattura 2") };
+
+                foreach (bool mtom in new[] { true, false })
+                    Assert.Equal("fattura 1,fattura 2", Text(Load(new SoapBaseClient().SendSoapMessageAndEmbedReferencedResponseAttachment(message, "urn:test:CaricaFattura", service.Url,
+                        SoapVersion.SOAP12, 5000, mtom, attachments, "test", null, null)), "Ricevuti"));
+            }
+        }
+
+        [Fact]
+        public void SoapBaseClientReadsAMultipartReplyWhoseBodyReferencesNoPart()
+        {
+            using (var service = new LocalEndpoint((request, body) => (200, "multipart/related; type=\"application/xop+xml\"; boundary=\"uuid:r4\"", Utf8(
+                "--uuid:r4\r\nContent-Type: application/xop+xml; type=\"application/soap+xml\"\r\n\r\n" + Envelope(Soap12, "<r:Esito xmlns:r=\"urn:test\">accolto</r:Esito>") + "\r\n--uuid:r4--\r\n"))))
+            {
+                string reply = new SoapBaseClient().SendSoapMessageAndGetReferencedBinaryAttachment(Envelope(Soap12, "<m:Stato xmlns:m=\"urn:test\"/>", "soap"), "urn:test:Stato",
+                    service.Url, SoapVersion.SOAP12, 5000, true, null, "test", null, null, out byte[] referenced);
+
+                Assert.Equal("accolto", Text(Load(reply), "Esito"));
+                Assert.Null(referenced);
+            }
+        }
+
+        [Fact]
         public void SoapBaseClientSendsHttpBasicCredentials()
         {
             using (var service = new LocalEndpoint((request, body) =>
@@ -231,8 +273,20 @@ namespace Tests
                 string reply = client.SendSoapMessageWithBasicAuthAndGetReferencedBinaryAttachment(message, "urn:test:Accesso", service.Url, SoapVersion.SOAP11, 5000, true, null, "test", "medico", "segreta", out _);
                 Assert.Equal("medico", Text(Load(reply), "Benvenuto"));
 
-                reply = client.SendSoapMessageWithBasicAuth("medico", "segreta", message, "urn:test:Accesso", service.Url, SoapVersion.SOAP11, 5000, null, out _, out _);
+                reply = client.SendSoapMessageWithBasicAuth("medico", "segreta", message, "urn:test:Accesso", service.Url, SoapVersion.SOAP11, 5000, null, out _, out byte[] pdf);
                 Assert.Equal("medico", Text(Load(reply), "Benvenuto"));
+                Assert.Null(pdf);
+            }
+        }
+
+        [Fact]
+        public void SoapBaseClientBasicAuthFailsOnAMultipartReplyWithoutSoap12Part()
+        {
+            using (var service = new LocalEndpoint((request, body) => (200, "multipart/related; boundary=\"uuid:r5\"; type=\"text/xml\"", Utf8(
+                "--uuid:r5\r\nContent-Type: text/xml\r\n\r\n" + Envelope(Soap11, "<r:Benvenuto xmlns:r=\"urn:test\">medico</r:Benvenuto>") + "\r\n--uuid:r5--\r\n"))))
+            {
+                Assert.Equal("Contenuto non trovato", Assert.ThrowsAny<Exception>(() => new SoapBaseClient().SendSoapMessageWithBasicAuth("medico", "segreta",
+                    Envelope(Soap11, "<m:Accesso xmlns:m=\"urn:test\"/>", "soap"), "urn:test:Accesso", service.Url, SoapVersion.SOAP11, 5000, null, out _, out _)).Message);
             }
         }
 
@@ -250,6 +304,7 @@ namespace Tests
                 string reply = client.SendSoapMessage(message, "urn:test:Stato", service.Url, SoapVersion.SOAP11, 5000, null, null, null, serverCertificate, "test");
 
                 Assert.Equal("7", Text(Load(reply), "Esito"));
+                Assert.ThrowsAny<WebException>(() => new WebClient().UploadString(service.Url, message));
                 Assert.ThrowsAny<WebException>(() => client.SendSoapMessage(message, "urn:test:Stato", service.Url, SoapVersion.SOAP11, 5000, null, null, null, UserCertificate, "test"));
             }
         }
@@ -337,6 +392,15 @@ namespace Tests
                     saml.UpdatePassword(IdpCertificate, null, User, null, "sbagliata", "nuova", DateTime.UtcNow, "test")).Code);
             }
             File.Delete(certificateFile);
+        }
+
+        [Fact]
+        public void SoapBaseClientThrowsOnlyForTheFaultOrErrorOfASoap12Reply()
+        {
+            SoapBaseClient.ThrowSoapFaultException(Envelope(Soap12, "<r:Esito xmlns:r=\"urn:test\">ok</r:Esito>"), null);
+            Assert.Equal("SoapException", Assert.ThrowsAny<Exception>(() => SoapBaseClient.ThrowSoapFaultException(Envelope(Soap12, "<soapenv:Fault><soapenv:Code>" +
+                "<soapenv:Value>soapenv:Sender</soapenv:Value></soapenv:Code><soapenv:Reason><soapenv:Text>Richiesta errata</soapenv:Text></soapenv:Reason></soapenv:Fault>"), null)).GetType().Name);
+            Assert.Throws<SoapClientException>(() => SoapBaseClient.ThrowSoapFaultException(Envelope(Soap12, "<ERROR>Server.SecurityViolation</ERROR>"), null));
         }
 
         /// <summary>

@@ -319,7 +319,7 @@ namespace Utility.SoapClient
                     }
                     else
                     {
-                        System.Net.ServicePointManager.ServerCertificateValidationCallback = delegate (object sender, X509Certificate remoteServerCertificate, X509Chain chain, SslPolicyErrors sslPolicyErrors)
+                        webrequest.ServerCertificateValidationCallback = delegate (object sender, X509Certificate remoteServerCertificate, X509Chain chain, SslPolicyErrors sslPolicyErrors)
                         {
                             bool flagOk = remoteServerCertificate.Equals(serverCertificate);
                             if (LogHelper != null) LogHelper.LogInfo("accettazione " + serverCertificate.GetNameInfo(X509NameType.SimpleName, true) + "." + (flagOk ? "ACCETTATO" : "RIFIUTATO") + Environment.NewLine + (flagOk ? "" : "ECCEZIONE:" + remoteServerCertificate.Subject + "."));
@@ -814,7 +814,8 @@ namespace Utility.SoapClient
 
             long position;
             bool isEqual;
-            int positionStart = 0;
+            // When there is no match, positionStart stays -1 and the copy below is out of range.
+            int positionStart = -1;
 
             for (position = 0; position < packageBytes.Length; position++)
             {
@@ -928,7 +929,7 @@ namespace Utility.SoapClient
             }
             catch (Exception e)
             {
-                ret = e.Message;
+                throw e;
             }
             finally
             {
@@ -1019,7 +1020,7 @@ namespace Utility.SoapClient
             }
             catch (Exception e)
             {
-                ret = e.Message;
+                throw e;
             }
             finally
             {
@@ -1205,7 +1206,7 @@ namespace Utility.SoapClient
 
 
                 #region fault SOAP 1.1
-                XmlNode _faultNode = bodyNode.SelectSingleNode("soap:Fault");
+                XmlNode _faultNode = bodyNode.SelectSingleNode("SO:Fault", nsmgr);
                 string fcode = _faultNode != null ? _faultNode.InnerText : string.Empty;
                 XmlNode _faultNode2 = bodyNode.SelectSingleNode("faultstring");
                 string fstring = _faultNode2 != null ? _faultNode2.InnerText : string.Empty;
@@ -1229,7 +1230,8 @@ namespace Utility.SoapClient
                 }
                 #endregion
 
-                throw new SoapException(fstring, new XmlQualifiedName(fcode), factor, fdetail);
+                if (_faultNode != null || !string.IsNullOrEmpty(error))
+                    throw new SoapException(fstring, new XmlQualifiedName(fcode), factor, fdetail);
             }
             catch (SoapException err)
             {
@@ -1238,7 +1240,9 @@ namespace Utility.SoapClient
             catch (Exception)
             {
                 string strNamespace = "";
-                XmlNode faultNode7 = bodyNode.SelectSingleNode("*[local-name()='Fault']", nsmgr).ChildNodes[0];
+                XmlNode faultNode7 = bodyNode.SelectSingleNode("*[local-name()='Fault']", nsmgr)?.ChildNodes[0];
+                if (faultNode7 == null)
+                    throw;
                 strNamespace = faultNode7.SelectSingleNode("*[local-name()='Text']", nsmgr).InnerText;
 
                 throw new SoapClientException(faultNode7.SelectSingleNode("*[local-name()='Value']", nsmgr).InnerText, strNamespace);
@@ -1401,12 +1405,13 @@ namespace Utility.SoapClient
                         {
                             if (mtomMode)
                             {
-                                sRq = Regex.Replace(sRq, "<xop:Include(.*?)href=\"cid:my_soap_base64_content_to_binary_attachment(.*?)\"/>", string.Format("<xop:Include href=\"cid:my_soap_base64_content_to_binary_attachment_{0}\"/>", i, i), RegexOptions.IgnoreCase);
+                                sRq = new Regex("<xop:Include([^>]*?)href=\"cid:my_soap_base64_content_to_binary_attachment(.*?)\"/>", RegexOptions.IgnoreCase).Replace(sRq, string.Format("<xop:Include href=\"cid:my_soap_base64_content_to_binary_attachment_{0}\"/>", i, i), 1);
                                 sRq = sRq.Replace(string.Format("my_soap_base64_content_to_binary_attachment_{0}", i), getMessageUuid[i]);
                             }
                             else
                             {
-                                sRq = Regex.Replace(sRq, "<v1:DocumentoAllegato>(.*?)</v1:DocumentoAllegato>", string.Format("<v1:DocumentoAllegato>my_soap_base64_content_to_binary_attachment_{0}</v1:DocumentoAllegato>", i, i), RegexOptions.IgnoreCase);
+                                int n = 0;
+                                sRq = Regex.Replace(sRq, "<v1:DocumentoAllegato>(.*?)</v1:DocumentoAllegato>", m => n++ == i ? string.Format("<v1:DocumentoAllegato>my_soap_base64_content_to_binary_attachment_{0}</v1:DocumentoAllegato>", i, i) : m.Value, RegexOptions.IgnoreCase);
                                 sRq = sRq.Replace(string.Format("my_soap_base64_content_to_binary_attachment_{0}", i), System.Convert.ToBase64String(attachmentBinaryList[i]));
                             }
 
@@ -1418,6 +1423,7 @@ namespace Utility.SoapClient
                             xmlnsmgr.AddNamespace("wsa", "http://www.w3.org/2005/08/addressing");
                             xmlnsmgr.AddNamespace("xmldsig", "http://www.w3.org/2000/09/xmldsig#");
                             xmlnsmgr.AddNamespace("wsse", "http://docs.oasis-open.org/wss/2004/01/oasis-200401-wss-wssecurity-secext-1.0.xsd");
+                            xmlnsmgr.AddNamespace("v1", sRqDoc.DocumentElement.GetNamespaceOfPrefix("v1"));
                             string XmlNamespace = MilleUtils.GetValue(sRqDoc, xmlnsmgr, string.Format("soapenv:Body/v1:Trasmissione{0}/Trasmissione/Segnalazione/v1:AllegatoSegnalazione/v1:DocumentoAllegato", i + 1));
                             sRq = sRq.Replace(string.Format("#ReplaceBLOCKEDRULE_{0}", i), XmlNamespace);
                         }
@@ -1451,7 +1457,7 @@ namespace Utility.SoapClient
                             string whole;
                             for (int i = 0; i <= attachmentBinaryList.Count - 1; i++)
                             {
-                                string stringTemp = CRLF + CRLF + "--" + mimeBoundary + CRLF + "Content-Type: application/vnd.gov.mef.fa.trasmissione-" + getMessageUuid[i] + CRLF + CRLF;
+                                string stringTemp = CRLF + CRLF + "--" + mimeBoundary + CRLF + "Content-Type: application/vnd.gov.mef.fa.trasmissione" + CRLF + "Content-ID: <" + getMessageUuid[i] + ">" + CRLF + CRLF;
                                 buffer3List.Add(System.Text.Encoding.UTF8.GetBytes(stringTemp));
                                 longTot_Header += buffer3List[i].Length;
                                 longTot_Header += attachmentBinaryList[i].Length;
@@ -1521,7 +1527,7 @@ namespace Utility.SoapClient
                 byte[] packageBytes = ReadStreamHttpResponseToByteArray(webresponse.GetResponseStream());
                 binaryAttach = packageBytes;
 
-                if (webresponse.ContentType.Contains("Multipart/Related;"))
+                if (webresponse.ContentType.IndexOf("Multipart/Related;", StringComparison.OrdinalIgnoreCase) >= 0)
                 {
                     byte[] lineAndRespHeaders = Encoding.UTF8.GetBytes("SOAPAction: " + webresponse.Headers.Get("SOAPAction") + "\r\nContent-Type: " +
                                                                                 webresponse.ContentType + "\r\n\r\n");
@@ -1705,6 +1711,8 @@ namespace Utility.SoapClient
                 {
                     position += Encoding.UTF8.GetBytes("boundary=").Length;
                     end = Tools.IndexOfSequence(packageBytes, Encoding.UTF8.GetBytes(";"), position);
+                    int lineEnd = Tools.IndexOfSequence(packageBytes, Encoding.UTF8.GetBytes("\r\n"), position);
+                    if (lineEnd > 0 && (end < 0 || lineEnd < end)) end = lineEnd;
                     end = (end > 0 ? end : packageBytes.Length);
 
                     if (end > 0)
@@ -1829,7 +1837,7 @@ namespace Utility.SoapClient
 
             if (resTag != null)
             {
-                cid = resTag.Attributes["href"].Value;
+                cid = resTag.Attributes["href"]?.Value;
                 if (!string.IsNullOrEmpty(cid))
                 {
                     if (cid.IndexOf("cid:") > -1)
