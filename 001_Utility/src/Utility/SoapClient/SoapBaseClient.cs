@@ -1630,7 +1630,7 @@ namespace Utility.SoapClient
 
                     XmlNode resTag = xmlDoc.SelectSingleNode("SOAP:Envelope/SOAP:Body/*", nspm);
 
-                    if (resTag != null && !string.IsNullOrEmpty(resTag.Attributes["href"].Value))
+                    if (resTag != null && !string.IsNullOrEmpty(resTag.Attributes["href"]?.Value))
                     {
                         resTag.ParentNode.RemoveChild(resTag);
                     }
