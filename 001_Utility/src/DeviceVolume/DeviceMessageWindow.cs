@@ -29,7 +29,7 @@ namespace DeviceVolume
             // same name can send it here.
             if (m.Msg == (int)registeredMessage)
             {
-                monitor.TU08nPKp8(false, (int)m.WParam);
+                monitor.OnVolumeMessage(false, (int)m.WParam);
             }
         }
     }

@@ -15,8 +15,7 @@ namespace DeviceVolumeNotifications
         protected override void WndProc(ref Message m)
         {
             base.WndProc(ref m);
-            // The message id is registered lazily on the first message, so any message arriving
-            // before registration is compared against zero and never matches.
+            // The message id is registered lazily, on the first message.
             if (volumeMessageId == 0)
                 volumeMessageId = RegisterWindowMessage("VolumeWindowMessage");
 
@@ -24,7 +23,7 @@ namespace DeviceVolumeNotifications
             {
                 // The new volume arrives in WParam; the monitor method is called with false as its
                 // first argument.
-                monitor.zeINPpGlU(false, (int)m.WParam);
+                monitor.OnVolumeMessage(false, (int)m.WParam);
             }
         }
         public DeviceVolumeWindow(Utility.DeviceVolumeMonitor nvmonitor)

@@ -8,7 +8,7 @@ using Newtonsoft.Json;
 using Utility;
 using Utility.Schema;
 
-namespace Kojfpf2rQRXkN8agatn
+namespace DataConnections
 {
     /// <summary>
     /// Owns a native default data connection and releases it on dispose.
