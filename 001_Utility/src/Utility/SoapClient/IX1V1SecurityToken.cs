@@ -5,7 +5,7 @@ namespace Utility.SoapClient
 {
 
 	/// <summary>
-	/// Marked obsolete, though SamlGatewayClient returns the concrete X1V1SecurityToken.
+	/// Marked obsolete; SamlGatewayClient returns the concrete SoapSecurityToken.
 	/// </summary>
 	[Obsolete("Unused")]
     public interface IX1V1SecurityToken

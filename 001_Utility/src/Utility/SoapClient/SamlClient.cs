@@ -306,13 +306,13 @@ namespace Utility.SoapClient
 		{
 			try
 			{
-				XmlDocument Responsebody = new XmlDocument();
-				Responsebody.LoadXml(xmlAssertion);
+				XmlDocument responseDoc = new XmlDocument();
+				responseDoc.LoadXml(xmlAssertion);
 
                 /* verifica della presenza di eccezioni all'interno del corpo della risposta SOAP */
-                ThrowSoapFaultException(Responsebody, this.LogHelper?.DelegateLogFunction);
+                ThrowSoapFaultException(responseDoc, this.LogHelper?.DelegateLogFunction);
 
-                XmlNamespaceManager manager = new XmlNamespaceManager(Responsebody.NameTable);
+                XmlNamespaceManager manager = new XmlNamespaceManager(responseDoc.NameTable);
 				manager.AddNamespace("s", "http://schemas.xmlsoap.org/soap/envelope/");
 				manager.AddNamespace("mdf", "http://mdf.ws.refertobtg.teltaza.eu");
 				manager.AddNamespace("saml2", "urn:oasis:names:tc:SAML:2.0:assertion");
@@ -322,7 +322,7 @@ namespace Utility.SoapClient
 				manager.AddNamespace("wsa", "http://www.w3.org/2005/08/addressing");
 				manager.AddNamespace("ns6", "http://rec.vaccinazioni.teltaza.eu");
 				
-				XmlNode err = Responsebody.SelectSingleNode("s:Envelope/s:Body/s:Fault", manager);
+				XmlNode err = responseDoc.SelectSingleNode("s:Envelope/s:Body/s:Fault", manager);
 				if (err != null)
 				{
 					string str = "";
@@ -335,13 +335,11 @@ namespace Utility.SoapClient
 
                     str = detail.SelectSingleNode("message", manager).InnerText;
 
-                    string msgError = str;
-
-                    throw new SoapClientException(detail.SelectSingleNode("code", manager).InnerText, msgError);
+                    throw new SoapClientException(detail.SelectSingleNode("code", manager).InnerText, str);
 				}
 
 
-                XmlNode Body = Responsebody.SelectSingleNode("s:Envelope/s:Body", manager);
+                XmlNode Body = responseDoc.SelectSingleNode("s:Envelope/s:Body", manager);
 
                 // Only responses whose AssertionResp element carries xsi:type "ns6:AssertionResp"
                 // yield a token; any other type value is treated as a fault and its faultstring
@@ -350,17 +348,17 @@ namespace Utility.SoapClient
 
                 if ("ns6:AssertionResp".Equals(assertschemas))
                 {
-                    XmlNode UpdatePassword = Responsebody.SelectSingleNode("s:Envelope/s:Body/mdf:updatePasswordResponse", manager);
+                    XmlNode updatePasswordResponse = responseDoc.SelectSingleNode("s:Envelope/s:Body/mdf:updatePasswordResponse", manager);
                     SoapSecurityToken tmp = new SoapSecurityToken();
 
                     //CREATED       
 
-                    string rescreated = UpdatePassword.SelectSingleNode("ns6:Lifetime", manager).Attributes["wsu:Created"].Value;
-                    string resexpired = UpdatePassword.SelectSingleNode("ns6:Lifetime", manager).Attributes["wsu:Expires"].Value;
+                    string rescreated = updatePasswordResponse.SelectSingleNode("ns6:Lifetime", manager).Attributes["wsu:Created"].Value;
+                    string resexpired = updatePasswordResponse.SelectSingleNode("ns6:Lifetime", manager).Attributes["wsu:Expires"].Value;
                     IFormatProvider culture = new CultureInfo("it-IT", true);
                     // Up to seven fractional digits, or none, are read; a Created or Expires value
-                    // in another format is swallowed here, leaving that property at its default
-                    // instead of failing the whole parse.
+                    // in another format is swallowed here, leaving the values not yet parsed at their
+                    // default instead of failing the whole parse.
                     try
                     {
                         tmp.Created = DateTime.ParseExact(rescreated, "yyyy-MM-ddTHH:mm:ss.FFFFFFFZ", culture);
@@ -370,13 +368,13 @@ namespace Utility.SoapClient
                     {
                     }
                     //USERNAME
-                    tmp.Username = UpdatePassword.SelectSingleNode("ns6:SubjectName", manager).InnerText;
+                    tmp.Username = updatePasswordResponse.SelectSingleNode("ns6:SubjectName", manager).InnerText;
 
                     //Value SHOULD be "wsse:Assertion" (Call LoginresponseValid)
                     tmp.ValueType = "wsse:Assertion";
 
                     //requestcentext
-                    tmp.RequestContext = UpdatePassword.SelectSingleNode("ns6:RequestContext", manager).InnerText;
+                    tmp.RequestContext = updatePasswordResponse.SelectSingleNode("ns6:RequestContext", manager).InnerText;
 
                     // The assertion is cut out of the raw response text, not the parsed DOM: from
                     // the first "<Assertion" up to its end tag, which is then appended again.
@@ -450,8 +448,8 @@ namespace Utility.SoapClient
 				throw new SoapClientException(err.SelectSingleNode("code", manager).InnerText, str);
 			}
 
-			XmlNode Body = response.SelectSingleNode("s:Envelope/s:Body/mdf:updatePasswordResponse", manager);
-			if (Body == null)
+			XmlNode updatePasswordResponse = response.SelectSingleNode("s:Envelope/s:Body/mdf:updatePasswordResponse", manager);
+			if (updatePasswordResponse == null)
 			{
 				throw new System.Exception("111120-Cambio Pwd errato");
 			}

@@ -92,11 +92,10 @@ namespace Utility.SoapClient
         public SoapSecurityToken GetSamlAssertion(string requestContext, string url, string securityUrl, string username, string password, X509Certificate2 certificateFile, string nonce, string applicationId, string cfUtente, string userClientAuthentication, 
             string sPNameQualifier, string sPProvidedID, string cfResponsabile, string issuer, string patientId, string subject, string audienceRestriction, int validMinutes)
         {
-            string samlRequestContext = requestContext;
-            WebServiceConfig _config = new WebServiceConfig();
-            _config.WSUrl = url;
-            _config.SecurityUrl = securityUrl;
-            _config.SecurityVersion = SoapVersion.SOAP11;
+            WebServiceConfig config = new WebServiceConfig();
+            config.WSUrl = url;
+            config.SecurityUrl = securityUrl;
+            config.SecurityVersion = SoapVersion.SOAP11;
             AuthenticationData authData = new AuthenticationData();
             // The default nonce is the local tick count, so two calls within the same tick get the
             // same value.
@@ -118,7 +117,7 @@ namespace Utility.SoapClient
             authData.AudienceRestriction = SamlRegValues.AUDIENCE_RESTRICTION;
             if (!string.IsNullOrEmpty(audienceRestriction))
                 authData.AudienceRestriction = audienceRestriction;
-            authData.RequestContext = samlRequestContext;
+            authData.RequestContext = requestContext;
             authData.ValidMinutes = SamlRegValues.AUTHENTICATION_VALID_MINUTES;
             if (validMinutes != 0)
                 authData.ValidMinutes = validMinutes;
@@ -128,7 +127,7 @@ namespace Utility.SoapClient
                 // The smart-card certificate chosen here becomes the TLS client certificate, while
                 // certificateFile is passed separately to the assertion request.
                 X509Certificate2 x509_cert = get_x509_certificate();
-                SamlGatewayClient samlclient = new SamlGatewayClient(_config);
+                SamlGatewayClient samlclient = new SamlGatewayClient(config);
                 samlclient.ClientCertificate = x509_cert;
                 if (!string.IsNullOrEmpty(_proxyServer))
                 {
@@ -168,25 +167,25 @@ namespace Utility.SoapClient
             LstSite.Add("ntp2.inrim.it");
             LstSite.Add("193.204.114.232");
             LstSite.Add("193.204.114.233");
-            NTPClient _ntpClient = null;
+            NTPClient ntpClient = null;
             foreach (string site in LstSite)
             {
                 try
                 {
                     //Create a new instance of the NTPClient type passing the host name as an argument
-                    _ntpClient = new NTPClient(site);
-                    //Call the connect method, the clock offset will be retrieved from the NTP server
-                    _ntpClient.Connect(false);
+                    ntpClient = new NTPClient(site);
+                    //Call the connect method, the server's transmit time is read from the NTP server
+                    ntpClient.Connect(false);
                 }
                 catch (Exception)
                 {
-                    _ntpClient = null;
+                    ntpClient = null;
                 }
-                if (_ntpClient != null) { break; }
+                if (ntpClient != null) { break; }
             }
             // If every NTP host fails, the local UTC clock is used, so a skewed workstation clock
             // then flows into the assertion's validity window.
-            return _ntpClient == null ? DateTime.UtcNow : _ntpClient.TransmitTimestamp.ToUniversalTime();
+            return ntpClient == null ? DateTime.UtcNow : ntpClient.TransmitTimestamp.ToUniversalTime();
         }
         //  ------------------------------------------------------ InsertAuthentication
         public string InsertAuthentication(string soapMessage, string authentication)
@@ -248,8 +247,7 @@ namespace Utility.SoapClient
             }
             string soapToSend = string.Empty;
             message = InsertAuthentication(message, SecToken.Assertion);
-            string soapBody = bgclient.SendSoapMessage(message, action, url, SoapVersion.SOAP12, timeout, SecToken, null, x509_cert, out soapToSend, out binaryAttach);
-            return soapBody;
+            return bgclient.SendSoapMessage(message, action, url, SoapVersion.SOAP12, timeout, SecToken, null, x509_cert, out soapToSend, out binaryAttach);
         }
         //  ------------------------------------------------------------ SendSoapMessage
         public string SendSoapMessage(string url, string action, string message, SoapSecurityToken SecToken, int timeout, out string response)
@@ -262,10 +260,8 @@ namespace Utility.SoapClient
                 bgclient.ProxyUsername = _proxyUsername;
                 bgclient.ProxyPassword = _proxyPassword;
             }
-            string soapToSend = string.Empty;
             message = InsertAuthentication(message, SecToken.Assertion);
-            string soapBody = bgclient.SendSoapMessage(message, action, url, SoapVersion.SOAP12, timeout, (SoapSecurityToken)null, null, x509_cert, out response);
-            return soapBody;
+            return bgclient.SendSoapMessage(message, action, url, SoapVersion.SOAP12, timeout, null, null, x509_cert, out response);
         }
         //  ------------------------------------------------------------ SendSoapMessage
         public string SendSoapMessage(string url, string action, string message, string assertion, int timeout, out byte[] binaryAttach)
@@ -280,8 +276,7 @@ namespace Utility.SoapClient
             }
             string soapToSend = string.Empty;
             message = InsertAuthentication(message, assertion);
-            string soapBody = bgclient.SendSoapMessage(message, action, url, SoapVersion.SOAP12, timeout, null, null, x509_cert, out soapToSend, out binaryAttach);
-            return soapBody;
+            return bgclient.SendSoapMessage(message, action, url, SoapVersion.SOAP12, timeout, null, null, x509_cert, out soapToSend, out binaryAttach);
         }
         //  ------------------------------------------------------------ SendSoapMessage
         public string SendSoapMessage(string url, string action, string message, int timeout, out byte[] binaryAttach)
@@ -295,8 +290,7 @@ namespace Utility.SoapClient
                 bgclient.ProxyPassword = _proxyPassword;
             }
             string soapToSend = string.Empty;
-            string soapBody = bgclient.SendSoapMessage(message, action, url, SoapVersion.SOAP12, timeout, null, null, x509_cert, out soapToSend, out binaryAttach);
-            return soapBody;
+            return bgclient.SendSoapMessage(message, action, url, SoapVersion.SOAP12, timeout, null, null, x509_cert, out soapToSend, out binaryAttach);
         }
         //  ------------------------------------------------------------ SendSoapMessage
         public string SendSoapMessage(string url, string action, string message, int timeout, out List<string> RespContent)
@@ -310,15 +304,13 @@ namespace Utility.SoapClient
                 bgclient.ProxyPassword = _proxyPassword;
             }
             string soapToSend = string.Empty;
-            string soapBody = bgclient.SendSoapMessage(message, action, url, SoapVersion.SOAP12, timeout, null, null, x509_cert, out soapToSend, out RespContent);
-            return soapBody;
+            return bgclient.SendSoapMessage(message, action, url, SoapVersion.SOAP12, timeout, null, null, x509_cert, out soapToSend, out RespContent);
         }
         //  ------------------------------------------------------------ SendSoapMessage
         public String SendSoapMessage(string message, string action, string uri, SoapVersion Vers, Int32 TOut, SoapSecurityToken SecToken, Byte[] soapAttachment, X509Certificate2 certificate, out String SoapToSend)
         {
             BaseGatewayClient bgclient = new BaseGatewayClient();
-            string soapBody = bgclient.SendSoapMessage(message, action, uri, Vers, TOut, SecToken, soapAttachment, certificate, out SoapToSend);
-            return soapBody;
+            return bgclient.SendSoapMessage(message, action, uri, Vers, TOut, SecToken, soapAttachment, certificate, out SoapToSend);
         }
     }
 }

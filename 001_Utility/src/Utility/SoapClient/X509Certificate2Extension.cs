@@ -33,7 +33,7 @@ namespace Utility.SoapClient
                 IntPtr h_csp = IntPtr.Zero;
                 // The PIN is sent as ASCII bytes, so any non-ASCII character becomes '?', with the
                 // terminating zero that PP_KEYEXCHANGE_PIN expects.
-                byte[] secureString_pin = System.Text.Encoding.ASCII.GetBytes(pin.PadRight(pin.Length + 1, '\0'));
+                byte[] pinBytes = System.Text.Encoding.ASCII.GetBytes(pin.PadRight(pin.Length + 1, '\0'));
                 // CRYPT_SILENT makes the provider fail instead of showing a prompt. A missing or
                 // inaccessible container surfaces as Win32Exception.
                 if (!NativeCryptoMethods.CryptAcquireContext(
@@ -48,7 +48,7 @@ namespace Utility.SoapClient
                 if (!NativeCryptoMethods.CryptSetProvParam(
                   h_csp, //Handle to Csp
                   NativeCryptoMethods.CryptProviderParam.PP_KEYEXCHANGE_PIN,
-                  secureString_pin,
+                  pinBytes,
                   0))
                     throw new Win32Exception(Marshal.GetLastWin32Error());
             }
@@ -77,7 +77,7 @@ namespace Utility.SoapClient
                 RSACryptoServiceProvider csp = (RSACryptoServiceProvider)certificate.PrivateKey;
 
                 IntPtr h_csp = IntPtr.Zero;
-                byte[] secureString_pin = System.Text.Encoding.ASCII.GetBytes(pin.PadRight(pin.Length + 1, '\0'));
+                byte[] pinBytes = System.Text.Encoding.ASCII.GetBytes(pin.PadRight(pin.Length + 1, '\0'));
                 if (!NativeCryptoMethods.CryptAcquireContext(
                   ref h_csp,
                   csp.CspKeyContainerInfo.KeyContainerName,
@@ -88,7 +88,7 @@ namespace Utility.SoapClient
                 if (!NativeCryptoMethods.CryptSetProvParam(
                   h_csp, //Handle to Csp
                   NativeCryptoMethods.CryptProviderParam.PP_KEYEXCHANGE_PIN,
-                  secureString_pin,
+                  pinBytes,
                   0))
                     throw new Win32Exception(Marshal.GetLastWin32Error());
                 
