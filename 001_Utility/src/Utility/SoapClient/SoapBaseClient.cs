@@ -137,19 +137,19 @@ namespace Utility.SoapClient
             nsmgr.AddNamespace("SO", NS);
             nsmgr.AddNamespace("wsu", "http://docs.oasis-open.org/wss/2004/01/oasis-200401-wss-wssecurity-utility-1.0.xsd");
             nsmgr.AddNamespace("wsse", "http://docs.oasis-open.org/wss/2004/01/oasis-200401-wss-wssecurity-secext-1.0.xsd");
-            XmlNode bodyNode = doc.SelectSingleNode("SO:Envelope/SO:Header", nsmgr);
-            if (bodyNode == null)
+            XmlNode headerNode = doc.SelectSingleNode("SO:Envelope/SO:Header", nsmgr);
+            if (headerNode == null)
                 throw new Exception("Errore costruzione SOAP");
 
-            XmlNode sec = bodyNode.SelectSingleNode("wsse:Security", nsmgr);
+            XmlNode sec = headerNode.SelectSingleNode("wsse:Security", nsmgr);
             if (sec == null)
             {
                 sec = doc.CreateElement("wsse:Security", "http://docs.oasis-open.org/wss/2004/01/oasis-200401-wss-wssecurity-secext-1.0.xsd");
-                XmlNode toHeader = bodyNode.SelectSingleNode("*[@mustUnderstand]", nsmgr);
+                XmlNode toHeader = headerNode.SelectSingleNode("*[@mustUnderstand]", nsmgr);
                 if (toHeader == null)
-                    bodyNode.AppendChild(sec);
+                    headerNode.AppendChild(sec);
                 else
-                    bodyNode.InsertBefore(sec, toHeader);
+                    headerNode.InsertBefore(sec, toHeader);
             }
             XmlNode timestamp = doc.SelectSingleNode("SO:Envelope/SO:Header/wsse:Security/wsu:Timestamp", nsmgr);
             if (timestamp == null)
@@ -237,7 +237,7 @@ namespace Utility.SoapClient
 
                 #region setting headers
                 webrequest.Method = "POST";
-                if ((int)vers == (int)SoapVersion.SOAP11 && !string.IsNullOrEmpty(action))
+                if (vers == SoapVersion.SOAP11 && !string.IsNullOrEmpty(action))
                 {
                     WriteHeader(webrequest, "SOAPAction", "\"" + action + "\"");
 
@@ -314,7 +314,7 @@ namespace Utility.SoapClient
 
                     if (serverCertificate == null)
                     {
-                        System.Net.ServicePointManager.ServerCertificateValidationCallback = new System.Net.Security.RemoteCertificateValidationCallback((a, b, c, d) => { return d == SslPolicyErrors.None; });
+                        System.Net.ServicePointManager.ServerCertificateValidationCallback = new System.Net.Security.RemoteCertificateValidationCallback((sender, certificate, chain, sslPolicyErrors) => { return sslPolicyErrors == SslPolicyErrors.None; });
                         if (LogHelper != null) LogHelper.LogInfo("accettazione server: qualunque.");
                     }
                     else
@@ -328,31 +328,31 @@ namespace Utility.SoapClient
 
 
                     }
-                    int longTot_Header = 0;
+                    int contentLength = 0;
 
-                    byte[] buffer1 = System.Text.Encoding.UTF8.GetBytes(sRq);
-                    longTot_Header += buffer1.Length;
+                    byte[] requestBytes = System.Text.Encoding.UTF8.GetBytes(sRq);
+                    contentLength += requestBytes.Length;
 
-                    byte[] buffer2 = null;
+                    byte[] closingBoundaryBytes = null;
                     if (!string.IsNullOrEmpty(sTratt_temp))
                     {
-                        buffer2 = System.Text.Encoding.UTF8.GetBytes(sTratt_temp);
-                        longTot_Header += buffer2.Length;
+                        closingBoundaryBytes = System.Text.Encoding.UTF8.GetBytes(sTratt_temp);
+                        contentLength += closingBoundaryBytes.Length;
                     }
 
                     if (soapAttachment != null)
                     {
                         if (mtomMode)
                         {
-                            longTot_Header += soapAttachment.Length;
+                            contentLength += soapAttachment.Length;
                         }
                     }
 
-                    webrequest.ContentLength = longTot_Header;
+                    webrequest.ContentLength = contentLength;
                     webrequest.KeepAlive = false;
 
                     requestStream = webrequest.GetRequestStream();
-                    requestStream.Write(buffer1, 0, buffer1.Length);
+                    requestStream.Write(requestBytes, 0, requestBytes.Length);
 
                     sTratt = sRq;
                     if (soapAttachment != null)
@@ -364,9 +364,9 @@ namespace Utility.SoapClient
                         }
                     }
 
-                    if (buffer2 != null)
+                    if (closingBoundaryBytes != null)
                     {
-                        requestStream.Write(buffer2, 0, buffer2.Length);
+                        requestStream.Write(closingBoundaryBytes, 0, closingBoundaryBytes.Length);
                         sTratt += sTratt_temp;
                     }
 
@@ -436,7 +436,7 @@ namespace Utility.SoapClient
 
                 #region setting headers
                 webrequest.Method = "POST";
-                if ((int)vers == (int)SoapVersion.SOAP11 && !string.IsNullOrEmpty(action))
+                if (vers == SoapVersion.SOAP11 && !string.IsNullOrEmpty(action))
                 {
                     WriteHeader(webrequest, "SOAPAction", "\"" + action + "\"");
 
@@ -481,31 +481,31 @@ namespace Utility.SoapClient
                 Stream requestStream = null;
                 try
                 {
-                    System.Net.ServicePointManager.ServerCertificateValidationCallback = new System.Net.Security.RemoteCertificateValidationCallback((a, b, c, d) => { return d == SslPolicyErrors.None; });
+                    System.Net.ServicePointManager.ServerCertificateValidationCallback = new System.Net.Security.RemoteCertificateValidationCallback((sender, certificate, chain, sslPolicyErrors) => { return sslPolicyErrors == SslPolicyErrors.None; });
                     System.Net.ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls | SecurityProtocolType.Tls11 | SecurityProtocolType.Tls12;
 
-                    int longTot_Header = 0;
+                    int contentLength = 0;
 
-                    byte[] buffer1 = System.Text.Encoding.UTF8.GetBytes(sRq);
-                    longTot_Header += buffer1.Length;
+                    byte[] requestBytes = System.Text.Encoding.UTF8.GetBytes(sRq);
+                    contentLength += requestBytes.Length;
 
-                    byte[] buffer2 = null;
+                    byte[] closingBoundaryBytes = null;
                     if (!string.IsNullOrEmpty(sTratt_temp))
                     {
-                        buffer2 = System.Text.Encoding.UTF8.GetBytes(sTratt_temp);
-                        longTot_Header += buffer2.Length;
+                        closingBoundaryBytes = System.Text.Encoding.UTF8.GetBytes(sTratt_temp);
+                        contentLength += closingBoundaryBytes.Length;
                     }
 
                     if (soapAttachment != null)
                     {
-                        longTot_Header += soapAttachment.Length;
+                        contentLength += soapAttachment.Length;
                     }
 
-                    webrequest.ContentLength = longTot_Header;
+                    webrequest.ContentLength = contentLength;
                     webrequest.KeepAlive = false;
 
                     requestStream = webrequest.GetRequestStream();
-                    requestStream.Write(buffer1, 0, buffer1.Length);
+                    requestStream.Write(requestBytes, 0, requestBytes.Length);
 
                     sTratt = sRq;
                     if (soapAttachment != null)
@@ -514,9 +514,9 @@ namespace Utility.SoapClient
                         sTratt += Encoding.UTF8.GetString(soapAttachment);
                     }
 
-                    if (buffer2 != null)
+                    if (closingBoundaryBytes != null)
                     {
-                        requestStream.Write(buffer2, 0, buffer2.Length);
+                        requestStream.Write(closingBoundaryBytes, 0, closingBoundaryBytes.Length);
                         sTratt += sTratt_temp;
                     }
 
@@ -555,14 +555,13 @@ namespace Utility.SoapClient
 
         private string ptCorrectSoapMessage(string httpMsg)
         {
-            string message = Regex.Replace(
+            return Regex.Replace(
                                    Regex.Replace(
                                        Regex.Replace(
                                            Regex.Replace(httpMsg, @"<Body>(.*?)</Body>", "<Body></Body>", RegexOptions.IgnoreCase),
                                        @"<soapenv:Body>(.*?)</soapenv:Body>", "", RegexOptions.IgnoreCase),
                                    @"wsa:Action>SendMessage</", "wsa:Action></", RegexOptions.IgnoreCase),
                                @"<wsa:MessageID>urn:uuid:FattureSingolaFileSoap(.*?)</wsa:MessageID>", "<wsa:MessageID>messageid-e4e3c2f7-3e1d-4006-8eb6-3498b7b28a5f</wsa:MessageID>", RegexOptions.IgnoreCase);
-            return message;
         }
 
         private void WriteHeader(HttpWebRequest webrequest, string headerName, string headerValue)
@@ -613,36 +612,36 @@ namespace Utility.SoapClient
 
                 string WholeMsg = sr.ReadToEnd();
 
-                int bnppos = webresponse.ContentType.ToLower().IndexOf("boundary=");
-                if (bnppos > 0)
+                int boundaryPos = webresponse.ContentType.ToLower().IndexOf("boundary=");
+                if (boundaryPos > 0)
                 {
-                    bnppos += "boundary=".Length;
-                    int endPos = webresponse.ContentType.IndexOf(";", bnppos) > -1 ? webresponse.ContentType.IndexOf(";", bnppos) : webresponse.ContentType.Length;
-                    string strBences = "--" + webresponse.ContentType.Substring(bnppos, endPos - bnppos);
-                    strBences = strBences.Replace("\"", string.Empty);
+                    boundaryPos += "boundary=".Length;
+                    int endPos = webresponse.ContentType.IndexOf(";", boundaryPos) > -1 ? webresponse.ContentType.IndexOf(";", boundaryPos) : webresponse.ContentType.Length;
+                    string boundaryDelimiter = "--" + webresponse.ContentType.Substring(boundaryPos, endPos - boundaryPos);
+                    boundaryDelimiter = boundaryDelimiter.Replace("\"", string.Empty);
 
                     List<string> lisToPars = new List<string>();
                     int strpoz = -1;
 
                     int iPOz = 0;
-                    while ((strpoz = WholeMsg.IndexOf(strBences, strpoz + 1)) >= 0)
+                    while ((strpoz = WholeMsg.IndexOf(boundaryDelimiter, strpoz + 1)) >= 0)
                     {
                         if (iPOz > 0)
                         {
                             lisToPars.Add(WholeMsg.Substring(iPOz, (strpoz - iPOz) - 2));
                         }
-                        iPOz = strpoz + strBences.Length + 2;
+                        iPOz = strpoz + boundaryDelimiter.Length + 2;
                     }
 
-                    string TextSoapReq = string.Empty;
+                    string soapResponseText = string.Empty;
                     int rispPoz = -1;
                     for (int i = 0; i < lisToPars.Count; i++)
                     {
                         string item = lisToPars[i];
-                        int taPps = item.IndexOf("<?");
-                        if (taPps >= 0)
+                        int contentPos = item.IndexOf("<?");
+                        if (contentPos >= 0)
                         {
-                            TextSoapReq = item.Substring(taPps);
+                            soapResponseText = item.Substring(contentPos);
                             rispPoz = i;
                         }
                     }
@@ -650,11 +649,11 @@ namespace Utility.SoapClient
                     {
                         throw new System.Exception("Contenuto non trovato");
                     }
-                    int cidPos = TextSoapReq.IndexOf("cid:");
+                    int cidPos = soapResponseText.IndexOf("cid:");
                     if (cidPos >= 0)
                     {
                         cidPos += "cid:".Length;
-                        string guidPart = TextSoapReq.Substring(cidPos, TextSoapReq.IndexOf(">", cidPos) - cidPos);
+                        string guidPart = soapResponseText.Substring(cidPos, soapResponseText.IndexOf(">", cidPos) - cidPos);
                         guidPart = "<" + HttpUtility.UrlDecode(guidPart) + ">";
 
                         for (int i = 0; i < lisToPars.Count; i++)
@@ -684,7 +683,7 @@ namespace Utility.SoapClient
                         }
 
                     }
-                    ret = TextSoapReq;
+                    ret = soapResponseText;
 
                 }
                 else
@@ -867,35 +866,35 @@ namespace Utility.SoapClient
 
                 string WholeMsg = new StreamReader(new MemoryStream(packageBytes)).ReadToEnd();
 
-                int bnppos = webresponse.ContentType.ToLower().IndexOf("boundary=");
-                if (bnppos > 0)
+                int boundaryPos = webresponse.ContentType.ToLower().IndexOf("boundary=");
+                if (boundaryPos > 0)
                 {
-                    bnppos += "boundary=".Length;
-                    int startPos = webresponse.ContentType.IndexOf(";", bnppos) > -1 ? webresponse.ContentType.IndexOf(";", bnppos) : webresponse.ContentType.Length;
-                    string strBences = "--" + webresponse.ContentType.Substring(bnppos, startPos - bnppos);
-                    strBences = strBences.Replace("\"", string.Empty);
+                    boundaryPos += "boundary=".Length;
+                    int endPos = webresponse.ContentType.IndexOf(";", boundaryPos) > -1 ? webresponse.ContentType.IndexOf(";", boundaryPos) : webresponse.ContentType.Length;
+                    string boundaryDelimiter = "--" + webresponse.ContentType.Substring(boundaryPos, endPos - boundaryPos);
+                    boundaryDelimiter = boundaryDelimiter.Replace("\"", string.Empty);
 
                     List<string> lisToPars = new List<string>();
                     int strpoz = -1;
 
                     int iPOz = 0;
-                    while ((strpoz = WholeMsg.IndexOf(strBences, strpoz + 1)) >= 0)
+                    while ((strpoz = WholeMsg.IndexOf(boundaryDelimiter, strpoz + 1)) >= 0)
                     {
                         if (iPOz > 0)
                         {
                             lisToPars.Add(WholeMsg.Substring(iPOz, (strpoz - iPOz) - 2));
                         }
-                        iPOz = strpoz + strBences.Length + 2;
+                        iPOz = strpoz + boundaryDelimiter.Length + 2;
                     }
-                    string TextSoapReq = string.Empty;
+                    string soapResponseText = string.Empty;
                     int rispPoz = -1;
                     for (int i = 0; i < lisToPars.Count; i++)
                     {
                         string item = lisToPars[i];
-                        int taPps = item.IndexOf("Content-Type: application/soap+xml");
-                        if (taPps >= 0)
+                        int contentPos = item.IndexOf("Content-Type: application/soap+xml");
+                        if (contentPos >= 0)
                         {
-                            TextSoapReq = item.Substring(taPps);
+                            soapResponseText = item.Substring(contentPos);
                             rispPoz = i;
                         }
                     }
@@ -904,7 +903,7 @@ namespace Utility.SoapClient
                         throw new System.Exception("Contenuto non trovato");
                     }
 
-                    ret = TextSoapReq;
+                    ret = soapResponseText;
                 }
                 else
                 {
@@ -958,18 +957,18 @@ namespace Utility.SoapClient
 
                 string WholeMsg = new StreamReader(new MemoryStream(packageBytes)).ReadToEnd();
 
-                int bnppos = webresponse.ContentType.ToLower().IndexOf("boundary=");
-                if (bnppos > 0)
+                int boundaryPos = webresponse.ContentType.ToLower().IndexOf("boundary=");
+                if (boundaryPos > 0)
                 {
-                    bnppos += "boundary=".Length;
-                    int startPos = webresponse.ContentType.IndexOf(";", bnppos) > -1 ? webresponse.ContentType.IndexOf(";", bnppos) : webresponse.ContentType.Length;
-                    string strBences = "--" + webresponse.ContentType.Substring(bnppos, startPos - bnppos);
-                    strBences = strBences.Replace("\"", string.Empty);
+                    boundaryPos += "boundary=".Length;
+                    int endPos = webresponse.ContentType.IndexOf(";", boundaryPos) > -1 ? webresponse.ContentType.IndexOf(";", boundaryPos) : webresponse.ContentType.Length;
+                    string boundaryDelimiter = "--" + webresponse.ContentType.Substring(boundaryPos, endPos - boundaryPos);
+                    boundaryDelimiter = boundaryDelimiter.Replace("\"", string.Empty);
 
                     int strpoz = -1;
 
                     int iPOz = 0;
-                    while ((strpoz = WholeMsg.IndexOf(strBences, strpoz + 1)) >= 0)
+                    while ((strpoz = WholeMsg.IndexOf(boundaryDelimiter, strpoz + 1)) >= 0)
                     {
                         if (iPOz > 0)
                         {
@@ -978,15 +977,15 @@ namespace Utility.SoapClient
                         iPOz = strpoz;
                     }
 
-                    string TextSoapReq = string.Empty;
+                    string soapResponseText = string.Empty;
                     int rispPoz = -1;
                     for (int i = 0; i < oRespContentRitorno.Count; i++)
                     {
                         string item = oRespContentRitorno[i];
-                        int taPps = item.IndexOf("<?");
-                        if (taPps >= 0)
+                        int contentPos = item.IndexOf("<?");
+                        if (contentPos >= 0)
                         {
-                            TextSoapReq = item.Substring(taPps);
+                            soapResponseText = item.Substring(contentPos);
                             rispPoz = i;
                         }
                     }
@@ -994,7 +993,7 @@ namespace Utility.SoapClient
                     {
                         throw new System.Exception("Contenuto non trovato");
                     }
-                    ret = TextSoapReq;
+                    ret = soapResponseText;
                 }
                 else
                 {
@@ -1088,7 +1087,7 @@ namespace Utility.SoapClient
 
                 #region setting headers
                 webrequest.Method = "POST";
-                if ((int)Vers == (int)SoapVersion.SOAP11 && !string.IsNullOrEmpty(action))
+                if (Vers == SoapVersion.SOAP11 && !string.IsNullOrEmpty(action))
                 {
                     WriteHeader(webrequest, "SOAPAction", "\"" + action + "\"");
 
@@ -1125,40 +1124,40 @@ namespace Utility.SoapClient
 
                 try
                 {
-                    System.Net.ServicePointManager.ServerCertificateValidationCallback = new System.Net.Security.RemoteCertificateValidationCallback((a, b, c, d) => { return d == SslPolicyErrors.None; });
+                    System.Net.ServicePointManager.ServerCertificateValidationCallback = new System.Net.Security.RemoteCertificateValidationCallback((sender, certificate, chain, sslPolicyErrors) => { return sslPolicyErrors == SslPolicyErrors.None; });
                     System.Net.ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls | SecurityProtocolType.Tls11 | SecurityProtocolType.Tls12;
 
-                    int longTot_Header = 0;
+                    int contentLength = 0;
 
-                    byte[] buffer1 = System.Text.Encoding.UTF8.GetBytes(SoapToSend);
-                    longTot_Header += buffer1.Length;
+                    byte[] requestBytes = System.Text.Encoding.UTF8.GetBytes(SoapToSend);
+                    contentLength += requestBytes.Length;
 
-                    byte[] buffer2 = null;
+                    byte[] closingBoundaryBytes = null;
                     if (!string.IsNullOrEmpty(sTratt_temp))
                     {
-                        buffer2 = System.Text.Encoding.UTF8.GetBytes(sTratt_temp);
-                        longTot_Header += buffer2.Length;
+                        closingBoundaryBytes = System.Text.Encoding.UTF8.GetBytes(sTratt_temp);
+                        contentLength += closingBoundaryBytes.Length;
                     }
 
                     if (soapAttachment != null)
                     {
-                        longTot_Header += soapAttachment.Length;
+                        contentLength += soapAttachment.Length;
                     }
 
-                    webrequest.ContentLength = longTot_Header;
+                    webrequest.ContentLength = contentLength;
                     webrequest.KeepAlive = false;
 
                     requestStream = webrequest.GetRequestStream();
-                    requestStream.Write(buffer1, 0, buffer1.Length);
+                    requestStream.Write(requestBytes, 0, requestBytes.Length);
 
                     if (soapAttachment != null)
                     {
                         requestStream.Write(soapAttachment, 0, soapAttachment.Length);
                     }
 
-                    if (buffer2 != null)
+                    if (closingBoundaryBytes != null)
                     {
-                        requestStream.Write(buffer2, 0, buffer2.Length);
+                        requestStream.Write(closingBoundaryBytes, 0, closingBoundaryBytes.Length);
                     }
 
                     requestStream.Close();
@@ -1206,20 +1205,20 @@ namespace Utility.SoapClient
 
 
                 #region fault SOAP 1.1
-                XmlNode _faultNode = bodyNode.SelectSingleNode("SO:Fault", nsmgr);
-                string fcode = _faultNode != null ? _faultNode.InnerText : string.Empty;
-                XmlNode _faultNode2 = bodyNode.SelectSingleNode("faultstring");
-                string fstring = _faultNode2 != null ? _faultNode2.InnerText : string.Empty;
-                XmlNode _faultNode3 = bodyNode.SelectSingleNode("faultactor");
-                string factor = _faultNode3 != null ? _faultNode3.InnerText : string.Empty;
-                XmlNode _faultNode4 = bodyNode.SelectSingleNode("detail");
-                XmlNode fdetail = _faultNode4 != null ? _faultNode4.ChildNodes[0] : null;
+                XmlNode faultNode = bodyNode.SelectSingleNode("SO:Fault", nsmgr);
+                string fcode = faultNode != null ? faultNode.InnerText : string.Empty;
+                XmlNode faultStringNode = bodyNode.SelectSingleNode("faultstring");
+                string fstring = faultStringNode != null ? faultStringNode.InnerText : string.Empty;
+                XmlNode faultActorNode = bodyNode.SelectSingleNode("faultactor");
+                string factor = faultActorNode != null ? faultActorNode.InnerText : string.Empty;
+                XmlNode detailNode = bodyNode.SelectSingleNode("detail");
+                XmlNode fdetail = detailNode != null ? detailNode.ChildNodes[0] : null;
                 #endregion
 
                 #region app fault
 
-                XmlNode _faultNode7 = bodyNode.SelectSingleNode("ERROR");
-                string error = _faultNode7 != null ? _faultNode7.InnerText : string.Empty;
+                XmlNode errorNode = bodyNode.SelectSingleNode("ERROR");
+                string error = errorNode != null ? errorNode.InnerText : string.Empty;
                 if (!string.IsNullOrEmpty(error))
                 {
                     if (delegateLog != null)
@@ -1230,7 +1229,7 @@ namespace Utility.SoapClient
                 }
                 #endregion
 
-                if (_faultNode != null || !string.IsNullOrEmpty(error))
+                if (faultNode != null || !string.IsNullOrEmpty(error))
                     throw new SoapException(fstring, new XmlQualifiedName(fcode), factor, fdetail);
             }
             catch (SoapException err)
@@ -1239,13 +1238,13 @@ namespace Utility.SoapClient
             }
             catch (Exception)
             {
-                string strNamespace = "";
-                XmlNode faultNode7 = bodyNode.SelectSingleNode("*[local-name()='Fault']", nsmgr)?.ChildNodes[0];
-                if (faultNode7 == null)
+                string faultText = "";
+                XmlNode faultChild = bodyNode.SelectSingleNode("*[local-name()='Fault']", nsmgr)?.ChildNodes[0];
+                if (faultChild == null)
                     throw;
-                strNamespace = faultNode7.SelectSingleNode("*[local-name()='Text']", nsmgr).InnerText;
+                faultText = faultChild.SelectSingleNode("*[local-name()='Text']", nsmgr).InnerText;
 
-                throw new SoapClientException(faultNode7.SelectSingleNode("*[local-name()='Value']", nsmgr).InnerText, strNamespace);
+                throw new SoapClientException(faultChild.SelectSingleNode("*[local-name()='Value']", nsmgr).InnerText, faultText);
             }
         }
 
@@ -1323,12 +1322,12 @@ namespace Utility.SoapClient
             {
                 string mimeBoundary = "MIME_boundary_" + System.Guid.NewGuid().ToString();
                 string requestBoundary = "Request_boundary_" + System.Guid.NewGuid().ToString();
-                List<string> getMessageUuid = new List<string>();
+                List<string> attachmentUuids = new List<string>();
                 if (attachmentBinaryList != null)
                 {
                     for (int i = 0; i <= attachmentBinaryList.Count - 1; i++)
                     {
-                        getMessageUuid.Add(System.Guid.NewGuid().ToString());
+                        attachmentUuids.Add(System.Guid.NewGuid().ToString());
                     }
                 }
                 webrequest = (HttpWebRequest)WebRequest.CreateDefault(new Uri(uri));
@@ -1373,7 +1372,7 @@ namespace Utility.SoapClient
 
                 #region setting headers
                 webrequest.Method = "POST";
-                if ((int)vers == (int)SoapVersion.SOAP11 && !string.IsNullOrEmpty(action))
+                if (vers == SoapVersion.SOAP11 && !string.IsNullOrEmpty(action))
                 {
                     WriteHeader(webrequest, "SOAPAction", "\"" + action + "\"");
                 }
@@ -1406,7 +1405,7 @@ namespace Utility.SoapClient
                             if (mtomMode)
                             {
                                 sRq = new Regex("<xop:Include([^>]*?)href=\"cid:my_soap_base64_content_to_binary_attachment(.*?)\"/>", RegexOptions.IgnoreCase).Replace(sRq, string.Format("<xop:Include href=\"cid:my_soap_base64_content_to_binary_attachment_{0}\"/>", i, i), 1);
-                                sRq = sRq.Replace(string.Format("my_soap_base64_content_to_binary_attachment_{0}", i), getMessageUuid[i]);
+                                sRq = sRq.Replace(string.Format("my_soap_base64_content_to_binary_attachment_{0}", i), attachmentUuids[i]);
                             }
                             else
                             {
@@ -1424,8 +1423,8 @@ namespace Utility.SoapClient
                             xmlnsmgr.AddNamespace("xmldsig", "http://www.w3.org/2000/09/xmldsig#");
                             xmlnsmgr.AddNamespace("wsse", "http://docs.oasis-open.org/wss/2004/01/oasis-200401-wss-wssecurity-secext-1.0.xsd");
                             xmlnsmgr.AddNamespace("v1", sRqDoc.DocumentElement.GetNamespaceOfPrefix("v1"));
-                            string XmlNamespace = MilleUtils.GetValue(sRqDoc, xmlnsmgr, string.Format("soapenv:Body/v1:Trasmissione{0}/Trasmissione/Segnalazione/v1:AllegatoSegnalazione/v1:DocumentoAllegato", i + 1));
-                            sRq = sRq.Replace(string.Format("#ReplaceBLOCKEDRULE_{0}", i), XmlNamespace);
+                            string documentoAllegato = MilleUtils.GetValue(sRqDoc, xmlnsmgr, string.Format("soapenv:Body/v1:Trasmissione{0}/Trasmissione/Segnalazione/v1:AllegatoSegnalazione/v1:DocumentoAllegato", i + 1));
+                            sRq = sRq.Replace(string.Format("#ReplaceBLOCKEDRULE_{0}", i), documentoAllegato);
                         }
                     }
 
@@ -1441,55 +1440,52 @@ namespace Utility.SoapClient
                 Stream requestStream = null;
                 try
                 {
-                    System.Net.ServicePointManager.ServerCertificateValidationCallback = new System.Net.Security.RemoteCertificateValidationCallback((a, b, c, d) => { return d == SslPolicyErrors.None; });
+                    System.Net.ServicePointManager.ServerCertificateValidationCallback = new System.Net.Security.RemoteCertificateValidationCallback((sender, certificate, chain, sslPolicyErrors) => { return sslPolicyErrors == SslPolicyErrors.None; });
                     System.Net.ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls | SecurityProtocolType.Tls11 | SecurityProtocolType.Tls12;
-                    int longTot_Header = 0;
-                    byte[] buffer1 = null;
-                    byte[] buffer2 = null;
-                    buffer1 = System.Text.Encoding.UTF8.GetBytes(sRq);
-                    longTot_Header += buffer1.Length;
-                    List<byte[]> buffer3List = new List<byte[]>();
+                    int contentLength = 0;
+                    byte[] requestBytes = null;
+                    byte[] closingBoundaryBytes = null;
+                    requestBytes = System.Text.Encoding.UTF8.GetBytes(sRq);
+                    contentLength += requestBytes.Length;
+                    List<byte[]> partHeaderBytesList = new List<byte[]>();
 
                     if (attachmentBinaryList != null)
                     {
                         if (mtomMode)
                         {
-                            string whole;
                             for (int i = 0; i <= attachmentBinaryList.Count - 1; i++)
                             {
-                                string stringTemp = CRLF + CRLF + "--" + mimeBoundary + CRLF + "Content-Type: application/vnd.gov.mef.fa.trasmissione" + CRLF + "Content-ID: <" + getMessageUuid[i] + ">" + CRLF + CRLF;
-                                buffer3List.Add(System.Text.Encoding.UTF8.GetBytes(stringTemp));
-                                longTot_Header += buffer3List[i].Length;
-                                longTot_Header += attachmentBinaryList[i].Length;
+                                string partHeader = CRLF + CRLF + "--" + mimeBoundary + CRLF + "Content-Type: application/vnd.gov.mef.fa.trasmissione" + CRLF + "Content-ID: <" + attachmentUuids[i] + ">" + CRLF + CRLF;
+                                partHeaderBytesList.Add(System.Text.Encoding.UTF8.GetBytes(partHeader));
+                                contentLength += partHeaderBytesList[i].Length;
+                                contentLength += attachmentBinaryList[i].Length;
                             }
 
-                            whole = CRLF + CRLF + "--" + mimeBoundary + "--";
-
-                            buffer2 = System.Text.Encoding.UTF8.GetBytes(whole);
-                            longTot_Header += buffer2.Length;
+                            closingBoundaryBytes = System.Text.Encoding.UTF8.GetBytes(CRLF + CRLF + "--" + mimeBoundary + "--");
+                            contentLength += closingBoundaryBytes.Length;
                         }
                     }
 
-                    webrequest.ContentLength = longTot_Header;
+                    webrequest.ContentLength = contentLength;
                     webrequest.KeepAlive = false;
 
                     requestStream = webrequest.GetRequestStream();
-                    requestStream.Write(buffer1, 0, buffer1.Length);
-                    sRq = Encoding.UTF8.GetString(buffer1);
+                    requestStream.Write(requestBytes, 0, requestBytes.Length);
+                    sRq = Encoding.UTF8.GetString(requestBytes);
                     if (attachmentBinaryList != null)
                     {
                         if (mtomMode)
                         {
                             for (int i = 0; i <= attachmentBinaryList.Count - 1; i++)
                             {
-                                requestStream.Write(buffer3List[i], 0, buffer3List[i].Length);
-                                sRq += Encoding.UTF8.GetString(buffer3List[i]);
+                                requestStream.Write(partHeaderBytesList[i], 0, partHeaderBytesList[i].Length);
+                                sRq += Encoding.UTF8.GetString(partHeaderBytesList[i]);
                                 requestStream.Write(attachmentBinaryList[i], 0, attachmentBinaryList[i].Length);
                                 sRq += Encoding.UTF8.GetString(attachmentBinaryList[i]);
                             }
 
-                            requestStream.Write(buffer2, 0, buffer2.Length);
-                            sRq += Encoding.UTF8.GetString(buffer2);
+                            requestStream.Write(closingBoundaryBytes, 0, closingBoundaryBytes.Length);
+                            sRq += Encoding.UTF8.GetString(closingBoundaryBytes);
                         }
                     }
                     requestStream.Close();
@@ -1580,23 +1576,23 @@ namespace Utility.SoapClient
 
         private string GetResponseSoapEnvelopeAndReferencedBinaryAttachment(HttpWebRequest webrequest, out byte[] binaryAttach)
         {
-            byte[] getReferencedBinaryAttach = null;
+            byte[] responseBytes = null;
 
-            string retVal = string.Empty;
+            string rawResponse = string.Empty;
             string responseSoapEnvelope = string.Empty;
 
             try
             {
-                retVal = ReadFromSoapHttpResponse(webrequest, out getReferencedBinaryAttach);
-                responseSoapEnvelope = RetrieveSoapEnvelopeFromChunks(retVal, getReferencedBinaryAttach);
+                rawResponse = ReadFromSoapHttpResponse(webrequest, out responseBytes);
+                responseSoapEnvelope = RetrieveSoapEnvelopeFromChunks(rawResponse, responseBytes);
                 if (string.IsNullOrEmpty(responseSoapEnvelope))
                 {
                     throw new Exception("ECC:BASE64_OR_CID");
                 }
 
-                if (retVal.StartsWith("--"))
+                if (rawResponse.StartsWith("--"))
                 {
-                    binaryAttach = FindAndRemoveIntestazioneFromResponseBinary(retVal, getReferencedBinaryAttach);
+                    binaryAttach = FindAndRemoveIntestazioneFromResponseBinary(rawResponse, responseBytes);
                 }
                 else
                 {
@@ -1721,21 +1717,21 @@ namespace Utility.SoapClient
                         byte[] sepString = new byte[sepStringSize];
                         System.Buffer.BlockCopy(packageBytes, position, sepString, 0, sepStringSize);
                         char[] SPLIT_CHARS = new char[] { ' ', '"', '\'' };
-                        string chunkContent = Encoding.UTF8.GetString(sepString).Trim(SPLIT_CHARS);
+                        string boundary = Encoding.UTF8.GetString(sepString).Trim(SPLIT_CHARS);
 
-                        byte[] chunkContentBytes = Encoding.UTF8.GetBytes(chunkContent);
-                        sepStringSize = chunkContentBytes.Length;
-                        byte[] sepString2 = new byte[sepStringSize + 2];
-                        System.Buffer.BlockCopy(Encoding.UTF8.GetBytes("--"), 0, sepString2, 0, 2);
-                        System.Buffer.BlockCopy(chunkContentBytes, 0, sepString2, 2, sepStringSize);
+                        byte[] boundaryBytes = Encoding.UTF8.GetBytes(boundary);
+                        sepStringSize = boundaryBytes.Length;
+                        byte[] boundaryDelimiter = new byte[sepStringSize + 2];
+                        System.Buffer.BlockCopy(Encoding.UTF8.GetBytes("--"), 0, boundaryDelimiter, 0, 2);
+                        System.Buffer.BlockCopy(boundaryBytes, 0, boundaryDelimiter, 2, sepStringSize);
 
-                        position = Tools.IndexOfSequence(packageBytes, sepString2, end) + sepString2.Length + 2;
+                        position = Tools.IndexOfSequence(packageBytes, boundaryDelimiter, end) + boundaryDelimiter.Length + 2;
                         int nextPosition = 0;
 
                         while (position > 0)
                         {
 
-                            nextPosition = Tools.IndexOfSequence(packageBytes, sepString2, position);
+                            nextPosition = Tools.IndexOfSequence(packageBytes, boundaryDelimiter, position);
 
                             if (nextPosition == -1)
                                 break;
@@ -1745,7 +1741,7 @@ namespace Utility.SoapClient
 
                             sepChunks.Add(chunk);
 
-                            position = Tools.IndexOfSequence(packageBytes, sepString2, nextPosition) + sepString2.Length + 2;
+                            position = Tools.IndexOfSequence(packageBytes, boundaryDelimiter, nextPosition) + boundaryDelimiter.Length + 2;
 
                         }
                     }
