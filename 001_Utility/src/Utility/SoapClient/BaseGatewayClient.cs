@@ -741,16 +741,16 @@ namespace Utility.SoapClient
             byte[] soapAttachment, X509Certificate2 certificate, out string SoapToSend, out byte[] binaryAttach)
         {
             string IncomingString = string.Empty;
-            string OutStream1 = string.Empty;
+            string outgoingMessage = string.Empty;
             try
             {
                 #region Intestazioni WS
 
                 // Imposta le Intestazioni comuni
                 // ------------------------------
-                string uuid = "uuid:" + Guid.NewGuid().ToString();
-                string attatcmentCID = "urn:uuid:" + Guid.NewGuid().ToString();
-                string attatchmentCID = Guid.NewGuid().ToString(); // locazione dell'allegato
+                string mimeBoundary = "uuid:" + Guid.NewGuid().ToString();
+                string rootPartCID = "urn:uuid:" + Guid.NewGuid().ToString();
+                string attachmentCID = Guid.NewGuid().ToString(); // locazione dell'allegato
 
                 // Gestisce le connessioni in HTTPS autenticate
                 // --------------------------------------------
@@ -843,21 +843,21 @@ namespace Utility.SoapClient
                         // The root part's Content-ID uses the "0." prefix and the urn identifier.
                         // The attachment part uses the bare GUID, which the envelope references as
                         // "cid:" plus that GUID.
-                        SoapToSend = "--" + uuid + CRLF +
-                            "Content-ID: <0." + attatcmentCID + ">" + CRLF +
+                        SoapToSend = "--" + mimeBoundary + CRLF +
+                            "Content-ID: <0." + rootPartCID + ">" + CRLF +
                             "Content-Transfer-Encoding: 8bit" + CRLF +
                             "Content-Type: application/xop+xml;charset=utf-8;type=\"application/soap+xml\"" + CRLF +
                             CRLF + SoapToSend;
-                        SoapToSend = SoapToSend.Replace("PLACEHOLDER_ATTACHMENT_UUID", "cid:" + attatchmentCID);
-                        SoapToSend = SoapToSend + CRLF + CRLF + "--" + uuid + CRLF;
+                        SoapToSend = SoapToSend.Replace("PLACEHOLDER_ATTACHMENT_UUID", "cid:" + attachmentCID);
+                        SoapToSend = SoapToSend + CRLF + CRLF + "--" + mimeBoundary + CRLF;
                         SoapToSend = SoapToSend +
-                            "Content-ID: <" + attatchmentCID + ">" + CRLF +
+                            "Content-ID: <" + attachmentCID + ">" + CRLF +
                             "Content-Transfer-Encoding: binary" + CRLF +
                             "Content-Type: application/octet-stream" + CRLF +
                             CRLF;
                         // The closing delimiter ends with "--" and is written after the binary
                         // bytes, which is why it is kept apart from SoapToSend.
-                        attachmentSep = CRLF + CRLF + "--" + uuid + "--" + CRLF;
+                        attachmentSep = CRLF + CRLF + "--" + mimeBoundary + "--" + CRLF;
                     }
                 }
 
@@ -875,9 +875,9 @@ namespace Utility.SoapClient
                     // policy errors are accepted.
                     ServicePointManager.ServerCertificateValidationCallback = (sender, cert, chain, errors) => errors == SslPolicyErrors.None;
 
-                    OutStream1 = SoapToSend + attachmentSep;
+                    outgoingMessage = SoapToSend + attachmentSep;
                     string logStream = (SecToken != null && !string.IsNullOrEmpty(SecToken.Assertion))
-                        ? OutStream1.Replace(SecToken.Assertion, string.Empty) : OutStream1;
+                        ? outgoingMessage.Replace(SecToken.Assertion, string.Empty) : outgoingMessage;
                     // The assertion is removed from the logged copy, so the security token is not
                     // written to the request log.
                     Tools.LogRequest(logStream, "SELRIVO", "OLTRECUP_OK", true, ".xml");
@@ -886,14 +886,14 @@ namespace Utility.SoapClient
                     // ContentLength must equal the exact byte count written: the UTF-8 envelope
                     // and MIME headers, the raw attachment, and the closing delimiter. A mismatch
                     // makes the write or the request fail.
-                    byte[] array1 = Encoding.UTF8.GetBytes(SoapToSend);
-                    dataLength += array1.Length;
+                    byte[] requestBytes = Encoding.UTF8.GetBytes(SoapToSend);
+                    dataLength += requestBytes.Length;
 
-                    byte[] array2 = null;
+                    byte[] closingDelimiterBytes = null;
                     if (!string.IsNullOrEmpty(attachmentSep))
                     {
-                        array2 = Encoding.UTF8.GetBytes(attachmentSep);
-                        dataLength += array2.Length;
+                        closingDelimiterBytes = Encoding.UTF8.GetBytes(attachmentSep);
+                        dataLength += closingDelimiterBytes.Length;
                     }
 
                     if (soapAttachment != null)
@@ -906,11 +906,11 @@ namespace Utility.SoapClient
                     newStream = webrequest.GetRequestStream();
                     // The write order matters. The attachment bytes must sit between the part
                     // headers, which end with a blank line, and the closing delimiter.
-                    newStream.Write(array1, 0, array1.Length);
+                    newStream.Write(requestBytes, 0, requestBytes.Length);
                     if (soapAttachment != null)
                         newStream.Write(soapAttachment, 0, soapAttachment.Length);
-                    if (array2 != null)
-                        newStream.Write(array2, 0, array2.Length);
+                    if (closingDelimiterBytes != null)
+                        newStream.Write(closingDelimiterBytes, 0, closingDelimiterBytes.Length);
 
                     newStream.Close();
                 }
@@ -960,16 +960,16 @@ namespace Utility.SoapClient
             byte[] soapAttachment, X509Certificate2 certificate, out string SoapToSend, out List<String> RespContent)
         {
             string IncomingString = string.Empty;
-            string OutStream1 = string.Empty;
+            string outgoingMessage = string.Empty;
             try
             {
                 #region Intestazioni WS
 
                 // Imposta le Intestazioni comuni
                 // ------------------------------
-                string uuid = "uuid:" + Guid.NewGuid().ToString();
-                string attatcmentCID = "urn:uuid:" + Guid.NewGuid().ToString();
-                string attatchmentCID = Guid.NewGuid().ToString(); // locazione dell'allegato
+                string mimeBoundary = "uuid:" + Guid.NewGuid().ToString();
+                string rootPartCID = "urn:uuid:" + Guid.NewGuid().ToString();
+                string attachmentCID = Guid.NewGuid().ToString(); // locazione dell'allegato
 
                 // Gestisce le connessioni in HTTPS autenticate
                 // --------------------------------------------
@@ -1044,19 +1044,19 @@ namespace Utility.SoapClient
                 {
                     if (soapAttachment != null)
                     {
-                        SoapToSend = "--" + uuid + CRLF +
-                            "Content-ID: <0." + attatcmentCID + ">" + CRLF +
+                        SoapToSend = "--" + mimeBoundary + CRLF +
+                            "Content-ID: <0." + rootPartCID + ">" + CRLF +
                             "Content-Transfer-Encoding: 8bit" + CRLF +
                             "Content-Type: application/xop+xml;charset=utf-8;type=\"application/soap+xml\"" + CRLF +
                             CRLF + SoapToSend;
-                        SoapToSend = SoapToSend.Replace("PLACEHOLDER_ATTACHMENT_UUID", "cid:" + attatchmentCID);
-                        SoapToSend = SoapToSend + CRLF + CRLF + "--" + uuid + CRLF;
+                        SoapToSend = SoapToSend.Replace("PLACEHOLDER_ATTACHMENT_UUID", "cid:" + attachmentCID);
+                        SoapToSend = SoapToSend + CRLF + CRLF + "--" + mimeBoundary + CRLF;
                         SoapToSend = SoapToSend +
-                            "Content-ID: <" + attatchmentCID + ">" + CRLF +
+                            "Content-ID: <" + attachmentCID + ">" + CRLF +
                             "Content-Transfer-Encoding: binary" + CRLF +
                             "Content-Type: application/octet-stream" + CRLF +
                             CRLF;
-                        attachmentSep = CRLF + CRLF + "--" + uuid + "--" + CRLF;
+                        attachmentSep = CRLF + CRLF + "--" + mimeBoundary + "--" + CRLF;
                     }
                 }
 
@@ -1071,17 +1071,17 @@ namespace Utility.SoapClient
 
                     ServicePointManager.ServerCertificateValidationCallback = (sender, cert, chain, errors) => errors == SslPolicyErrors.None;
 
-                    OutStream1 = SoapToSend + attachmentSep;
+                    outgoingMessage = SoapToSend + attachmentSep;
 
                     int dataLength = 0;
-                    byte[] array1 = Encoding.UTF8.GetBytes(SoapToSend);
-                    dataLength += array1.Length;
+                    byte[] requestBytes = Encoding.UTF8.GetBytes(SoapToSend);
+                    dataLength += requestBytes.Length;
 
-                    byte[] array2 = null;
+                    byte[] closingDelimiterBytes = null;
                     if (!string.IsNullOrEmpty(attachmentSep))
                     {
-                        array2 = Encoding.UTF8.GetBytes(attachmentSep);
-                        dataLength += array2.Length;
+                        closingDelimiterBytes = Encoding.UTF8.GetBytes(attachmentSep);
+                        dataLength += closingDelimiterBytes.Length;
                     }
 
                     if (soapAttachment != null)
@@ -1091,11 +1091,11 @@ namespace Utility.SoapClient
                     webrequest.KeepAlive = false;
 
                     newStream = webrequest.GetRequestStream();
-                    newStream.Write(array1, 0, array1.Length);
+                    newStream.Write(requestBytes, 0, requestBytes.Length);
                     if (soapAttachment != null)
                         newStream.Write(soapAttachment, 0, soapAttachment.Length);
-                    if (array2 != null)
-                        newStream.Write(array2, 0, array2.Length);
+                    if (closingDelimiterBytes != null)
+                        newStream.Write(closingDelimiterBytes, 0, closingDelimiterBytes.Length);
 
                     newStream.Close();
                 }
@@ -1135,16 +1135,16 @@ namespace Utility.SoapClient
            out string SoapToSend)
         {
             string IncomingString = string.Empty;
-            string OutStream1 = string.Empty;
+            string outgoingMessage = string.Empty;
             try
             {
                 #region Intestazioni WS
 
                 // Imposta le Intestazioni comuni
                 // ------------------------------
-                string uuid = "uuid:" + Guid.NewGuid().ToString();
-                string attatcmentCID = "urn:uuid:" + Guid.NewGuid().ToString();
-                string attatchmentCID = Guid.NewGuid().ToString(); // locazione dell'allegato
+                string mimeBoundary = "uuid:" + Guid.NewGuid().ToString();
+                string rootPartCID = "urn:uuid:" + Guid.NewGuid().ToString();
+                string attachmentCID = Guid.NewGuid().ToString(); // locazione dell'allegato
 
                 // Gestisce le connessioni in HTTPS autenticate
                 // --------------------------------------------
@@ -1217,19 +1217,19 @@ namespace Utility.SoapClient
                 {
                     if (soapAttachment != null)
                     {
-                        SoapToSend = "--" + uuid + CRLF +
-                            "Content-ID: <0." + attatcmentCID + ">" + CRLF +
+                        SoapToSend = "--" + mimeBoundary + CRLF +
+                            "Content-ID: <0." + rootPartCID + ">" + CRLF +
                             "Content-Transfer-Encoding: 8bit" + CRLF +
                             "Content-Type: application/xop+xml;charset=utf-8;type=\"application/soap+xml\"" + CRLF +
                             CRLF + SoapToSend;
-                        SoapToSend = SoapToSend.Replace("PLACEHOLDER_ATTACHMENT_UUID", "cid:" + attatchmentCID);
-                        SoapToSend = SoapToSend + CRLF + CRLF + "--" + uuid + CRLF;
+                        SoapToSend = SoapToSend.Replace("PLACEHOLDER_ATTACHMENT_UUID", "cid:" + attachmentCID);
+                        SoapToSend = SoapToSend + CRLF + CRLF + "--" + mimeBoundary + CRLF;
                         SoapToSend = SoapToSend +
-                            "Content-ID: <" + attatchmentCID + ">" + CRLF +
+                            "Content-ID: <" + attachmentCID + ">" + CRLF +
                             "Content-Transfer-Encoding: binary" + CRLF +
                             "Content-Type: application/octet-stream" + CRLF +
                             CRLF;
-                        attachmentSep = CRLF + CRLF + "--" + uuid + "--" + CRLF;
+                        attachmentSep = CRLF + CRLF + "--" + mimeBoundary + "--" + CRLF;
                     }
                 }
 
@@ -1244,17 +1244,17 @@ namespace Utility.SoapClient
 
                     ServicePointManager.ServerCertificateValidationCallback = (sender, cert, chain, errors) => errors == SslPolicyErrors.None;
 
-                    OutStream1 = SoapToSend + attachmentSep;
+                    outgoingMessage = SoapToSend + attachmentSep;
 
                     int dataLength = 0;
-                    byte[] array1 = Encoding.UTF8.GetBytes(SoapToSend);
-                    dataLength += array1.Length;
+                    byte[] requestBytes = Encoding.UTF8.GetBytes(SoapToSend);
+                    dataLength += requestBytes.Length;
 
-                    byte[] array2 = null;
+                    byte[] closingDelimiterBytes = null;
                     if (!string.IsNullOrEmpty(attachmentSep))
                     {
-                        array2 = Encoding.UTF8.GetBytes(attachmentSep);
-                        dataLength += array2.Length;
+                        closingDelimiterBytes = Encoding.UTF8.GetBytes(attachmentSep);
+                        dataLength += closingDelimiterBytes.Length;
                     }
 
                     if (soapAttachment != null)
@@ -1264,11 +1264,11 @@ namespace Utility.SoapClient
                     webrequest.KeepAlive = false;
 
                     newStream = webrequest.GetRequestStream();
-                    newStream.Write(array1, 0, array1.Length);
+                    newStream.Write(requestBytes, 0, requestBytes.Length);
                     if (soapAttachment != null)
                         newStream.Write(soapAttachment, 0, soapAttachment.Length);
-                    if (array2 != null)
-                        newStream.Write(array2, 0, array2.Length);
+                    if (closingDelimiterBytes != null)
+                        newStream.Write(closingDelimiterBytes, 0, closingDelimiterBytes.Length);
 
                     newStream.Close();
                 }
@@ -1328,8 +1328,7 @@ namespace Utility.SoapClient
 
                 // faultcode is taken as an unqualified name, so a prefixed value such as
                 // "soap:Server" is kept whole as the local name.
-                SoapException sexp = new SoapException(faultstring, new XmlQualifiedName(faultcode), faultactor, faultdetail);
-                throw sexp;
+                throw new SoapException(faultstring, new XmlQualifiedName(faultcode), faultactor, faultdetail);
             }
             catch (System.Web.Services.Protocols.SoapException sexp)
             {
@@ -1351,8 +1350,7 @@ namespace Utility.SoapClient
                 codice = faultdetail.SelectSingleNode("wsrf-bf:ErrorCode", nsmgr).InnerText;
 
 
-                SoapClientException clex = new SoapClientException(codice, descErrore);
-                throw clex;
+                throw new SoapClientException(codice, descErrore);
             }
         }
     }

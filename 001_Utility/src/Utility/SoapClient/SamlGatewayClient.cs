@@ -54,7 +54,7 @@ namespace Utility.SoapClient
         {
             // Stays null until ParseReturnToken succeeds; any failure throws instead of returning
             // null.
-            var ret = (SoapSecurityToken)null;
+            SoapSecurityToken ret = null;
             ResponseMessage = string.Empty;//if I used catch I has to use this
 
 
@@ -73,7 +73,7 @@ namespace Utility.SoapClient
             {
                 // The cast assumes the certificate holds an RSA key; any other key type fails here
                 // with an InvalidCastException.
-                var RSA2 = (RSACryptoServiceProvider)Certificate.PublicKey.Key;
+                var rsa = (RSACryptoServiceProvider)Certificate.PublicKey.Key;
                 string cMessage = InternalLoadAuthenticateAndGetAssertionMessage();
                 string sRequestId = System.Guid.NewGuid().ToString();
 
@@ -101,7 +101,7 @@ namespace Utility.SoapClient
 
                 // PKCS#1 v1.5 encryption (fOAEP false). The plaintext must fit the key size minus
                 // 11 bytes, so a long password or nonce makes Encrypt throw.
-                hashedPassword = this.EncryptBase64(RSA2, bclearPassword);
+                hashedPassword = this.EncryptBase64(rsa, bclearPassword);
 
 
                 #endregion
@@ -256,9 +256,9 @@ namespace Utility.SoapClient
 
             // A response without samlp:Response/Status makes the next line throw
             // NullReferenceException.
-            var response = doc.SelectSingleNode("//soap:Envelope/soap:Body/samlp:Response/samlp:Status", manager);
+            var statusNode = doc.SelectSingleNode("//soap:Envelope/soap:Body/samlp:Response/samlp:Status", manager);
 
-            string status = response.SelectSingleNode("samlp:StatusCode", manager).Attributes["Value"].Value;
+            string status = statusNode.SelectSingleNode("samlp:StatusCode", manager).Attributes["Value"].Value;
             if ("urn:oasis:names:tc:SAML:2.0:status:Success".Equals(status))
             {
                 var assertion = doc.SelectSingleNode("//soap:Envelope/soap:Body/samlp:Response/samas:Assertion", manager);
@@ -295,25 +295,23 @@ namespace Utility.SoapClient
             {
                 // For a non-success status, the service's StatusMessage becomes a plain Exception;
                 // if StatusMessage is missing, a NullReferenceException is thrown instead.
-                var message = response.SelectSingleNode("samlp:StatusMessage", manager).InnerText;
+                var message = statusNode.SelectSingleNode("samlp:StatusMessage", manager).InnerText;
                 throw new Exception(message);
             }
         }
 
         /// <summary>
-        /// Base64 encoding only, no encryption, despite the name.
+        /// Base64 encoding only, no encryption.
         /// </summary>
-        private string EncryptBase64(byte[] data)
+        private string ToBase64(byte[] data)
         {
-            var base64code = Convert.ToBase64String(data, Base64FormattingOptions.None);
-            return base64code;
+            return Convert.ToBase64String(data, Base64FormattingOptions.None);
         }
 
-        private string EncryptBase64(RSACryptoServiceProvider RSA2, byte[] data)
+        private string EncryptBase64(RSACryptoServiceProvider rsa, byte[] data)
         {
-            var encrypted = RSA2.Encrypt(data, false);
-            var base64code = Convert.ToBase64String(encrypted, Base64FormattingOptions.None);
-            return base64code;
+            var encrypted = rsa.Encrypt(data, false);
+            return Convert.ToBase64String(encrypted, Base64FormattingOptions.None);
         }
 
         /// <summary>
@@ -323,8 +321,7 @@ namespace Utility.SoapClient
         private RSACryptoServiceProvider GetCryptoProvider(string certificateFile)
         {
             X509Certificate2 X509Cert = new X509Certificate2(certificateFile);
-            RSACryptoServiceProvider RSA2 = (RSACryptoServiceProvider)X509Cert.PublicKey.Key;
-            return RSA2;
+            return (RSACryptoServiceProvider)X509Cert.PublicKey.Key;
         }
 
         public void UpdatePassword(string CertificateFile, string Username, string Nonce, string OldPassword, string NewPassword, 
@@ -344,7 +341,7 @@ namespace Utility.SoapClient
             /*******************************************************************/
             /* Creo l'hash della password e la cifro con la chiave pubblica    */
             /*******************************************************************/
-            var RSA2 = GetCryptoProvider(CertificateFile);
+            var rsa = GetCryptoProvider(CertificateFile);
 
             // Same concatenation rule as authentication, using the old password: nonce + Created +
             // old password, then RSA-encrypted.
@@ -352,7 +349,7 @@ namespace Utility.SoapClient
 
             byte[] bclearPassword = System.Text.Encoding.UTF8.GetBytes(HashedPassword);
 
-            HashedPassword = this.EncryptBase64(RSA2, bclearPassword);
+            HashedPassword = this.EncryptBase64(rsa, bclearPassword);
 
             /*******************************************************************/
             /* Fine della creazione dell'Hash                                  */
@@ -365,7 +362,7 @@ namespace Utility.SoapClient
             byte[] bclearNewPassword = System.Text.Encoding.UTF8.GetBytes(NewPassword);
 
             // The new password is encrypted alone, with no nonce or timestamp, under the same key.
-            string sEncryptedNewPassword = this.EncryptBase64(RSA2, bclearNewPassword);
+            string sEncryptedNewPassword = this.EncryptBase64(rsa, bclearNewPassword);
 
             /********************************************************************/
             /* Fine della cifra della nuova Password                            */
@@ -444,40 +441,40 @@ namespace Utility.SoapClient
             }
             else // cerca tag expirationDate
             {
-                var response = xmlDocument.SelectSingleNode("//soap:Envelope/soap:Body/rve-b:UpdatePasswordResponse/rve-b:expirationDate", oNamespace);
+                var expirationDate = xmlDocument.SelectSingleNode("//soap:Envelope/soap:Body/rve-b:UpdatePasswordResponse/rve-b:expirationDate", oNamespace);
                 // Success is judged only by the presence of expirationDate; its value is not read.
-                if (response == null)
+                if (expirationDate == null)
                     throw new Exception("Data Scadenza Non valida");
             }
         }
 
         /// <summary>
-        /// Returns an XML template despite the variable name. Empty elements are filled by XPath in
+        /// Returns an XML template. Empty elements are filled by XPath in
         /// UpdatePassword, so element names and prefixes must match those queries.
         /// </summary>
         private String InternalLoadUpdatePasswordMessage()
         {
-            StringBuilder json = new StringBuilder();
-            json.AppendLine("<soap:Envelope xmlns:soap=\"http://www.w3.org/2003/05/soap-envelope\" xmlns:xsi=\"http://www.w3.org/2001/XMLSchema-instance\" xsi:schemaLocation=\"http://www.w3.org/2003/05/soap-envelope soap-envelope.xsd\">");
-            json.AppendLine("<soap:Header xmlns:wsa=\"http://www.w3.org/2005/08/addressing\" xmlns:xsi=\"http://www.w3.org/2001/XMLSchema-instance\" xsi:schemaLocation=\"http://www.w3.org/2005/08/addressing ws-addr.xsd\">");
-            json.AppendLine("<wsa:Action>urn:rve:UpdatePasswordRequest</wsa:Action>");
-            json.AppendLine("<wsa:MessageID></wsa:MessageID>");
-            json.AppendLine("<wsse:Security xmlns:wsse=\"http://docs.oasis-open.org/wss/2004/01/oasis-200401-wss-wssecurity-secext-1.0.xsd\" xmlns:xsi=\"http://www.w3.org/2001/XMLSchema-instance\" xsi:schemaLocation=\"http://docs.oasis-open.org/wss/2004/01/oasis-200401-wss-wssecuritysecext-1.0.xsd oasis-200401-wss-wssecurity-secext-1.0.xsd\">");
-            json.AppendLine("<wsse:UsernameToken xmlns:utp=\"http://docs.oasis-open.org/wss/2004/01/oasis-200401-wss-wssecurity-utility-1.0.xsd\">");
-            json.AppendLine("<wsse:Username></wsse:Username>");
-            json.AppendLine("<wsse:Password Type=\"rve:PasswordEncrypted\"></wsse:Password>");
-            json.AppendLine("<wsse:Nonce></wsse:Nonce>");
-            json.AppendLine("<utp:Created></utp:Created>");
-            json.AppendLine("<rve-h:NewPassword xmlns:rve-h=\"urn:rve:2013:rve-header\" xmlns:xsi=\"http://www.w3.org/2001/XMLSchemainstance\" xsi:schemaLocation=\"urn:rve:2013:rve-header rve-header.xsd\"></rve-h:NewPassword>");
-            json.AppendLine("</wsse:UsernameToken>");
-            json.AppendLine("</wsse:Security>");
-            json.AppendLine("</soap:Header>");
-            json.AppendLine("<soap:Body xmlns:rve-b=\"urn:rve:2013:rve-body\" xmlns:xsi=\"http://www.w3.org/2001/XMLSchemainstance\" xsi:schemaLocation=\"urn:rve:2013:rve-body rve-body.xsd\">");
-            json.AppendLine("<rve-b:UpdatePasswordRequest/>");
-            json.AppendLine("</soap:Body>");
-            json.AppendLine("</soap:Envelope>");
+            StringBuilder xml = new StringBuilder();
+            xml.AppendLine("<soap:Envelope xmlns:soap=\"http://www.w3.org/2003/05/soap-envelope\" xmlns:xsi=\"http://www.w3.org/2001/XMLSchema-instance\" xsi:schemaLocation=\"http://www.w3.org/2003/05/soap-envelope soap-envelope.xsd\">");
+            xml.AppendLine("<soap:Header xmlns:wsa=\"http://www.w3.org/2005/08/addressing\" xmlns:xsi=\"http://www.w3.org/2001/XMLSchema-instance\" xsi:schemaLocation=\"http://www.w3.org/2005/08/addressing ws-addr.xsd\">");
+            xml.AppendLine("<wsa:Action>urn:rve:UpdatePasswordRequest</wsa:Action>");
+            xml.AppendLine("<wsa:MessageID></wsa:MessageID>");
+            xml.AppendLine("<wsse:Security xmlns:wsse=\"http://docs.oasis-open.org/wss/2004/01/oasis-200401-wss-wssecurity-secext-1.0.xsd\" xmlns:xsi=\"http://www.w3.org/2001/XMLSchema-instance\" xsi:schemaLocation=\"http://docs.oasis-open.org/wss/2004/01/oasis-200401-wss-wssecuritysecext-1.0.xsd oasis-200401-wss-wssecurity-secext-1.0.xsd\">");
+            xml.AppendLine("<wsse:UsernameToken xmlns:utp=\"http://docs.oasis-open.org/wss/2004/01/oasis-200401-wss-wssecurity-utility-1.0.xsd\">");
+            xml.AppendLine("<wsse:Username></wsse:Username>");
+            xml.AppendLine("<wsse:Password Type=\"rve:PasswordEncrypted\"></wsse:Password>");
+            xml.AppendLine("<wsse:Nonce></wsse:Nonce>");
+            xml.AppendLine("<utp:Created></utp:Created>");
+            xml.AppendLine("<rve-h:NewPassword xmlns:rve-h=\"urn:rve:2013:rve-header\" xmlns:xsi=\"http://www.w3.org/2001/XMLSchemainstance\" xsi:schemaLocation=\"urn:rve:2013:rve-header rve-header.xsd\"></rve-h:NewPassword>");
+            xml.AppendLine("</wsse:UsernameToken>");
+            xml.AppendLine("</wsse:Security>");
+            xml.AppendLine("</soap:Header>");
+            xml.AppendLine("<soap:Body xmlns:rve-b=\"urn:rve:2013:rve-body\" xmlns:xsi=\"http://www.w3.org/2001/XMLSchemainstance\" xsi:schemaLocation=\"urn:rve:2013:rve-body rve-body.xsd\">");
+            xml.AppendLine("<rve-b:UpdatePasswordRequest/>");
+            xml.AppendLine("</soap:Body>");
+            xml.AppendLine("</soap:Envelope>");
 
-            return json.ToString();
+            return xml.ToString();
         }
 
         /// <summary>
@@ -487,43 +484,43 @@ namespace Utility.SoapClient
         /// </summary>
         private String InternalLoadAuthenticateAndGetAssertionMessage()
         {
-            StringBuilder json = new StringBuilder();
-            json.AppendLine("<soap:Envelope xsi:schemaLocation=\"http://www.w3.org/2003/05/soap-envelope soap-envelope.xsd\" xmlns:soap=\"http://www.w3.org/2003/05/soap-envelope\" xmlns:xsi=\"http://www.w3.org/2001/XMLSchema-instance\">");
-            json.AppendLine("<soap:Header xsi:schemaLocation=\"http://www.w3.org/2005/08/addressing ws-addr.xsd\" xmlns:wsa=\"http://www.w3.org/2005/08/addressing\">");
-            json.AppendLine("<wsa:Action>urn:rve:AuthenticateAndGetAssertionRequest</wsa:Action>");
-            json.AppendLine("<wsa:MessageID></wsa:MessageID>");
-            json.AppendLine("<wsa:To>http://identityAndAssertionsProvider</wsa:To>");
-            json.AppendLine("<wsse:Security xsi:schemaLocation=\"http://docs.oasis-open.org/wss/2004/01/oasis-200401-wss-wssecurity-secext-1.0.xsd oasis-200401-wss-wssecurity-secext-1.0.xsd\" xmlns:wsse=\"http://docs.oasis-open.org/wss/2004/01/oasis-200401-wss-wssecurity-secext-1.0.xsd\" >");
-            json.AppendLine("<wsse:UsernameToken xmlns:utp=\"http://docs.oasis-open.org/wss/2004/01/oasis-200401-wss-wssecurity-utility-1.0.xsd\">");
-            json.AppendLine("<wsse:Username></wsse:Username>");
-            json.AppendLine("<wsse:Password Type=\"\"></wsse:Password>");
-            json.AppendLine("<wsse:Nonce></wsse:Nonce>");
-            json.AppendLine("<utp:Created></utp:Created>");
-            json.AppendLine("</wsse:UsernameToken>");
-            json.AppendLine("</wsse:Security>");
-            json.AppendLine("</soap:Header>");
-            json.AppendLine("<soap:Body xsi:schemaLocation=\"urn:oasis:names:tc:SAML:2.0:protocol saml-schema-protocol-2.0.xsd\" xmlns:samlp=\"urn:oasis:names:tc:SAML:2.0:protocol\">");
-            json.AppendLine("<samlp:AuthnRequest ID=\"\" Version=\"2.0\" IssueInstant=\"\">");
-            json.AppendLine("<Issuer xmlns=\"urn:oasis:names:tc:SAML:2.0:assertion\"></Issuer>");
-            json.AppendLine("<samlp:Extensions>");
-            json.AppendLine("<AttributeStatement xmlns=\"urn:oasis:names:tc:SAML:2.0:assertion\">");
-            json.AppendLine("<Attribute Name=\"UserClientAuthentication\"><AttributeValue></AttributeValue></Attribute>");
-            json.AppendLine("<Attribute Name=\"ApplicationID\"><AttributeValue></AttributeValue></Attribute>");
-            json.AppendLine("<Attribute Name=\"PatientID\"><AttributeValue></AttributeValue></Attribute>");
-            json.AppendLine("<Attribute Name=\"RequestContext\"><AttributeValue></AttributeValue></Attribute>");
-            json.AppendLine("</AttributeStatement>");
-            json.AppendLine("</samlp:Extensions>");
-            json.AppendLine("<Subject xmlns=\"urn:oasis:names:tc:SAML:2.0:assertion\">");
-            json.AppendLine("<NameID SPNameQualifier=\"\" SPProvidedID=\"\"></NameID>");
-            json.AppendLine("</Subject>");
-            json.AppendLine("<Conditions NotBefore=\"\" NotOnOrAfter=\"\" xmlns=\"urn:oasis:names:tc:SAML:2.0:assertion\">");
-            json.AppendLine("<AudienceRestriction><Audience>http://X-ServiceProvider</Audience></AudienceRestriction>");
-            json.AppendLine("</Conditions>");
-            json.AppendLine("</samlp:AuthnRequest>");
-            json.AppendLine("</soap:Body>");
-            json.AppendLine("</soap:Envelope>");
+            StringBuilder xml = new StringBuilder();
+            xml.AppendLine("<soap:Envelope xsi:schemaLocation=\"http://www.w3.org/2003/05/soap-envelope soap-envelope.xsd\" xmlns:soap=\"http://www.w3.org/2003/05/soap-envelope\" xmlns:xsi=\"http://www.w3.org/2001/XMLSchema-instance\">");
+            xml.AppendLine("<soap:Header xsi:schemaLocation=\"http://www.w3.org/2005/08/addressing ws-addr.xsd\" xmlns:wsa=\"http://www.w3.org/2005/08/addressing\">");
+            xml.AppendLine("<wsa:Action>urn:rve:AuthenticateAndGetAssertionRequest</wsa:Action>");
+            xml.AppendLine("<wsa:MessageID></wsa:MessageID>");
+            xml.AppendLine("<wsa:To>http://identityAndAssertionsProvider</wsa:To>");
+            xml.AppendLine("<wsse:Security xsi:schemaLocation=\"http://docs.oasis-open.org/wss/2004/01/oasis-200401-wss-wssecurity-secext-1.0.xsd oasis-200401-wss-wssecurity-secext-1.0.xsd\" xmlns:wsse=\"http://docs.oasis-open.org/wss/2004/01/oasis-200401-wss-wssecurity-secext-1.0.xsd\" >");
+            xml.AppendLine("<wsse:UsernameToken xmlns:utp=\"http://docs.oasis-open.org/wss/2004/01/oasis-200401-wss-wssecurity-utility-1.0.xsd\">");
+            xml.AppendLine("<wsse:Username></wsse:Username>");
+            xml.AppendLine("<wsse:Password Type=\"\"></wsse:Password>");
+            xml.AppendLine("<wsse:Nonce></wsse:Nonce>");
+            xml.AppendLine("<utp:Created></utp:Created>");
+            xml.AppendLine("</wsse:UsernameToken>");
+            xml.AppendLine("</wsse:Security>");
+            xml.AppendLine("</soap:Header>");
+            xml.AppendLine("<soap:Body xsi:schemaLocation=\"urn:oasis:names:tc:SAML:2.0:protocol saml-schema-protocol-2.0.xsd\" xmlns:samlp=\"urn:oasis:names:tc:SAML:2.0:protocol\">");
+            xml.AppendLine("<samlp:AuthnRequest ID=\"\" Version=\"2.0\" IssueInstant=\"\">");
+            xml.AppendLine("<Issuer xmlns=\"urn:oasis:names:tc:SAML:2.0:assertion\"></Issuer>");
+            xml.AppendLine("<samlp:Extensions>");
+            xml.AppendLine("<AttributeStatement xmlns=\"urn:oasis:names:tc:SAML:2.0:assertion\">");
+            xml.AppendLine("<Attribute Name=\"UserClientAuthentication\"><AttributeValue></AttributeValue></Attribute>");
+            xml.AppendLine("<Attribute Name=\"ApplicationID\"><AttributeValue></AttributeValue></Attribute>");
+            xml.AppendLine("<Attribute Name=\"PatientID\"><AttributeValue></AttributeValue></Attribute>");
+            xml.AppendLine("<Attribute Name=\"RequestContext\"><AttributeValue></AttributeValue></Attribute>");
+            xml.AppendLine("</AttributeStatement>");
+            xml.AppendLine("</samlp:Extensions>");
+            xml.AppendLine("<Subject xmlns=\"urn:oasis:names:tc:SAML:2.0:assertion\">");
+            xml.AppendLine("<NameID SPNameQualifier=\"\" SPProvidedID=\"\"></NameID>");
+            xml.AppendLine("</Subject>");
+            xml.AppendLine("<Conditions NotBefore=\"\" NotOnOrAfter=\"\" xmlns=\"urn:oasis:names:tc:SAML:2.0:assertion\">");
+            xml.AppendLine("<AudienceRestriction><Audience>http://X-ServiceProvider</Audience></AudienceRestriction>");
+            xml.AppendLine("</Conditions>");
+            xml.AppendLine("</samlp:AuthnRequest>");
+            xml.AppendLine("</soap:Body>");
+            xml.AppendLine("</soap:Envelope>");
 
-            return json.ToString();
+            return xml.ToString();
         }
     }
 }
