@@ -231,17 +231,17 @@ namespace Utility
 			// The value is read from the local-machine hive. An empty string means the key or the
 			// value is missing.
 			string sKeyName = @"SOFTWARE\Millennium\RiquadroMedico";
-			string sSubKeyName = "CodiceRegione";
+			string sValueName = "CodiceRegione";
 			using(RegistryKey rkRegistry = Registry.LocalMachine)
 			{
 				rkSubKey = rkRegistry.OpenSubKey(sKeyName);
 			}
 			if(rkSubKey != null)
 			{
-				object objSubKeyResult = rkSubKey.GetValue(sSubKeyName);
-				if(objSubKeyResult != null)
+				object objValue = rkSubKey.GetValue(sValueName);
+				if(objValue != null)
 				{
-					sResult = Convert.ToString(objSubKeyResult);
+					sResult = Convert.ToString(objValue);
 				}
 			}
 			return sResult;
@@ -249,8 +249,7 @@ namespace Utility
 
 		public static XmlDocument XsltTransformCore(XmlDocument inputXdom, string xsltRelFileName)
 		{
-			_ = string.Empty;
-			XmlDocument XSLT_OUTPUT = new XmlDocument();
+			XmlDocument outputDoc = new XmlDocument();
 			try
 			{
 				XmlNodeReader nodeInfoReader = new XmlNodeReader(inputXdom);
@@ -265,36 +264,36 @@ namespace Utility
 				// The writer leaves the stream positioned at its end. Rewinding is required, or
 				// Load would see no content.
 				xOutStream.Position = 0L;
-				XSLT_OUTPUT.Load(xOutStream);
+				outputDoc.Load(xOutStream);
 			}
 			catch (Exception ex)
 			{
 				throw ex;
 			}
-			return XSLT_OUTPUT;
+			return outputDoc;
 		}
 
 		/// <summary>
 		/// enableDocumentFunction chooses the loader that allows document() inside the stylesheet.
-		/// Without it, stylesheets that call document() fail to load.
+		/// Without it, a stylesheet that calls document() fails.
 		/// </summary>
 		public static string XsltTransformCore(string xml, string xsltRelFileName, bool enableDocumentFunction = false)
 		{
 			string sResult = string.Empty;
 			XmlDocument xmlContainerDoc = new XmlDocument();
-			XmlDocument sOut = new XmlDocument();
+			XmlDocument outputDoc = new XmlDocument();
 			try
 			{
 				xmlContainerDoc.LoadXml(xml);
 				if(!enableDocumentFunction)
 				{
-					sOut = XsltTransformCore(xmlContainerDoc, xsltRelFileName);
+					outputDoc = XsltTransformCore(xmlContainerDoc, xsltRelFileName);
 				}
 				else
 				{
-					sOut = XsltTransformWithEnableDocumentFunctionCore(xmlContainerDoc, xsltRelFileName);
+					outputDoc = XsltTransformWithEnableDocumentFunctionCore(xmlContainerDoc, xsltRelFileName);
 				}
-				sResult = sOut.InnerXml;
+				sResult = outputDoc.InnerXml;
 			}
 			catch (Exception)
 			{
@@ -305,8 +304,7 @@ namespace Utility
 
 		public static XmlDocument XsltTransformWithEnableDocumentFunctionCore(XmlDocument inputXdom, string xsltRelFileName)
 		{
-			_ = string.Empty;
-			XmlDocument XSLT_OUTPUT = new XmlDocument();
+			XmlDocument outputDoc = new XmlDocument();
 			try
 			{
 				XmlNodeReader nodeInfoReader = new XmlNodeReader(inputXdom);
@@ -321,7 +319,7 @@ namespace Utility
 				XmlWriter writer = XmlWriter.Create(xOutStream, xt.OutputSettings);
 				xt.Transform(nodeInfoReader, writer);
 				xOutStream.Position = 0L;
-				XSLT_OUTPUT.Load(xOutStream);
+				outputDoc.Load(xOutStream);
 			}
 			catch (DecoderFallbackException ex)
 			{
@@ -334,13 +332,12 @@ namespace Utility
 			{
                 throw;
 			}
-			return XSLT_OUTPUT;
+			return outputDoc;
 		}
 
 		public static XmlDocument XsltTransformWithEnableDocumentFunctionCore(XmlDocument inputXdom, XmlReader xslt)
 		{
-			_ = string.Empty;
-			XmlDocument xSLT_OUTPUT = new XmlDocument();
+			XmlDocument outputDoc = new XmlDocument();
 			try
 			{
 				XmlNodeReader nodeInfoReader = new XmlNodeReader(inputXdom);
@@ -356,18 +353,17 @@ namespace Utility
 				XmlWriter writer = XmlWriter.Create(xOutStream, xt.OutputSettings);
 				xt.Transform(nodeInfoReader, writer);
 				xOutStream.Position = 0L;
-				xSLT_OUTPUT.Load(xOutStream);
+				outputDoc.Load(xOutStream);
 			}
 			catch (Exception ex)
 			{
 				throw ex;
 			}
-			return xSLT_OUTPUT;
+			return outputDoc;
 		}
 		public static string XsltTransformString(string xmlString, string xsltFile)
 		{
 			string result = string.Empty;
-			_ = new XmlDocument();
 			XmlDocument xd = new XmlDocument();
 			// The input is parsed outside the try block, so malformed XML throws before the
 			// stylesheet is loaded.
@@ -472,11 +468,11 @@ namespace Utility
 				xd.LoadXml(xml);
 				// An XML declaration can only be the first child, so removing it while iterating
 				// by index cannot skip another declaration.
-				for (int children = 0; children < xd.ChildNodes.Count; children++)
+				for (int childIndex = 0; childIndex < xd.ChildNodes.Count; childIndex++)
 				{
-					if (xd.ChildNodes.Item(children).NodeType == XmlNodeType.XmlDeclaration)
+					if (xd.ChildNodes.Item(childIndex).NodeType == XmlNodeType.XmlDeclaration)
 					{
-						xd.RemoveChild(xd.ChildNodes.Item(children));
+						xd.RemoveChild(xd.ChildNodes.Item(childIndex));
 					}
 				}
 				result = xd.InnerXml;
@@ -497,12 +493,12 @@ namespace Utility
 				xd.LoadXml(xml);
 				// After a removal, the following node moves into the freed index, so the index is
 				// stepped back to visit it too.
-				for (int children = 0; children < xd.ChildNodes.Count; children++)
+				for (int childIndex = 0; childIndex < xd.ChildNodes.Count; childIndex++)
 				{
-					if (xd.ChildNodes.Item(children).NodeType == XmlNodeType.ProcessingInstruction)
+					if (xd.ChildNodes.Item(childIndex).NodeType == XmlNodeType.ProcessingInstruction)
 					{
-						xd.RemoveChild(xd.ChildNodes.Item(children));
-						children--;
+						xd.RemoveChild(xd.ChildNodes.Item(childIndex));
+						childIndex--;
 					}
 				}
 				result = xd.InnerXml;
@@ -1042,13 +1038,13 @@ namespace Utility
 			{
 				return null;
 			}
-			Type arrayComponentType = varArray.GetType();
-			int length = (int)arrayComponentType.InvokeMember("Length", BindingFlags.GetProperty, null, varArray, null);
+			Type arrayType = varArray.GetType();
+			int length = (int)arrayType.InvokeMember("Length", BindingFlags.GetProperty, null, varArray, null);
 			// creo una lista di Ts ...
 			var lst = new List<T>();
 			for (int i = 0; i < length; i++)
 			{
-				Object item = arrayComponentType.InvokeMember("GetValue", BindingFlags.InvokeMethod, null, varArray, new Object[] { (Int32)i });
+				Object item = arrayType.InvokeMember("GetValue", BindingFlags.InvokeMethod, null, varArray, new Object[] { i });
 				lst.Add((T)item);
 			}
 			return lst;
@@ -1370,46 +1366,46 @@ namespace Utility
 
 		public static string VerifyMobileNumber(string smsNumber)
 		{
-			string callback = string.Empty;
+			string errors = string.Empty;
 			// Spaces and dashes are removed before the checks, so "333 123-4567" is validated as
 			// "3331234567".
 			string smsRes = smsNumber.Replace(" ", "").Replace("-", "");
 			if (!GenericUtils.IsNumeric(smsRes))
 			{
-				callback = callback + "ERROR#verifyMobileNumber#SMS NON NUMERICO" + "\r\n";
+				errors = errors + "ERROR#verifyMobileNumber#SMS NON NUMERICO" + "\r\n";
 			}
 			if (smsRes.Length < 6)
 			{
-				callback = callback + "ERROR#verifyMobileNumber#LUNGHEZZA ERRATA" + "\r\n";
+				errors = errors + "ERROR#verifyMobileNumber#LUNGHEZZA ERRATA" + "\r\n";
 			}
 			// An international prefix written with "00" is accepted only when followed by 3.
 			// "0039…" passes and "0044…" is rejected. Numbers without "00" are not checked for a
 			// prefix.
 			if (smsRes.StartsWith("00") && !smsRes.StartsWith("003"))
 			{
-				callback += "ERROR#verifyMobileNumber#PREFISSO INTERNAZIONALE NON VALIDO";
+				errors += "ERROR#verifyMobileNumber#PREFISSO INTERNAZIONALE NON VALIDO";
 			}
 			// Each failure adds a line, so several errors can be returned together. Only the
 			// trailing line break is removed. An empty result means the number is valid.
-			return callback.TrimEnd('\r', '\n');
+			return errors.TrimEnd('\r', '\n');
 		}
 
 		public static string VerifyPhoneNumber(string smsNumber)
 		{
-			string callback = string.Empty;
+			string errors = string.Empty;
 			// Unlike the mobile check, '/' and '-' are removed here but spaces are kept, so a
 			// number with spaces fails the numeric check. The error tags are the same as those of
 			// the mobile check.
 			string smsRes = smsNumber.Replace("/", "").Replace("-", "");
 			if (!GenericUtils.IsNumeric(smsRes))
 			{
-				callback = callback + "ERROR#verifyMobileNumber#SMS NON NUMERICO" + "\r\n";
+				errors = errors + "ERROR#verifyMobileNumber#SMS NON NUMERICO" + "\r\n";
 			}
 			if (smsRes.Length < 6)
 			{
-				callback = callback + "ERROR#verifyMobileNumber#LUNGHEZZA ERRATA" + "\r\n";
+				errors = errors + "ERROR#verifyMobileNumber#LUNGHEZZA ERRATA" + "\r\n";
 			}
-			return callback.TrimEnd('\r', '\n');
+			return errors.TrimEnd('\r', '\n');
 		}
 
 		public enum ContactAddressType
@@ -1478,7 +1474,7 @@ namespace Utility
 
 			for (int i = 0; i < input.Length; i++)
 			{
-				Char origin = Convert.ToChar('0');
+				Char origin = '0';
 
 				if (Char.IsLetter(input[i]) || Char.IsDigit(input[i]))
 				{
@@ -1663,28 +1659,28 @@ namespace Utility
 			// da Content ricavare i dati da restituire con Newtonsoft.Json.JsonConvert.DeserializeObject<Dictionary<string, string>> (response.Content)
 			if (response?.StatusCode == System.Net.HttpStatusCode.OK)
 			{
-				Dictionary<string, string> map2 = new Dictionary<string, string>();
+				Dictionary<string, string> responseFields = new Dictionary<string, string>();
 				try
 				{
-					map2 = JsonConvert.DeserializeObject<Dictionary<string, string>>(response.Content);
+					responseFields = JsonConvert.DeserializeObject<Dictionary<string, string>>(response.Content);
 				}
 				catch (Exception)
 				{
 				}
-				if (map2 != null && map2.Any())
+				if (responseFields != null && responseFields.Any())
 				{
 					// Remote field names are mapped to the local keys that callers read. The
 					// values come from GetParameter, so a field missing from the response becomes
 					// a null value under its key.
-					result.Add("nomeuser", map2.GetParameter("minors_ref_name"));
-					result.Add("cognomeuser", map2.GetParameter("minors_ref_namelast"));
-					result.Add("ut_cf", map2.GetParameter("minors_ref_fiscalCode"));
-					result.Add("email", map2.GetParameter("minors_ref_email"));
-					result.Add("phoneNumber", map2.GetParameter("minors_ref_phone"));
-					result.Add("address", map2.GetParameter("minors_ref_address"));
-					result.Add("publicAdministrationIdentifier", map2.GetParameter("minors_ref_publicAdministrationIdentifier"));
-					result.Add("contactPoint", map2.GetParameter("minors_ref_contactPoint"));
-					result.Add("errore", map2.GetParameter("errore"));
+					result.Add("nomeuser", responseFields.GetParameter("minors_ref_name"));
+					result.Add("cognomeuser", responseFields.GetParameter("minors_ref_namelast"));
+					result.Add("ut_cf", responseFields.GetParameter("minors_ref_fiscalCode"));
+					result.Add("email", responseFields.GetParameter("minors_ref_email"));
+					result.Add("phoneNumber", responseFields.GetParameter("minors_ref_phone"));
+					result.Add("address", responseFields.GetParameter("minors_ref_address"));
+					result.Add("publicAdministrationIdentifier", responseFields.GetParameter("minors_ref_publicAdministrationIdentifier"));
+					result.Add("contactPoint", responseFields.GetParameter("minors_ref_contactPoint"));
+					result.Add("errore", responseFields.GetParameter("errore"));
 				}
 			}
 			return result;
