@@ -85,10 +85,10 @@ namespace Utility
                     return p;
                 }
             }
-            private void Size2Twip(Graphics g, ref SizeF size)
+            private void SizeToHimetric(Graphics g, ref SizeF size)
             {
-                // Despite the name this converts pixels to hundredths of a millimetre, the unit
-                // the Metafile frame rectangle expects; 96 px at 96 dpi gives 2540.
+                // Converts pixels to hundredths of a millimetre, the unit the Metafile frame
+                // rectangle expects; 96 px at 96 dpi gives 2540.
                 size.Width = size.Width * 2540 / g.DpiX;
                 size.Height = size.Height * 2540 / g.DpiY;
             }
@@ -99,7 +99,7 @@ namespace Utility
             public void RenderToMetafile(Graphics graphicsMain, RectangleF layoutArea, float xFactor)
             {
                 SizeF mfSize = layoutArea.Size;
-                Size2Twip(graphicsMain, ref mfSize);
+                SizeToHimetric(graphicsMain, ref mfSize);
                 // The HDC must be released before GDI+ is used again on graphicsMain.
                 IntPtr hdc = graphicsMain.GetHdc();
                 Metafile mf = new Metafile(
@@ -107,7 +107,7 @@ namespace Utility
                     new RectangleF(0, 0, mfSize.Width, mfSize.Height));
                 graphicsMain.ReleaseHdc(hdc);
                 Graphics g = Graphics.FromImage(mf);
-                IntPtr graphicsMainGraphics = g.GetHdc();
+                IntPtr metafileHdc = g.GetHdc();
                 NativeMethods.PageRect formatRect;
                 formatRect.Left = 0;
                 formatRect.Top = 0;
@@ -121,25 +121,25 @@ namespace Utility
                 // cut off.
                 fr.Range.CpMax = -1;
                 fr.Range.CpMin = 0;
-                fr.Hdc = graphicsMainGraphics;
+                fr.Hdc = metafileHdc;
                 // Drawing and measuring use the same metafile DC so text layout matches what is
                 // recorded.
-                fr.HdcTarget = graphicsMainGraphics;
+                fr.HdcTarget = metafileHdc;
                 fr.DrawArea = formatRect;
                 fr.PageArea = formatRect;
 
                 // A non-zero wParam makes EM_FORMATRANGE render, not just measure.
-                IntPtr tempDate = new IntPtr(1);
+                IntPtr renderFlag = new IntPtr(1);
                 IntPtr lparam = IntPtr.Zero;
                 lparam = Marshal.AllocCoTaskMem(Marshal.SizeOf(fr));
                 Marshal.StructureToPtr(fr, lparam, false);
 
-                NativeMethods.SendMessage(Handle, NativeMethods.EM_FORMATRANGE, tempDate, lparam);
+                NativeMethods.SendMessage(Handle, NativeMethods.EM_FORMATRANGE, renderFlag, lparam);
                 // A null lParam frees the formatting information the control cached for the DC; it
                 // must come before the DC is released.
-                NativeMethods.SendMessage(Handle, NativeMethods.EM_FORMATRANGE, tempDate, (IntPtr)0);
+                NativeMethods.SendMessage(Handle, NativeMethods.EM_FORMATRANGE, renderFlag, IntPtr.Zero);
                 Marshal.FreeCoTaskMem(lparam);
-                g.ReleaseHdc(graphicsMainGraphics);
+                g.ReleaseHdc(metafileHdc);
                 // Disposing the Graphics closes recording, so the metafile is complete before it
                 // is drawn.
                 g.Dispose();
@@ -157,10 +157,10 @@ namespace Utility
 
                 // Physical screen size in millimetres is turned into inches; the ratio below is
                 // real pixels per inch over logical dpi, 1 when they agree.
-                float from_my_convertedWHQ = horzsize / 25.4f;
-                float from_my_convertedHHQ = vertsize / 25.4f;
-                float from_my_convertedWCHQ = horzres / from_my_convertedWHQ / logpixelsx;
-                float from_my_convertedHCHQ = vertres / from_my_convertedHHQ / logpixelsy;
+                float screenWidthInches = horzsize / 25.4f;
+                float screenHeightInches = vertsize / 25.4f;
+                float scaleX = horzres / screenWidthInches / logpixelsx;
+                float scaleY = vertres / screenHeightInches / logpixelsy;
 
                 Pen p = new Pen(Color.White);
                 // Outlines the target area in white at the zoomed position before the text is drawn
@@ -173,13 +173,13 @@ namespace Utility
                 layoutArea.Offset(-oldLeft, -oldTop);
                 // The origin is divided by the scale that is applied next, so after scaling the
                 // image lands at the original position times xFactor.
-                layoutArea.Offset(oldLeft / from_my_convertedWCHQ, oldTop / from_my_convertedHCHQ);
+                layoutArea.Offset(oldLeft / scaleX, oldTop / scaleY);
 
                 //salvo lo stato
                 System.Drawing.Drawing2D.GraphicsState transformGraph = graphicsMain.Save();
                 // The transform is saved and restored so the scaling does not leak into later
                 // drawing on graphicsMain.
-                graphicsMain.ScaleTransform(from_my_convertedWCHQ * xFactor, from_my_convertedHCHQ * xFactor);
+                graphicsMain.ScaleTransform(scaleX * xFactor, scaleY * xFactor);
                 graphicsMain.DrawImage(mf, layoutArea);
                 mf.Dispose();
                 graphicsMain.Restore(transformGraph);
