@@ -188,8 +188,7 @@ namespace Utility
         public DataTable ExecuteSelect(string Query,string[] Campi)
         {
             List<string> resArray = ExecuteSelect(Query);
-            var resultDT = GetDataTableFromListofString(resArray, Campi);
-            return resultDT;
+            return GetDataTableFromListofString(resArray, Campi);
         }
 
         /// <summary>
@@ -200,10 +199,10 @@ namespace Utility
         /// <returns></returns>
         private DataTable GetDataTableFromListofString(List<string> resArray, string[] Campi)
         {
-            DataTable it = new DataTable();
+            DataTable dataTable = new DataTable();
             foreach (string campo in Campi)
             {
-                it.Columns.Add(campo, typeof(System.String));
+                dataTable.Columns.Add(campo, typeof(System.String));
             }
             foreach (string resStr in resArray)
             {
@@ -211,7 +210,7 @@ namespace Utility
                 // Campi are dropped, and missing ones leave trailing columns as DBNull.
                 List<string> rowToken = StringToList(resStr.Replace("\r", "").Split('\t'));
                 int cCount = Math.Min(rowToken.Count, Campi.Length);
-                DataRow iR = it.NewRow();
+                DataRow row = dataTable.NewRow();
                 for (int i = 0; i < cCount; i++)
                 {
                     // All double quotes are stripped, including any inside a value; an empty token
@@ -221,11 +220,11 @@ namespace Utility
                         continue;
                     // Columns are filled by position, so Campi must list fields in the same order
                     // as the query's select list.
-                    iR[i] = cVal;
+                    row[i] = cVal;
                 }
-                it.Rows.Add(iR);
+                dataTable.Rows.Add(row);
             }
-            return it;
+            return dataTable;
         }
 
         /// <summary>
@@ -283,8 +282,7 @@ namespace Utility
         private string SqlExec(string Certificato, string Sql)
         {
             object[] parameters = new object[] { Certificato, Sql };
-            string esitoQuery = (string)ole_millepatType.InvokeMember("sql_exec", BindingFlags.InvokeMethod, null, ole_millepat, parameters);
-            return esitoQuery;
+            return (string)ole_millepatType.InvokeMember("sql_exec", BindingFlags.InvokeMethod, null, ole_millepat, parameters);
         }
 
         /// <summary>

@@ -115,16 +115,16 @@ namespace Utility
             {
                 string nl = string.Empty;
                 // Each child of the warnings node becomes one sissWarning, in document order.
-                foreach (XmlNode nodeAttore in nodeWarningData.ChildNodes)
+                foreach (XmlNode nodeWarning in nodeWarningData.ChildNodes)
                 {
                     sissWarning item = new sissWarning();
-                    item.codiceWarning = getNodeText(nodeAttore, ".//siss:codiceWarining ", namespaces);
-                    item.descWarning = getNodeText(nodeAttore, ".//siss:descWarning ", namespaces);
-                    item.nomeCampo = getNodeText(nodeAttore, ".//siss:nomeCampo ", namespaces);
-                    item.valoreCampo = getNodeText(nodeAttore, ".//siss:valoreCampo ", namespaces);
-                    item.descWarningCampo = getNodeText(nodeAttore, ".//siss:descWarningCampo ", namespaces);
-                    item.codiceWarningCampo = getNodeText(nodeAttore, ".//siss:codiceWarningCampo ", namespaces);
-                    item.ROI = getNodeText(nodeAttore, ".//siss:ROI ", namespaces);
+                    item.codiceWarning = getNodeText(nodeWarning, ".//siss:codiceWarining ", namespaces);
+                    item.descWarning = getNodeText(nodeWarning, ".//siss:descWarning ", namespaces);
+                    item.nomeCampo = getNodeText(nodeWarning, ".//siss:nomeCampo ", namespaces);
+                    item.valoreCampo = getNodeText(nodeWarning, ".//siss:valoreCampo ", namespaces);
+                    item.descWarningCampo = getNodeText(nodeWarning, ".//siss:descWarningCampo ", namespaces);
+                    item.codiceWarningCampo = getNodeText(nodeWarning, ".//siss:codiceWarningCampo ", namespaces);
+                    item.ROI = getNodeText(nodeWarning, ".//siss:ROI ", namespaces);
                     warnings.Add(item);
                     // nl is empty for the first item, so there is no leading newline. Two warnings
                     // "A" and "B" give "A\nB".
@@ -148,17 +148,17 @@ namespace Utility
                 // without errorList adds none.
                 if (nodeErrorsList != null)
                 {
-                    foreach (XmlNode nodeAttore in nodeErrorsList.ChildNodes)
+                    foreach (XmlNode nodeError in nodeErrorsList.ChildNodes)
                     {
                         sissError item = new sissError();
 
-                        item.codiceEccezione = getNodeText(nodeAttore, ".//siss:codiceEccezione ", namespaces);
-                        item.descEccezione = getNodeText(nodeAttore, ".//siss:descEccezione ", namespaces);
-                        item.nomeCampo = getNodeText(nodeAttore, ".//siss:nomeCampo ", namespaces);
-                        item.valoreCampo = getNodeText(nodeAttore, ".//siss:valoreCampo ", namespaces);
-                        item.descEccezioneCampo = getNodeText(nodeAttore, ".//siss:descEccezioneCampo ", namespaces);
-                        item.codiceEccezioneCampo = getNodeText(nodeAttore, ".//siss:codiceEccezioneCampo ", namespaces);
-                        item.ROI = getNodeText(nodeAttore, ".//siss:ROI ", namespaces);
+                        item.codiceEccezione = getNodeText(nodeError, ".//siss:codiceEccezione ", namespaces);
+                        item.descEccezione = getNodeText(nodeError, ".//siss:descEccezione ", namespaces);
+                        item.nomeCampo = getNodeText(nodeError, ".//siss:nomeCampo ", namespaces);
+                        item.valoreCampo = getNodeText(nodeError, ".//siss:valoreCampo ", namespaces);
+                        item.descEccezioneCampo = getNodeText(nodeError, ".//siss:descEccezioneCampo ", namespaces);
+                        item.codiceEccezioneCampo = getNodeText(nodeError, ".//siss:codiceEccezioneCampo ", namespaces);
+                        item.ROI = getNodeText(nodeError, ".//siss:ROI ", namespaces);
                         errors.Add(item);
                         GetMessage = GetMessage + nl + item.ToString();
                         nl = "\n";
@@ -539,8 +539,7 @@ namespace Utility
                 {
                     using (System.IO.StreamReader responsereader = new System.IO.StreamReader(response.GetResponseStream()))
                     {
-                        string fullresponse = responsereader.ReadToEnd();
-                        return fullresponse;
+                        return responsereader.ReadToEnd();
                     }
                 }
             }

@@ -97,8 +97,8 @@ namespace Utility.SMTPEmail
         {
             // The recipient list is rendered as one string and checked as a whole; an invalid
             // result aborts before any SMTP connection is opened.
-            EmailAddress emailFrom = new EmailAddress(mailMsg.To.ToString());
-            if (!emailFrom.IsValid)
+            EmailAddress recipients = new EmailAddress(mailMsg.To.ToString());
+            if (!recipients.IsValid)
             {
                 throw new MailException("Destinatario non valido");
             }          

@@ -17,7 +17,7 @@ namespace Utility.SingleInstance
         /// Static so the named mutex handle stays open, and the mutex keeps existing, for the life
         /// of the process.
         /// </summary>
-        private static Mutex m;
+        private static Mutex mutex;
 
         [DllImport("user32.dll", EntryPoint = "ShowWindow")]
         private static extern int ShowWindow(System.IntPtr hwnd, int cmdShow);
@@ -106,9 +106,9 @@ namespace Utility.SingleInstance
             mutexKey += fileInfo.Name;
 
             bool notExists;
-            m = new Mutex(true, mutexKey, out notExists);
+            mutex = new Mutex(true, mutexKey, out notExists);
 
-            if (notExists) m.ReleaseMutex();
+            if (notExists) mutex.ReleaseMutex();
             return !notExists;
         }
 
