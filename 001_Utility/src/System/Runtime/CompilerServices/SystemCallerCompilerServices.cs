@@ -3,7 +3,7 @@ namespace System.Runtime.CompilerServices
     using System;
 
     /// <summary>
-    /// Declared locally so caller-info attributes compile against .NET Framework 4.5.
+    /// Declared locally so caller-info attributes compile against .NET Framework versions before 4.5.
     /// </summary>
     internal sealed class CallerMemberNameAttribute : Attribute
     {
