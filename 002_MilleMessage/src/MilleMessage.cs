@@ -54,7 +54,7 @@ namespace MilleMessage
         private static Dictionary<string, List<(string Addon, string Nome, string, string, string Scadenza, string, string)>> _addonListDictionary = new Dictionary<string, List<(string Addon, string Nome, string, string, string Scadenza, string, string)>>();
 
         /// <summary>
-        /// Set by AddTitle. AddLabel and AddRichTextBox read it for alignment.
+        /// Set by AddTitle. AddLabel reads it for alignment.
         /// </summary>
         private IconType _iconType = IconType.TIP;
         private const char IMMEDIATE_ACTION_NAME_SEPARATOR = '=';
@@ -287,8 +287,8 @@ namespace MilleMessage
             // Set before DefineType because AddPictureBox and the body width depend on Width. Most
             // message types overwrite it with their own width before adding controls.
             Width = 600;
-            int primaryScreenHeight = Screen.FromControl(this).Bounds.Height;
-            _MaxHeight = primaryScreenHeight;
+            int screenHeight = Screen.FromControl(this).Bounds.Height;
+            _MaxHeight = screenHeight;
 
             // Imposta l'ok come defaultButton (attraverso AcceptButton = IButtonControl)
             AcceptButton = btnOk;
@@ -305,14 +305,14 @@ namespace MilleMessage
             DefineType(milleMessageType, parameters);
 
             // Imposta la nuova altezza massima (la larghezza rimane impostata)...
-            if (_MaxHeight > primaryScreenHeight)
+            if (_MaxHeight > screenHeight)
             {
-                _MaxHeight = primaryScreenHeight; // ... al massimo l'altezza dello schermo
+                _MaxHeight = screenHeight; // ... al massimo l'altezza dello schermo
             }
             // The extra 30 px leaves a margin under the last control placed at _nextControlTop.
             pnlBody.Height = _nextControlTop + 30;
 
-            // Imposta la nuova posizione in base al nuovo _pnlMessageBody.Height
+            // Imposta la nuova posizione in base al nuovo pnlBody.Height
             int messageFormFinalHeight = (pnlBody.Top + pnlBody.Height + pnlOkButton.Height) + (!string.IsNullOrWhiteSpace(_mwOptionHideThisMessage) ? pnlHideThisMessage.Height : 0) + 30;
             if (messageFormFinalHeight > _MaxHeight)
             {
@@ -759,12 +759,12 @@ namespace MilleMessage
                 Timer timer1 = new Timer();
 
                 // Aggiorna il conto alla rovescia ad ogni tick
-                timer1.Tick += (sender1, ex) => lblTextCountDown(thisControl, text, requestedEndCountDownAction);
+                timer1.Tick += (sender, e) => lblTextCountDown(thisControl, text, requestedEndCountDownAction);
                 timer1.Interval = 1000;
                 timer1.Start();
 
                 // Stop timer on formClose
-                thisControl.Disposed += (sender1, ex) =>
+                thisControl.Disposed += (sender, e) =>
                 {
                     timer1.Dispose();
                 };
@@ -830,11 +830,11 @@ namespace MilleMessage
         {
             // Example: 3725 s gives "1 ora 2 minuti 5 secondi", and 600 s gives "10 minuti 0
             // secondi". Days are dropped: 90000 s shows as "1 ora 0 secondi".
-            TimeSpan _time = TimeSpan.FromSeconds(seconds);
+            TimeSpan time = TimeSpan.FromSeconds(seconds);
 
-            return (_time.Hours > 0 ? (_time.Hours == 1 ? "1 ora " : string.Format("{0} ore ", _time.Hours)) : string.Empty) +
-                    (_time.Minutes > 0 ? (_time.Minutes == 1 ? "1 minuto " : string.Format("{0} minuti ", _time.Minutes)) : string.Empty) +
-                    string.Format("{0} secondi", _time.Seconds);
+            return (time.Hours > 0 ? (time.Hours == 1 ? "1 ora " : string.Format("{0} ore ", time.Hours)) : string.Empty) +
+                    (time.Minutes > 0 ? (time.Minutes == 1 ? "1 minuto " : string.Format("{0} minuti ", time.Minutes)) : string.Empty) +
+                    string.Format("{0} secondi", time.Seconds);
         }
 
         /// <summary>
@@ -876,8 +876,6 @@ namespace MilleMessage
             RichTextBoxScrollBars scrollBars = RichTextBoxScrollBars.Vertical,
             int controlHeigth = 0)
         {
-            ContentAlignment textAlign = _iconType.Equals(IconType.TIP) ? ContentAlignment.TopLeft : ContentAlignment.TopLeft;
-
             RichTextBox thisControl = new RichTextBox()
             {
                 AutoSize = true,
@@ -1574,20 +1572,20 @@ namespace MilleMessage
             }
 
             // 4. Aggiunge l'azione di default con i valori eventualmente già presenti (una sola azione per tutti i campi delle credenziali)
-            string value2 = string.Join(ENQUEUED_ACTION_VALUES_SEPARATOR, fieldNames.Select(fn => GetFieldText(fn)?.Trim()));
-            if (string.IsNullOrWhiteSpace(value2.Replace(ENQUEUED_ACTION_VALUES_SEPARATOR, string.Empty))) value2 = string.Empty;
+            string initialValue = string.Join(ENQUEUED_ACTION_VALUES_SEPARATOR, fieldNames.Select(fn => GetFieldText(fn)?.Trim()));
+            if (string.IsNullOrWhiteSpace(initialValue.Replace(ENQUEUED_ACTION_VALUES_SEPARATOR, string.Empty))) initialValue = string.Empty;
 
-            string value3 = string.Join(ENQUEUED_ACTION_VALUES_SEPARATOR, fieldNames.Where(fn => !fn.StartsWith("Ripeti ")).Select(fn => fn.Equals("Nome utente") ? GetFieldText(fn)?.Trim() : "********"));
-            AddOrUpdateWizardAction(actionType, optionName, value2, $"Credenziali {idCredenziali}", value3.Replace(ENQUEUED_ACTION_VALUES_SEPARATOR, " - "), execActionIfFieldEmpty);
+            string initialValueToShow = string.Join(ENQUEUED_ACTION_VALUES_SEPARATOR, fieldNames.Where(fn => !fn.StartsWith("Ripeti ")).Select(fn => fn.Equals("Nome utente") ? GetFieldText(fn)?.Trim() : "********"));
+            AddOrUpdateWizardAction(actionType, optionName, initialValue, $"Credenziali {idCredenziali}", initialValueToShow.Replace(ENQUEUED_ACTION_VALUES_SEPARATOR, " - "), execActionIfFieldEmpty);
         }
 
         private void AddWizardReport(bool showEmptyFields, bool showUncheckedFields, bool showDontExecFields, string textForDontExecFields = "")
         {
             StringBuilder sb = new StringBuilder("{\\rtf1\\ansi{\\colortbl;\\red0\\green0\\blue255;}");
-            // The filter relies on && binding tighter than |, so an entry is listed when any of
-            // these holds: its value is non-blank; showEmptyFields is set and the value is not
-            // "false"; showUncheckedFields is set and the value does not start with WZD_DONTEXEC;
-            // showDontExecFields is set and the value is not ACTION_DISABLED. Entries come out in
+            // In the filter | binds tighter than &&, so an entry is listed when all of these hold:
+            // its value is non-blank or showEmptyFields is set; the value is not "false" or
+            // showUncheckedFields is set; the value does not start with WZD_DONTEXEC or
+            // showDontExecFields is set; the value is not ACTION_DISABLED. Entries come out in
             // the order their keys were first added to _wizardEnqueuedReports across all pages.
             foreach (KeyValuePair<string, string> report in _wizardEnqueuedReports.Values.Where(r => !string.IsNullOrWhiteSpace(r.Value) | showEmptyFields && !r.Value.Equals("false", StringComparison.InvariantCultureIgnoreCase) | showUncheckedFields && !r.Value.StartsWith("WZD_DONTEXEC", StringComparison.InvariantCultureIgnoreCase) | showDontExecFields && !r.Value.Equals("ACTION_DISABLED")))
             {
@@ -1664,7 +1662,7 @@ namespace MilleMessage
             // 2. Aggiunge un nuovo bottone custom per ogni azione della lista
             Button[] btnCustomButtons = new Button[buttons.Count];
             int i = 0;
-            foreach (var btn in buttons)
+            foreach (var buttonSpec in buttons)
             {
                 btnCustomButtons[i] = new Button()
                 {
@@ -1674,28 +1672,28 @@ namespace MilleMessage
                     Left = (pnlCustomButtons.Width - buttonWidth * (i + 1) - CONTROLS_BOTTOM_PADDING * (i + 1)),
                     Name = $"btn{i}",
                     TabIndex = i,
-                    Text = btn.Text,
-                    Tag = btn.RequestedAction,
+                    Text = buttonSpec.Text,
+                    Tag = buttonSpec.RequestedAction,
                     UseVisualStyleBackColor = true,
                     Visible = true,
                 };
 
                 btnCustomButtons[i].BringToFront();
-                btnCustomButtons[i].Click += (sender1, ex) =>
+                btnCustomButtons[i].Click += (sender, e) =>
                 {
-                    ExecImmediateAction(btn.RequestedAction);
+                    ExecImmediateAction(buttonSpec.RequestedAction);
                     Close();
                 };
 
                 pnlCustomButtons.Controls.Add(btnCustomButtons[i]);
 
-                if (!string.IsNullOrEmpty(btn.TimeoutInSec))
+                if (!string.IsNullOrEmpty(buttonSpec.TimeoutInSec))
                 {
                     // TimeoutInSec format is "count_down=<n>|S" for seconds or "count_down=<n>|M"
                     // for minutes, e.g. "count_down=30|S". Any other prefix is ignored, and a
                     // malformed value is swallowed by the catch, leaving the button without a
                     // countdown.
-                    string[] countDownOption = btn.TimeoutInSec.Split('=');
+                    string[] countDownOption = buttonSpec.TimeoutInSec.Split('=');
                     switch (countDownOption[0])
                     {
                         // Start timer
@@ -1712,14 +1710,14 @@ namespace MilleMessage
                                 Timer timer1 = new Timer();
 
                                 // Aggiorna il conto alla rovescia del bottone ad ogni tick
-                                timer1.Tick += (sender1, ex) => btnTextCountDown(btn.Text, btn.RequestedAction, splittedCountDownOption[1]);
+                                timer1.Tick += (sender, e) => btnTextCountDown(buttonSpec.Text, buttonSpec.RequestedAction, splittedCountDownOption[1]);
                                 // Any unit other than "S" ticks once a minute, while the label
                                 // text says "minuti" only for "M".
                                 timer1.Interval = splittedCountDownOption[1].Equals("S") ? 1000 : 60000;  // Se S: Interval di 1 secondo, altrimenti: Interval di 1 minuto
                                 timer1.Start();
 
                                 // Stop timer on formClose
-                                btnCustomButtons[i].Disposed += (sender1, ex) =>
+                                btnCustomButtons[i].Disposed += (sender, e) =>
                                 {
                                     timer1.Dispose();
                                 };
@@ -1744,8 +1742,8 @@ namespace MilleMessage
         private void MilleMessage_Load(object sender, EventArgs e)
         {
             // Trova la variabile in panel opzioni per nascondere messaggio
-            string hideThisMessageIsChecked = DB_GetOpzione(TipoOpzione.Generale, _mwOptionHideThisMessage);
-            bool hideMessage = hideThisMessageIsChecked?.Equals("true") ?? false;
+            string hideThisMessageOption = DB_GetOpzione(TipoOpzione.Generale, _mwOptionHideThisMessage);
+            bool hideMessage = hideThisMessageOption?.Equals("true") ?? false;
 
             if (!hideMessage) Opacity = 1;
             else this.Close();
@@ -1808,13 +1806,13 @@ namespace MilleMessage
             {
                 // Only controls carrying a REQUIRED_FIELD tag are checked, i.e. text boxes and
                 // date pickers created as required.
-                foreach (Control textBox in this.GetControlsWithFieldRequirement<Control>(WizardFieldRequirement.REQUIRED_FIELD))
+                foreach (Control control in this.GetControlsWithFieldRequirement<Control>(WizardFieldRequirement.REQUIRED_FIELD))
                 {
-                    if (string.IsNullOrWhiteSpace(textBox.Text))
+                    if (string.IsNullOrWhiteSpace(control.Text))
                     {
                         goNext = false;
-                        string taskId = this.GetTagsWithFieldRequirement(textBox, WizardFieldRequirement.REQUIRED_FIELD).First();
-                        errMsg += Environment.NewLine + " - " + taskId.Substring($"{WizardFieldRequirement.REQUIRED_FIELD}: ".Length);
+                        string requirementTag = this.GetTagsWithFieldRequirement(control, WizardFieldRequirement.REQUIRED_FIELD).First();
+                        errMsg += Environment.NewLine + " - " + requirementTag.Substring($"{WizardFieldRequirement.REQUIRED_FIELD}: ".Length);
                     }
                 }
 
@@ -2029,39 +2027,39 @@ namespace MilleMessage
             {
                 foreach (TextBox textBox in this.GetControlsWithFieldRequirement<TextBox>(WizardFieldRequirement.VERIFY_PHONE_NUMBER)) // Telefono
                 {
-                    if (!string.IsNullOrWhiteSpace(textBox.Text) && !Utility.ToolsExtensionMethods.IsValid(Tools.ContactAddressType.TELEFONO, textBox.Text, out string error2, out string _))
+                    if (!string.IsNullOrWhiteSpace(textBox.Text) && !Utility.ToolsExtensionMethods.IsValid(Tools.ContactAddressType.TELEFONO, textBox.Text, out string error, out string _))
                     {
                         goNext = false;
-                        errMsg += Environment.NewLine + $" - {error2.ToLower()}";
+                        errMsg += Environment.NewLine + $" - {error.ToLower()}";
                     }
                 }
 
                 foreach (TextBox textBox in this.GetControlsWithFieldRequirement<TextBox>(WizardFieldRequirement.VERIFY_MOBILE_NUMBER)) // Cellulare
                 {
-                    if (!string.IsNullOrWhiteSpace(textBox.Text) && !Utility.ToolsExtensionMethods.IsValid(Tools.ContactAddressType.TELEFONO_CELLULARE, textBox.Text, out string error2, out string _))
+                    if (!string.IsNullOrWhiteSpace(textBox.Text) && !Utility.ToolsExtensionMethods.IsValid(Tools.ContactAddressType.TELEFONO_CELLULARE, textBox.Text, out string error, out string _))
                     {
                         goNext = false;
-                        errMsg += Environment.NewLine + $" - {error2.ToLower()}";
+                        errMsg += Environment.NewLine + $" - {error.ToLower()}";
                     }
                 }
 
                 // Verifica se il formato dell'email inserita è valido
                 foreach (TextBox textBox in this.GetControlsWithFieldRequirement<TextBox>(WizardFieldRequirement.VERIFY_EMAIL_ADDRESS)) // E-Mail
                 {
-                    if (!string.IsNullOrWhiteSpace(textBox.Text) && !Utility.ToolsExtensionMethods.IsValid(Tools.ContactAddressType.EMAIL, textBox.Text, out string error2, out string _))
+                    if (!string.IsNullOrWhiteSpace(textBox.Text) && !Utility.ToolsExtensionMethods.IsValid(Tools.ContactAddressType.EMAIL, textBox.Text, out string error, out string _))
                     {
                         goNext = false;
-                        errMsg += Environment.NewLine + $" - {error2.ToLower()}";
+                        errMsg += Environment.NewLine + $" - {error.ToLower()}";
                     }
                 }
 
                 // Verifica se il formato della pec inserita è valido
                 foreach (TextBox textBox in this.GetControlsWithFieldRequirement<TextBox>(WizardFieldRequirement.VERIFY_PEC_ADDRESS)) // PEC
                 {
-                    if (!string.IsNullOrWhiteSpace(textBox.Text) && !Utility.ToolsExtensionMethods.IsValid(Tools.ContactAddressType.PEC, textBox.Text, out string error2, out string _))
+                    if (!string.IsNullOrWhiteSpace(textBox.Text) && !Utility.ToolsExtensionMethods.IsValid(Tools.ContactAddressType.PEC, textBox.Text, out string error, out string _))
                     {
                         goNext = false;
-                        errMsg += Environment.NewLine + $" - {error2.ToLower().Replace("pec", "PEC")}";
+                        errMsg += Environment.NewLine + $" - {error.ToLower().Replace("pec", "PEC")}";
                     }
                 }
 
@@ -2372,9 +2370,7 @@ namespace MilleMessage
         private List<string> GetTagsWithFieldRequirement(Control control, string requirementType)
         {
             // Restituisce i tag del controllo che iniziano con la String 'requirementType'
-            List<string> tagsWithFieldRequirement = (control.Tag as List<string>).Where(tl => tl.StartsWith(requirementType ?? "")).ToList();
-
-            return tagsWithFieldRequirement;
+            return (control.Tag as List<string>).Where(tl => tl.StartsWith(requirementType ?? "")).ToList();
         }
 
         private List<string> GetTagsWithFieldRequirement(Control control, params WizardFieldRequirement[] requirementTypes)
@@ -2405,9 +2401,7 @@ namespace MilleMessage
         {
             List<string> tagsWithFieldRequirement = GetTagsWithFieldRequirement(control, requirementTypes);
 
-            KeyValuePair<WizardFieldRequirement, string> fieldRequirement = GetFieldRequirement(tagsWithFieldRequirement?.First());
-
-            return fieldRequirement;
+            return GetFieldRequirement(tagsWithFieldRequirement?.First());
         }
 
         private KeyValuePair<WizardFieldRequirement, string> GetFieldRequirement(string tag)
@@ -2435,9 +2429,7 @@ namespace MilleMessage
         private static bool REG_IsCloudAuthenticationRequiredForService_ANAGRAFICA()
         {
             // Legge l'impostazione dal registro di sistema
-            bool authenticationIsRequired = "yes".Equals(Tools.RegistryGet(Tools.HKLM(), Tools.RegistryMwGateKey(), "ASSO_auth_req_per_servizio_ANAGRAFICA"));
-
-            return authenticationIsRequired;
+            return "yes".Equals(Tools.RegistryGet(Tools.HKLM(), Tools.RegistryMwGateKey(), "ASSO_auth_req_per_servizio_ANAGRAFICA"));
         }
 
         /// <summary>
@@ -2447,9 +2439,7 @@ namespace MilleMessage
         internal string REG_GetRegioneFromRegister()
         {
             // Ottiene la regione dal registro
-            string returnValue = Tools.GetRegionCodeFromRegistry();
-
-            return returnValue;
+            return Tools.GetRegionCodeFromRegistry();
         }
 
         #endregion
@@ -2478,8 +2468,8 @@ namespace MilleMessage
                         // LabelName is used as a regex pattern with each space replaced by \s*, so
                         // the link still matches if spacing in the label text has changed. Any
                         // other regex metacharacters in a link name keep their regex meaning.
-                        Regex tempR = new Regex(LabelName.Replace(" ", @"\s*"));
-                        MatchCollection matches = tempR.Matches(labelText);
+                        Regex linkNameRegex = new Regex(LabelName.Replace(" ", @"\s*"));
+                        MatchCollection matches = linkNameRegex.Matches(labelText);
                         // NameCount is the 1-based occurrence of the name in the text. If it is
                         // higher than the number of matches, no link is created. A value of 0 or
                         // less indexes before the first match and throws.
@@ -2546,21 +2536,20 @@ namespace MilleMessage
         {
             Dictionary<string, string> ret = new Dictionary<string, string>();
 
-            string cfPressed = cf;
             // The cache key is the fiscal code alone, so a later call with a different group code
             // gets the data cached by the first successful call. Empty or failed responses are not
             // cached and are requested again on the next call.
-            if (_userDataDictionary.ContainsKey(cfPressed))
+            if (_userDataDictionary.ContainsKey(cf))
             {
                 // Recupera i dati dalla cache
-                ret = _userDataDictionary[cfPressed];
+                ret = _userDataDictionary[cf];
             }
             else
             {
                 // Recupera l'anagrafica dal server Asso
                 string url = Tools.RegistryGet(Tools.HKLM(), Tools.RegistryMwGateKey(), "ASSO_url_anagrafica");
                 ret = Tools.GetUserDataFromCloud(cf, cmg, url);
-                if (!string.IsNullOrWhiteSpace(ret?.GetParameter("ut_cf"))) _userDataDictionary.Add(cfPressed, ret);
+                if (!string.IsNullOrWhiteSpace(ret?.GetParameter("ut_cf"))) _userDataDictionary.Add(cf, ret);
             }
 
             return ret;
@@ -2575,20 +2564,19 @@ namespace MilleMessage
         {
             List<(string AddonCode, string AddonDescription, string SupplierId, string AddonLogicalId, string ExpireDate, string UserId, string IdLicense)> ret = new List<(string AddonCode, string AddonDescription, string SupplierId, string AddonLogicalId, string ExpireDate, string UserId, string IdLicense)>();
 
-            string cfPressed = cf;
             // Returns the cached list instance itself, so callers must not modify it. Only
             // non-empty lists are cached, and the cache lives for the whole process.
-            if (_addonListDictionary.ContainsKey(cfPressed))
+            if (_addonListDictionary.ContainsKey(cf))
             {
                 // Recupera la lista degli addon dalla cache
-                ret = _addonListDictionary[cfPressed];
+                ret = _addonListDictionary[cf];
             }
             else
             {
                 // Restituisce la lista delle licenze per un determinato utente dal server Asso
                 string url = Tools.RegistryGet(Tools.HKLM(), Tools.RegistryMwGateKey(), "ASSO_url_lista_licenze");
                 ret = Tools.GetAddonListFromCloud(cf, url);
-                if (ret?.Count > 0) _addonListDictionary.Add(cfPressed, ret);
+                if (ret?.Count > 0) _addonListDictionary.Add(cf, ret);
             }
 
             return ret;
@@ -2622,9 +2610,7 @@ namespace MilleMessage
             // value.
             string query = "select chiave1 from elenco_tabelle where tabella = 'opzioni\\regione'";
             var regions = _dataManager?.ExecuteSelect(query);
-            string ret = regions != null ? regions[0].Replace("\"", "").Replace("\r", "").Replace("\n", "") : string.Empty;
-
-            return ret;
+            return regions != null ? regions[0].Replace("\"", "").Replace("\r", "").Replace("\n", "") : string.Empty;
         }
 
         /// <summary>
@@ -2637,9 +2623,7 @@ namespace MilleMessage
             // "300120" → "045". Ties go to the group seen first, and no match returns null.
             // DB_GetUsersList must not return null here.
             var asl = DB_GetUsersList().Where(u => u.Tipo.Equals(TipoUtente.Titolare) && !string.IsNullOrWhiteSpace(u.CodiceAsl) && u.CodiceAsl.Trim().Length >= 3 && GenericUtils.IsNumeric(u.CodiceAsl)).Select(u => u.CodiceAsl.Substring(u.CodiceAsl.Length - 3)).GroupBy(a => a).OrderByDescending(g => g.Count()).Select(g => g.Key);
-            string ret = asl.FirstOrDefault();
-
-            return ret;
+            return asl.FirstOrDefault();
         }
 
         /// <summary>
@@ -2648,9 +2632,7 @@ namespace MilleMessage
         /// <returns>L'utente attivo al momento.</returns>
         private IUser DB_GetCurrentUser()
         {
-            IUser ret = _dataManager?.User;
-
-            return ret;
+            return _dataManager?.User;
         }
 
         /// <summary>
@@ -2661,9 +2643,7 @@ namespace MilleMessage
         {
             // A direct cast, so an implementation returning another list type throws
             // InvalidCastException. Without a data manager the result is null.
-            List<Beans.User> ret = (List<Beans.User>)_dataManager?.GetListaUtenti();
-
-            return ret;
+            return (List<Beans.User>)_dataManager?.GetListaUtenti();
         }
 
         /// <summary>
@@ -2672,9 +2652,7 @@ namespace MilleMessage
         /// <returns>Il valore dell'opzione.</returns>
         private string DB_GetOpzione(TipoOpzione type, string name)
         {
-            string ret = _dataManager?.GetOpzione(type, name);
-
-            return ret;
+            return _dataManager?.GetOpzione(type, name);
         }
 
         private void DB_SetOpzione(TipoOpzione type, string name, string value)
@@ -3045,8 +3023,8 @@ namespace MilleMessage
                                     // Items.IndexOf returns -1 for a missing name, which clears
                                     // the selection. The SelectedItem guard then leaves the action
                                     // as it was.
-                                    string contractName2 = regionFromDb.Equals("060") ? "Medico di Continuità Assistenziale" : regionFromDb.Equals("090") ? "Altra specializzazione" : "Medico di medicina Generale";
-                                    cmb.SelectedIndex = cmb.Items.IndexOf(contractName2);
+                                    string contractName = regionFromDb.Equals("060") ? "Medico di Continuità Assistenziale" : regionFromDb.Equals("090") ? "Altra specializzazione" : "Medico di medicina Generale";
+                                    cmb.SelectedIndex = cmb.Items.IndexOf(contractName);
                                 }
                             }
 
@@ -3273,8 +3251,8 @@ namespace MilleMessage
                     AddLabel("RECAPITI", false, false, true, true, true);
                     userType = GetEnqueuedValue(WizardAction.SET_ATTRIBUTO_UTENTE, "tipo_utente") ?? string.Empty;
                     nominativo = GetNominativoFromSessionData();
-                    string messageRow7 = "C".Equals(userType) ? "Utente -> Dati personali" : "Medico -> Dati personali";
-                    AddLabel("Inserisci i recapiti di " + nominativo + "." + Environment.NewLine + Environment.NewLine + MISSING_FIELDS + " ''" + messageRow7 + "''." + Environment.NewLine + Environment.NewLine, new List<(string LabelName, string LinkAction, int NameCount)>() { (messageRow7, "OPEN_URL=https://faq.example/docs/modifica-dati", 1) });
+                    string linkRow7 = "C".Equals(userType) ? "Utente -> Dati personali" : "Medico -> Dati personali";
+                    AddLabel("Inserisci i recapiti di " + nominativo + "." + Environment.NewLine + Environment.NewLine + MISSING_FIELDS + " ''" + linkRow7 + "''." + Environment.NewLine + Environment.NewLine, new List<(string LabelName, string LinkAction, int NameCount)>() { (linkRow7, "OPEN_URL=https://faq.example/docs/modifica-dati", 1) });
 
                     AddTextBox(WizardAction.SET_ATTRIBUTO_UTENTE, "indirizzo", "Indirizzo", isRequired: false);
                     AddTextBox(WizardAction.SET_ATTRIBUTO_UTENTE, "civico", "Numero civico", isRequired: false);
@@ -3464,18 +3442,18 @@ namespace MilleMessage
                     {
                         if (!string.IsNullOrWhiteSpace(addon.AddonCode) && WIZARD_NEW_USER_ADDONS_WITH_CREDENTIALS.TryGetValue(addon.AddonCode, out addonsWithCredentials))
                         {
-                            foreach ((string AddonCode, string Description, string helpUrl, bool setUpFornitoEsterno, bool requiredByTitolare, bool requiredBySostituto) i in addonsWithCredentials)
+                            foreach ((string AddonCode, string Description, string helpUrl, bool setUpFornitoEsterno, bool requiredByTitolare, bool requiredBySostituto) credentialSet in addonsWithCredentials)
                             {
                                 // Titolari get every credential set. Substitutes ("S") get those
                                 // with requiredByTitolare, collaborators ("C") those with
                                 // requiredBySostituto.
-                                if (!string.IsNullOrWhiteSpace(i.AddonCode) && ("T".Equals(userType) || ("S".Equals(userType) && i.requiredByTitolare) || ("C".Equals(userType) && i.requiredBySostituto)))
+                                if (!string.IsNullOrWhiteSpace(credentialSet.AddonCode) && ("T".Equals(userType) || ("S".Equals(userType) && credentialSet.requiredByTitolare) || ("C".Equals(userType) && credentialSet.requiredBySostituto)))
                                 {
                                     // Duplicates are removed on the whole tuple, so addon codes
                                     // sharing the same entry produce one form.
-                                    if (!credentials.Contains((i.AddonCode, i.Description, i.helpUrl, i.setUpFornitoEsterno)))
+                                    if (!credentials.Contains((credentialSet.AddonCode, credentialSet.Description, credentialSet.helpUrl, credentialSet.setUpFornitoEsterno)))
                                     {
-                                        credentials.Add((i.AddonCode, i.Description, i.helpUrl, i.setUpFornitoEsterno));
+                                        credentials.Add((credentialSet.AddonCode, credentialSet.Description, credentialSet.helpUrl, credentialSet.setUpFornitoEsterno));
                                     }
                                 }
                             }
@@ -3521,14 +3499,14 @@ namespace MilleMessage
                         AddLabel($"Inserisci le credenziali {credentailsOwner}fornite a {nominativo} per i seguenti progetti." + Environment.NewLine + Environment.NewLine + MISSING_CREDENTIALS);
                     }
 
-                    foreach ((string addon, string description, string helpUrl, bool setUpFornitoEsterno) i in credentials)
+                    foreach ((string addon, string description, string helpUrl, bool setUpFornitoEsterno) credential in credentials)
                     {
-                        string linkAction = !string.IsNullOrWhiteSpace(i.helpUrl) ? $"OPEN_URL={i.helpUrl}" : string.Empty;
+                        string linkAction = !string.IsNullOrWhiteSpace(credential.helpUrl) ? $"OPEN_URL={credential.helpUrl}" : string.Empty;
                         
                         // Without a helpUrl the link action is empty, and ManageLinks leaves the
                         // description as plain text.
-                        AddLabel($"Inserisci le credenziali {credentailsOwner}di {nominativo} {i.description}:", new List<(string LabelName, string LinkAction, int NameCount)>() { (i.description, linkAction, 1) }, false, false, true, false, false, false);
-                        AddCredentialsForm(WizardAction.SALVA_CREDENZIALI, cf, i.addon, isRequired: false, isPinRequired: i.setUpFornitoEsterno, confirmPassword: false);
+                        AddLabel($"Inserisci le credenziali {credentailsOwner}di {nominativo} {credential.description}:", new List<(string LabelName, string LinkAction, int NameCount)>() { (credential.description, linkAction, 1) }, false, false, true, false, false, false);
+                        AddCredentialsForm(WizardAction.SALVA_CREDENZIALI, cf, credential.addon, isRequired: false, isPinRequired: credential.setUpFornitoEsterno, confirmPassword: false);
                     }
 
                     // Rimuove le credenziali non più previste
@@ -3601,9 +3579,7 @@ namespace MilleMessage
         {
             string family = GetEnqueuedValue(WizardAction.SET_ATTRIBUTO_UTENTE, "cognomeuser") ?? string.Empty;
             string name = GetEnqueuedValue(WizardAction.SET_ATTRIBUTO_UTENTE, "nomeuser") ?? string.Empty;
-            string ret = CultureInfo.InvariantCulture.TextInfo.ToTitleCase(name?.ToLower() ?? string.Empty) + " " + family.ToUpper();
-
-            return ret;
+            return CultureInfo.InvariantCulture.TextInfo.ToTitleCase(name?.ToLower() ?? string.Empty) + " " + family.ToUpper();
         }
 
         private void SetPageForMultiInfoDemo(MilleMessageType milleMessageType, params string[] parameters)
