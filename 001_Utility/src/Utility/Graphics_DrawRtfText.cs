@@ -75,7 +75,7 @@ namespace Utility
                     CreateParams p = base.CreateParams;
                     // The library is loaded on every read of CreateParams and never freed; if it
                     // is missing the default RichTextBox class is kept.
-                    if (NativeMethods.LoadLibrary("RichEng20.dll") != IntPtr.Zero)
+                    if (NativeMethods.LoadLibrary("RichEd20.dll") != IntPtr.Zero)
                     {
                         // This ExStyle bit is WS_EX_TRANSPARENT, so the control does not paint its
                         // own background.
