@@ -49,7 +49,7 @@ namespace Utility
                 // Line spacing is in twips; with rule 4 this is an exact value, for example 10 pt
                 // font gives 220 twips.
                 pf.LineSpacing = (int)(22 * SelectionFont.SizeInPoints);
-                pf.LineSpacingRule = Convert.ToByte(4);
+                pf.LineSpacingRule = 4;
                 NativeMethods.SendMessage(Handle, NativeMethods.EM_SETPARAFORMAT, 0, ref pf);
             }
 
@@ -62,7 +62,7 @@ namespace Utility
                 pf.Size = Marshal.SizeOf(pf);
                 pf.Mask = NativeMethods.PFM_SPACEAFTER | NativeMethods.PFM_LINESPACING;
                 pf.LineSpacing = lineSpacing;
-                pf.LineSpacingRule = Convert.ToByte(4);
+                pf.LineSpacingRule = 4;
                 NativeMethods.SendMessage(Handle, NativeMethods.EM_SETPARAFORMAT, 0, ref pf);
             }
             /// <summary>
